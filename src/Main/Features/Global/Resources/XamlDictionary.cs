@@ -1,0 +1,9 @@
+namespace ShowMeTheXAML
+{
+    public static class XamlDictionary
+    {
+        static XamlDictionary()
+        {
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace V_Shift
+{
+    /// <summary>
+    /// お知らせモデル（YAML: announcements.yaml の各要素に対応）
+    /// </summary>
+    public class AnnounceModel
+    {
+        public string Title { get; set; }
+        public string Body { get; set; }
+        public string ImageUrl { get; set; }
+        public int Version { get; set; }
+        public bool IsRead { get; set; }
+        public DateTime Date { get; set; }
+    }
+}
