@@ -43,6 +43,10 @@ namespace V_Shift
             }
         }
 
+        // 日付（Day）と時刻を合わせた開始・終了日時
+        public DateTime StartDateTime => Day.Date + StartTime.TimeOfDay;
+        public DateTime EndDateTime => Day.Date + EndTime.TimeOfDay;
+
         public string Notes
         {
             get => _notes;

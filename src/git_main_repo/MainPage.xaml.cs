@@ -16,7 +16,6 @@ using Size = System.Windows.Size;
 using Threading = System.Threading;
 using Media = System.Windows.Media;
 using System.Windows.Threading;
-using V_Shift.Services;
 using MaterialDesignThemes.Wpf;
 using System.Windows.Media.Effects;
 using System.Windows.Documents;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows.Input;
-using RelayCommand = EventModelLibrary.RelayCommand;
 
 namespace V_Shift
 {

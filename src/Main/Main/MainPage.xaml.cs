@@ -21,7 +21,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using static System.Net.Mime.MediaTypeNames;
 using static V_Shift.MainPage;
-using static V_Shift.AppointmentMergeHelper;
 using System.Collections.ObjectModel;
 using System.Runtime.Caching;
 

@@ -200,6 +200,7 @@ namespace V_Shift
                     // 通常追加
                     var newEmployee = new Employee(fullName, displayName, gender, position, id, color)
                     {
+                        StaffID = Guid.NewGuid(),
                         IsSortMode = SortModeToggle.IsChecked ?? false
                     };
                     _viewModel.Employees.Add(newEmployee);
