@@ -8,6 +8,7 @@ namespace V_Shift
         {
             InitializeComponent();
             ScheduleFrame.Content = new EmployeeSchedulePage();
+            ((EmployeeSchedulePage)ScheduleFrame.Content).BackRequested += (s, e) => Close();
         }
     }
 }
