@@ -564,7 +564,7 @@ namespace V_Shift
             System.Diagnostics.Debug.WriteLine($"=== 週パターン分析開始 ===");
 
             // 週パターンを計算
-            var weeklyPatterns = new Dictionary<string, PatternData>();
+            var weeklyPatterns = analysis.Patterns;
             var weeklyTotalDays = new Dictionary<string, int>(); // 週別件数
             
             foreach (var dataFile in referenceData)
@@ -629,7 +629,7 @@ namespace V_Shift
             System.Diagnostics.Debug.WriteLine($"=== 月パターン分析開始 ===");
 
             // 月パターンを計算
-            var monthlyPatterns = new Dictionary<string, PatternData>();
+            var monthlyPatterns = analysis.Patterns;
             var monthlyTotalDays = new Dictionary<string, int>(); // 月別件数
             
             foreach (var dataFile in referenceData)

@@ -334,7 +334,19 @@ namespace V_Shift
 
         private void AutoCreateShiftButton_Click(object sender, RoutedEventArgs e)
         {
-            MessageBox.Show("自動シフト作成ボタンがクリックされました", "情報", MessageBoxButton.OK, MessageBoxImage.Information);
+            var dialog = new AutoShiftCreateDialog(_selectedDate, _isMonthMode, _currentFilePath);
+            dialog.Owner = Window.GetWindow(this);
+            if (dialog.ShowDialog() != true) return;
+            try
+            {
+                var generator = new AutoShiftGenerator(dialog.Settings, ShiftDataManager.LoadShiftDataFile(_currentFilePath), _currentFilePath);
+                ApplyGeneratedShifts(generator.GenerateShifts());
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Debug.WriteLine($"自動シフト作成エラー: {ex.Message}");
+                MessageBox.Show(ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void UpdateVirtualization()
