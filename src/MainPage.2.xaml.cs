@@ -73,7 +73,7 @@ namespace V_Shift
                 cellData.Row.User,
                 existingAppointment?.Staff ?? cellData.Row.StaffInfo,
                 isStaffMode: this._isStaffMode,
-                selectedTimeSlotIndex: selectedTimeSlotIndex,
+                defaultTimeSlot: selectedTimeSlotIndex,
                 selectedDate: cellData.Date);
 
             if (dialog.ShowDialog() == true)

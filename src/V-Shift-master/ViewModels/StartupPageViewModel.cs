@@ -405,7 +405,7 @@ namespace V_Shift
                             FilePath = filePath,
                             Entries = new System.Collections.Generic.List<ShiftEntry>()
                         };
-                            _shell.NavigateTo(new MainPage(_shell, shiftData, DateTime.Today, filePath, fileName, isNewFile: true));
+                            _shell.NavigateTo(new MainPage(_shell, shiftData, DateTime.Today, filePath, fileName, isAutoSaveMode: true));
                         }
                     }));
                     break;
@@ -416,7 +416,7 @@ namespace V_Shift
                         if (data != null)
                         {
                             string Name = System.IO.Path.GetFileName(path);
-                            _shell.NavigateTo(new MainPage(_shell, data, DateTime.Today, path, Name, isNewFile: true));
+                            _shell.NavigateTo(new MainPage(_shell, data, DateTime.Today, path, Name, isAutoSaveMode: true));
                         }
                     });
                     break;
@@ -427,7 +427,7 @@ namespace V_Shift
                     CurrentViewModel = new UserRegistrationPage(_shell);
                     break;
                 case "お知らせ":
-                    var announceControl = new V_Shift.Views.AnnounceControl();
+                    var announceControl = new V_Shift.AnnounceControl();
                     announceControl.DataContext = this;
                     CurrentViewModel = announceControl;
                     if (this.Announcements.Count > 0)
@@ -446,7 +446,7 @@ namespace V_Shift
                     {
                         _accountManagementViewModel = new AccountManagementViewModel(_shell);
                     }
-                    var accountManagementView = new V_Shift.Views.AccountManagementView();
+                    var accountManagementView = new V_Shift.AccountManagementView();
                     accountManagementView.DataContext = _accountManagementViewModel;
                     CurrentViewModel = accountManagementView;
                     break;
@@ -460,7 +460,7 @@ namespace V_Shift
             if (shell != null)
             {
                 //ShellWindow->StartupPage
-                if (shell.Content is V_Shift.StartupPage startupPage)
+                if (shell.MainFrame.Content is V_Shift.StartupPage startupPage)
                 {
                     if (startupPage.MenuTabControl != null && startupPage.SettingsTabControl != null)
                     {

@@ -203,11 +203,11 @@ namespace V_Shift
                             string fileName = System.IO.Path.GetFileNameWithoutExtension(_selectedExcelFilePath);
                             _shell.NavigateTo(new MainPage(
                                 _shell,
-                                savedData: null,
-                                monday: DateTime.Today,
+                                null,
+                                DateTime.Today,
                                 filePath: savePath,
-                                title: fileName,
-                                suppressStartupOverlay: true
+                                fileName,
+                                true
                             ));
                         }
                         else
