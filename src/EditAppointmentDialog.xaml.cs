@@ -361,8 +361,8 @@ namespace V_Shift
                     this.SelectedUser = user;
                 }
                 // 時間スロットも再初期化
-                string start = StartTimePicker.SelectedTime?.ToString("hh\\:mm");
-                string end = EndTimePicker.SelectedTime?.ToString("hh\\:mm");
+                string start = StartTimePicker.SelectedTime?.ToString("HH\\:mm");
+                string end = EndTimePicker.SelectedTime?.ToString("HH\\:mm");
                 InitializeTimeSlots(start, end);
             }
             CheckTimeSlotMatch();

@@ -154,12 +154,15 @@ namespace V_Shift
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
+        private readonly DateTime _selectedDate; // 編集中の日付（この月を開く）
+
         public OutputPage(ShellWindow shell, ShiftData data = null, DateTime? selectedDate = null, string filePath = null, string fileName = null)
         {
             _shell = shell;
             _currentData = data;
             _currentFilePath = filePath;
             _currentFileName = fileName;
+            _selectedDate = selectedDate ?? DateTime.Today;
 
             InitializeComponent();
 
@@ -193,13 +196,13 @@ namespace V_Shift
             await System.Threading.Tasks.Task.Delay(50);
 
             _isStaffNameVisible = false;
-            TargetDayPicker.SelectedDate = DateTime.Today;
+            TargetDayPicker.SelectedDate = _selectedDate;
             LodingProgressBar.Value = 70;
 
             await System.Threading.Tasks.Task.Yield();
             await System.Threading.Tasks.Task.Delay(50);
 
-            var today = DateTime.Today;
+            var today = _selectedDate;
             var firstDayOfMonth = new DateTime(today.Year, today.Month, 1);
             var lastDayOfMonth = firstDayOfMonth.AddMonths(1).AddDays(-1);
             LodingProgressBar.Value = 80;
@@ -3020,7 +3023,7 @@ namespace V_Shift
                 mmSize = paperSizes["A4"];
             }
 
-            bool isLandscape = settings.Orientation == "横向き";
+            bool isLandscape = settings.Orientation == "横";
 
             // 向きに応じて幅と高さを調整
             double width = isLandscape ? Math.Max(mmSize.Width, mmSize.Height) : Math.Min(mmSize.Width, mmSize.Height);

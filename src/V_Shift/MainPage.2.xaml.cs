@@ -419,9 +419,9 @@ namespace V_Shift
                         return row;
                     }
                 }
-                else if (row.Name.Contains("その他の時間帯"))
+                else if (row.Name.Contains("その他の時間帯") || !user.TimeSlots.Any())
                 {
-                    // 「その他の時間帯」の場合も候補に
+                    // 「その他の時間帯」の場合も候補に（時間帯のない利用者は氏名だけの 1 行がすべて受け持つ）
                     return row;
                 }
             }
@@ -1081,50 +1081,10 @@ namespace V_Shift
                 LodingProgressBar.Value = 0;
 
                 // UIスレッドをブロックしないよう非同期処理を実行
-                await this.Dispatcher.InvokeAsync(async () =>
+                await this.Dispatcher.InvokeAsync(() =>
                 {
-                    // 月表示モードの場合
-                    if (_isMonthMode)
-                    {
-                        // 月表示モードに対応したデータ読み込み処理
-                        if (isStaffMode)
-                        {
-                            // スタッフモード（現状の処理を使用）
-                            LoadStaffModeData(_currentDataFile);
-                        }
-                        else
-                        {
-                            // ユーザーモード（時間スロットを考慮）
-                            LoadMonthDataWithTimeSlots(_currentDataFile);
-                        }
-
-                        // 月表示を初期化
-                        InitializeMonthView();
-                    }
-                    else
-                    {
-                        // 一日表示モード（既存のロジック）
-                        if (_isStaffMode)
-                        {
-                            LoadStaffModeData(_currentDataFile);
-                        }
-                        else
-                        {
-                            LoadUserModeData(_currentDataFile);
-                        }
-                        await Task.Delay(1);
-
-                        if (_isStaffMode)
-                        {
-                            // スタッフモード用の表示（該当スタッフのシフトを表示）
-                            LoadDayData(_currentDataFile);
-                        }
-                        else
-                        {
-                            // ユーザーモード用の表示（該当ユーザーのシフトを表示）
-                            LoadDayData(_currentDataFile);
-                        }
-                    }
+                    // 保存済みのデータから、選んだ表示の行だけを作り直す（日付を選んだときと同じ）
+                    LoadDataForSelectedDate();
                 });
 
                 // 保存フラグをリセット
