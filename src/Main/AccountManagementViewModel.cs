@@ -160,6 +160,7 @@ namespace V_Shift
             ToggleAutoSyncCommand = new RelayCommand(() => ToggleAutoSync());
 
             IsLoginMode = true;
+            EnableAutoLogin = LoginSettings.Load().EnableAutoLogin; // 保存された自動ログインの選択
 
             // 初期化処理
             InitializeAsync();
@@ -234,6 +235,7 @@ namespace V_Shift
 
                             // Databaseサービスに認証トークンを設定
                             _databaseService.SetAuthToken(refreshedUser.IdToken);
+                            _databaseService.SetCurrentUser(refreshedUser.Uid);
 
                             // リアルタイム同期を開始
                             await StartRealtimeSync();
@@ -457,6 +459,8 @@ namespace V_Shift
 
         private void ShowLoginFormAfterLogout()
         {
+            if (_shell?.MainFrame.Content is StartupPage startupPage)
+                startupPage.ShowLoginOverlay();
         }
 
         private async Task RegisterAsync()

@@ -46,6 +46,15 @@ namespace V_Shift
             {
                 System.Diagnostics.Debug.WriteLine($"自動同期設定の読み込みに失敗: {ex.Message}");
             }
+
+            // ログアウトしたら、そのアカウントへのアップロードをやめる（次のログインで StartAutoSync される）
+            AuthStateManager.Instance.UserLoggedOut += (s, e) =>
+            {
+                SetCurrentUser(null);
+                SetAuthToken(null);
+                if (_isRunning)
+                    StopAutoSync();
+            };
         }
 
         /// <summary>

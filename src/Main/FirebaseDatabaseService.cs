@@ -67,11 +67,12 @@ namespace V_Shift
         /// </summary>
         public async Task UploadFileAsync(string fileType)
         {
+            string url = Url("/" + fileType);
             string json = File.ReadAllText(LocalPath(fileType));
             _knownData[fileType] = json;
 
             var content = new StringContent(JsonConvert.SerializeObject(json), Encoding.UTF8, "application/json");
-            var response = await _httpClient.PutAsync(Url("/" + fileType), content);
+            var response = await _httpClient.PutAsync(url, content);
             await EnsureSuccessAsync(response);
 
             System.Diagnostics.Debug.WriteLine($"[FirebaseDatabase] {fileType} をアップロードしました");

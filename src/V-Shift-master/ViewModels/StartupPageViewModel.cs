@@ -298,6 +298,8 @@ namespace V_Shift
                     try
                     {
                         var refreshedUser = await authService.RefreshIdTokenAsync(currentUser.RefreshToken);
+                        refreshedUser.Email = currentUser.Email;
+                        refreshedUser.DisplayName = currentUser.DisplayName;
                         await AuthStateManager.Instance.SetCurrentUserAsync(refreshedUser);
                         // AutoSyncManagerにも認証情報を設定
                         SetupAutoSyncManager(refreshedUser);
