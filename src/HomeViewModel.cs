@@ -184,6 +184,7 @@ namespace V_Shift
             RecentFiles.Clear();
             foreach (var file in sorted)
                 RecentFiles.Add(file);
+            OnPropertyChanged(nameof(RecentFilesFiltered));
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
