@@ -257,13 +257,13 @@ namespace V_Shift
                 await this.Dispatcher.InvokeAsync(async () =>
                 {
                     Week.Visibility = Visibility.Collapsed;
-                    _isMonthMode = true;
                     
                     if (_hasUnsavedChanges)
                     {
                         LodingProgressBar.Value = 10;
                         await Task.Run(() => SaveData());
                     }
+                    _isMonthMode = true;
 
                     LodingProgressBar.Value = 20;
                     ClearAllTimelineRows();
@@ -316,13 +316,13 @@ namespace V_Shift
                 await this.Dispatcher.InvokeAsync(async () =>
                 {
                     Week.Visibility = Visibility.Visible;
-                    _isMonthMode = false;
                     
                     if (_hasUnsavedChanges)
                     {
                         LodingProgressBar.Value = 10;
                         await Task.Run(() => SaveData());
                     }
+                    _isMonthMode = false;
 
                     LodingProgressBar.Value = 20;
                     if (CalendarGrid2 != null)
@@ -398,6 +398,7 @@ namespace V_Shift
 
                 int year = (int)YearComboBox.SelectedItem;
                 int month = (int)MonthComboBox.SelectedItem;
+                if (_hasUnsavedChanges && !string.IsNullOrEmpty(_currentFilePath)) SaveData();
                 _selectedDate = new DateTime(year, month, 1);
 
                 LodingProgressBar.Value = 20;
@@ -450,6 +451,7 @@ namespace V_Shift
 
                 int year = (int)YearComboBox.SelectedItem;
                 int month = (int)MonthComboBox.SelectedItem;
+                if (_hasUnsavedChanges && !string.IsNullOrEmpty(_currentFilePath)) SaveData();
                 _selectedDate = new DateTime(year, month, 1);
 
                 LodingProgressBar.Value = 20;

@@ -1052,6 +1052,7 @@ namespace V_Shift
         {
             if (_isProcessing) return; // 処理中は実行しない
 
+            if (_hasUnsavedChanges && !string.IsNullOrEmpty(_currentFilePath)) SaveData(); // 切り替え前の表示で保存
             _isStaffMode = true;  // スタッフモードをオン
             await SwitchDisplayMode(true);
         }
@@ -1060,6 +1061,7 @@ namespace V_Shift
         {
             if (_isProcessing) return; // 処理中は実行しない
 
+            if (_hasUnsavedChanges && !string.IsNullOrEmpty(_currentFilePath)) SaveData(); // 切り替え前の表示で保存
             _isStaffMode = false;  // スタッフモードをオフ
             await SwitchDisplayMode(false);
         }

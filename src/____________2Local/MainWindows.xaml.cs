@@ -199,23 +199,13 @@ namespace V_Shift
                         File.Copy(_currentFilePath, backupFilePath);
                     }
 
-                    // 選択した日付のみ更新（他の日付は保持）
-                    if (_isMonthMode)
+                    // 生成対象の日付をそれぞれの日付のキーに保存（他の日付は保持）
+                    var targetDates = generatedShifts.Select(s => s.Day.Date).Distinct().ToList();
+                    foreach (var date in targetDates)
                     {
-                        // 月表示モードの場合：生成対象の日付をすべて保存
-                        var targetDates = generatedShifts.Select(s => s.Day.Date).Distinct().ToList();
-                        foreach (var date in targetDates)
-                        {
-                            string dateKey = date.ToString("yyyy-MM-dd");
-                            var dayShifts = generatedShifts.Where(s => s.Day.Date == date).ToList();
-                            dataFile.DailyEntries[dateKey] = dayShifts;
-                        }
-                    }
-                    else
-                    {
-                        // 日表示モードの場合：選択した日付のみ
-                        string dateKey = _selectedDate.ToString("yyyy-MM-dd");
-                        dataFile.DailyEntries[dateKey] = generatedShifts.Where(s => s.Day.Date == _selectedDate.Date).ToList();
+                        string dateKey = date.ToString("yyyy-MM-dd");
+                        var dayShifts = generatedShifts.Where(s => s.Day.Date == date).ToList();
+                        dataFile.DailyEntries[dateKey] = dayShifts;
                     }
 
                     // 最終出勤日情報を更新
@@ -262,8 +252,8 @@ namespace V_Shift
                             // 月表示のタイムライングリッドを確実に再初期化
                             InitializeMonthTimeGrid();
                             
-                            // 月表示のカレンダー（TimeGrid + CalendarGrid）を再初期化
-                            InitializeMonthView();
+                            // 月表示のカレンダー（TimeGrid + CalendarGrid）をファイルから再構築
+                            LoadDataForSelectedDate();
                             
                             // レイアウトを強制更新
                             CalendarGrid.UpdateLayout();
@@ -292,7 +282,7 @@ namespace V_Shift
                     {
                         try
                         {
-                            UpdateAllAppointments();
+                            LoadDataForSelectedDate();
                             System.Diagnostics.Debug.WriteLine("日表示の更新が完了しました");
                         }
                         catch (Exception ex)

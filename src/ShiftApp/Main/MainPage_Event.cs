@@ -40,6 +40,11 @@ namespace V_Shift
             await Task.Delay(50);
             await Task.Yield();
 
+            // 未保存の編集を先に保存し、保存済みのファイルをコピー元・コピー先にする
+            SaveData();
+            _currentDataFile = ShiftDataManager.LoadShiftDataFile(_currentFilePath);
+            var shiftData = ShiftDataManager.LoadShiftDataFile(_currentFilePath);
+
             var sourceDates = Enumerable.Range(0, (sourceEnd - sourceStart).Days + 1)
                 .Select(offset => sourceStart.AddDays(offset))
                 .Where(date => !excludeDates.Contains(date))
@@ -64,8 +69,8 @@ namespace V_Shift
                 case ShiftCopyDialogViewModel.CopyModeType.ByWeekday:
                     for (int i = 0; i < sourceDates.Count; i++)
                     {
-                        int weekOfSource = i / 7;
                         DateTime sourceDate = sourceDates[i];
+                        int weekOfSource = (sourceDate - sourceStart).Days / 7;
                         int baseOffset = ((int)sourceDate.DayOfWeek - (int)targetStart.DayOfWeek + 7) % 7;
                         DateTime targetDate = targetStart.AddDays(weekOfSource * 7 + baseOffset);
                         targetDates.Add(targetDate);
@@ -75,21 +80,16 @@ namespace V_Shift
                 default:
                     for (int i = 0; i < sourceDates.Count; i++)
                     {
-                        var targetDate = targetStart.AddDays(i);
+                        var targetDate = targetStart.AddDays((sourceDates[i] - sourceStart).Days);
                         targetDates.Add(targetDate);
                     }
                     break;
             }
 
-            foreach (var row in _timelineRows)
+            foreach (var targetDate in targetDates)
             {
-                bool isTarget = _isStaffMode
-                    ? row.StaffInfo != null && userIds.Contains(row.StaffInfo.StaffID)
-                    : row.User != null && userIds.Contains(row.User.UserID);
-                if (!isTarget) continue;
-                var toRemove = row.Appointments.Where(a => targetDates.Any(targetDate => a.Day.Date == targetDate)).ToList();
-                foreach (var a in toRemove)
-                    row.Appointments.Remove(a);
+                if (shiftData.DailyEntries.TryGetValue(targetDate.ToString("yyyy-MM-dd"), out var targetEntries))
+                    targetEntries.RemoveAll(en => userIds.Contains(_isStaffMode ? en.StaffRowId : en.RowId));
             }
 
             List<UserOrStaffItem> addItems = _isStaffMode ? selectedStaffs : selectedUsers;
@@ -196,8 +196,8 @@ namespace V_Shift
             int addCount = 0;
             int overwriteCount = 0;
             int skipCount = 0;
-            List<(TimelineRow row, CalendarAppointment existing, CalendarAppointment toCopy, DateTime targetDate)> overwriteTargets
-                = new List<(TimelineRow, CalendarAppointment, CalendarAppointment, DateTime)>();
+            List<(TimelineRow row, ShiftEntry existing, CalendarAppointment toCopy, DateTime targetDate)> overwriteTargets
+                = new List<(TimelineRow, ShiftEntry, CalendarAppointment, DateTime)>();
             List<(TimelineRow row, CalendarAppointment toCopy, DateTime targetDate)> newAppointments
                 = new List<(TimelineRow, CalendarAppointment, DateTime)>();
 
@@ -231,7 +231,9 @@ namespace V_Shift
                     skipCount++;
                     continue;
                 }
-                var existing = targetRow.Appointments.FirstOrDefault(a => a.Day.Date == targetDate && a.StartTime == appt.StartTime && a.EndTime == appt.EndTime);
+                string targetKey = targetDate.ToString("yyyy-MM-dd");
+                if (!shiftData.DailyEntries.ContainsKey(targetKey)) shiftData.DailyEntries[targetKey] = new List<ShiftEntry>();
+                var existing = shiftData.DailyEntries[targetKey].FirstOrDefault(a => (_isStaffMode ? a.StaffRowId == appt.StaffRowId : a.RowId == appt.RowId) && ParseTime(a.StartTime) == appt.StartTime && ParseTime(a.EndTime) == appt.EndTime);
                 if (existing != null)
                 {
                     overwriteTargets.Add((targetRow, existing, appt, targetDate));
@@ -266,38 +268,37 @@ namespace V_Shift
             // 上書き対象を更新
             foreach (var (row, existing, toCopy, targetDate) in overwriteTargets)
             {
-                existing.StartTime = toCopy.StartTime;
-                existing.EndTime = toCopy.EndTime;
                 existing.Day = targetDate;
                 existing.Notes = copyMemo ? toCopy.Notes : string.Empty;
-                existing.ActualUserColor = toCopy.ActualUserColor;
-                existing.ActualStaffColor = toCopy.ActualStaffColor;
+                existing.ActualUserColor = toCopy.ActualUserColor.ToString();
+                existing.ActualStaffColor = toCopy.ActualStaffColor.ToString();
             }
 
             // 新規追加分を追加
             foreach (var (row, toCopy, targetDate) in newAppointments)
             {
-                var newAppt = new CalendarAppointment
+                var newAppt = new ShiftEntry
                 {
-                    StartTime = toCopy.StartTime,
-                    EndTime = toCopy.EndTime,
+                    StartTime = toCopy.StartTime.ToString("HH:mm"),
+                    EndTime = toCopy.EndTime.ToString("HH:mm"),
                     Day = targetDate,
                     Notes = toCopy.Notes,
-                    ActualUserColor = toCopy.ActualUserColor,
-                    ActualStaffColor = toCopy.ActualStaffColor,
+                    ActualUserColor = toCopy.ActualUserColor.ToString(),
+                    ActualStaffColor = toCopy.ActualStaffColor.ToString(),
                     RowId = toCopy.RowId,
                     StaffRowId = toCopy.StaffRowId,
                     User = toCopy.User,
                     Staff = toCopy.Staff
                 };
-                row.Appointments.Add(newAppt);
+                shiftData.DailyEntries[targetDate.ToString("yyyy-MM-dd")].Add(newAppt);
             }
-            
-            RefreshAllAppointments();
+
+            // コピー後の保存：各コピーをコピー先の日付のキーに書き込み、ファイルから表示し直す
+            ShiftDataManager.SaveShiftData(shiftData, _currentFilePath);
+            LoadDataForSelectedDate();
 
             if (_isMonthMode)
             {
-                InitializeMonthView();
                 CalendarGrid.UpdateLayout();
                 NameListPanel.UpdateLayout();
                 TimeScrollViewer.ScrollToHorizontalOffset(0);
@@ -305,8 +306,6 @@ namespace V_Shift
                 NameScrollViewer.ScrollToVerticalOffset(0);
             }
 
-            // コピー後の自動保存
-            SaveData();
             System.Diagnostics.Debug.WriteLine($"[CopyShifts] コピー完了: UIリフレッシュ・保存実行");
             LodingProgressBar.Value = 90;
             await Task.Delay(50);
