@@ -372,6 +372,11 @@ namespace V_Shift
                 }
             }
 
+            // カスタム範囲の場合は参照開始日～参照終了日のエントリのみを分析（現在のファイル自体は変更しない）
+            if (_settings.ReferenceRange == ReferenceRange.Custom)
+                referenceData = referenceData.Select(d => new ShiftDataFile { Rows = d.Rows, Users = d.Users, DailyEntries = d.DailyEntries
+                    .Where(e => DateTime.Parse(e.Key) >= _settings.ReferenceStartDate.Date && DateTime.Parse(e.Key) <= _settings.ReferenceEndDate.Date).ToDictionary(e => e.Key, e => e.Value) }).ToList();
+
             return referenceData;
         }
 
@@ -978,8 +983,8 @@ namespace V_Shift
                     break;
                     
                 case GenerationRange.Week:
-                    // 週の開始日（日曜日）を計算
-                    var weekStart = _settings.StartDate.AddDays(-(int)_settings.StartDate.DayOfWeek);
+                    // 週の開始日はダイアログの開始日（終了日 = 開始日 + 6日）
+                    var weekStart = _settings.StartDate;
                     
                     for (int i = 0; i < 7; i++)
                     {
@@ -1121,6 +1126,7 @@ namespace V_Shift
             // 利用可能な職員を取得
             var availableStaff = EmployeeManager.LoadEmployees()
                 .Where(e => e.StaffID != Guid.Parse("00000000-0000-0000-0000-000000000001"))
+                .Where(e => !_settings.VacationSchedules.Any(v => v.StaffId == e.StaffID.ToString() && v.StartDate.Date <= date.Date && date.Date <= v.EndDate.Date)) // 全休の職員を除く
                 .ToList();
 
             // 時間帯を取得（nullの場合のデフォルト処理）
@@ -1282,8 +1288,9 @@ namespace V_Shift
 
                 if (shouldAssign)
                 {
-                    // 過去データに基づいて職員を選択
-                    var selectedStaff = SelectStaffBasedOnHistoricalData(user, date, timeSlot, availableStaff, analysis);
+                    // 過去データに基づいて職員を選択（半休の職員はその時間帯から除く：午前休は12:00までに始まる枠、午後休は12:01以降まで続く枠）
+                    var selectedStaff = SelectStaffBasedOnHistoricalData(user, date, timeSlot, availableStaff.Where(e => !_settings.HalfDaySchedules.Any(h => h.StaffId == e.StaffID.ToString() && h.Date.Date == date.Date
+                        && (h.Type == HalfDayType.Morning ? timeSlot.StartTime <= TimeSpan.FromHours(12) : timeSlot.EndTime >= new TimeSpan(12, 1, 0)))).ToList(), analysis);
 
                     var shift = CreateShiftEntry(selectedStaff, user, date, timeSlot.StartTime, timeSlot.EndTime);
                     if (shift != null)
@@ -1415,7 +1422,7 @@ namespace V_Shift
         }
 
         /// <summary>
-        /// 労働時間制限（8時間/日）を適用
+        /// 労働時間制限（ダイアログの1日上限・週上限・月上限）を適用
         /// </summary>
         private void ApplyWorkTimeLimits(List<ShiftEntry> shifts)
         {
@@ -1424,8 +1431,11 @@ namespace V_Shift
             // 日付と職員ごとにグループ化して労働時間を計算
             var dailyWorkHours = new Dictionary<string, double>();
             
+            // 日・週・月ごとに上限を適用（1日上限・週上限・月上限）
+            foreach (var (periodKey, limit) in new (Func<DateTime, string>, int)[] { (d => d.ToString("yyyy-MM-dd"), _settings.DailyWorkLimit), (GetWeekOfYear, _settings.WeeklyWorkLimit), (d => d.ToString("yyyy-MM"), _settings.MonthlyWorkLimit) })
+            {
             // 日付ごとにシフトをグループ化
-            var shiftsByDate = shifts.GroupBy(s => s.Day.Date).OrderBy(g => g.Key);
+            var shiftsByDate = shifts.GroupBy(s => periodKey(s.Day.Date)).OrderBy(g => g.Key);
             
             foreach (var dateGroup in shiftsByDate)
             {
@@ -1448,17 +1458,17 @@ namespace V_Shift
                     System.Diagnostics.Debug.WriteLine($"  職員 {staffId}: 累計時間 = {dailyEmployeeHours[staffId]:F1}時間 (追加: {workHours:F1}時間)");
                 }
                 
-                // 8時間を超える職員のシフトを削除
+                // 上限を超える職員のシフトを削除
                 var shiftsToRemove = new List<ShiftEntry>();
                 
                 foreach (var shift in dateGroup.OrderByDescending(s => CalculateWorkHours(s.StartTime, s.EndTime)))
                 {
                     var staffId = shift.StaffRowId.ToString();
                     
-                    if (dailyEmployeeHours[staffId] > 8)
+                    if (dailyEmployeeHours[staffId] > limit)
                     {
                         var workHours = CalculateWorkHours(shift.StartTime, shift.EndTime);
-                        if (dailyEmployeeHours[staffId] - workHours >= 8)
+                        if (dailyEmployeeHours[staffId] - workHours >= limit)
                         {
                             shiftsToRemove.Add(shift);
                             dailyEmployeeHours[staffId] -= workHours;
@@ -1474,6 +1484,7 @@ namespace V_Shift
                 }
                 
                 System.Diagnostics.Debug.WriteLine($"日付 {date:yyyy-MM-dd} の労働時間制限チェック完了: 削除数={shiftsToRemove.Count}");
+            }
             }
             
             System.Diagnostics.Debug.WriteLine($"=== 労働時間制限適用完了: 残りシフト数={shifts.Count} ===");
