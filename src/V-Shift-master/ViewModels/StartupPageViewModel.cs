@@ -370,6 +370,10 @@ namespace V_Shift
             
             // AutoSyncManagerの認証情報を設定
             SetupAutoSyncManager(user);
+
+            // アカウント管理はサインインしたアカウントで作り直す（リアルタイム同期も開き直す）
+            _accountManagementViewModel = null;
+            if (SelectedMenu == "アカウント管理") UpdateCurrentView();
         }
 
         private void OnRegisterRequested(object sender, EventArgs e)
