@@ -21,7 +21,6 @@ namespace V_Shift
         private User? _editingUser; // 편집 중인 사용자
         private bool _isDragging = false;  // ドラッグ中フラグ
         private bool _isEditingMode = false;
-        private User? _deletedUser = null; // 復旧用変数
 
         private List<Color> _defaultColors = new()
         {
@@ -109,11 +108,9 @@ namespace V_Shift
             // Prepare the list to save (from ViewModel)
             var usersToSave = new List<User>(_viewModel.Users);
             
-            // 削除対象があれば追加する
-            if (_deletedUser != null)
-            {
-                usersToSave.Add(_deletedUser);
-            }
+            // 削除済み（IsRemoved）の利用者はファイルから引き継ぐ（画面上の人とは重複させない）
+            foreach (var removed in users.Where(u => u.IsRemoved))
+                if (!usersToSave.Any(u => u.UserID == removed.UserID)) usersToSave.Add(removed);
 
             // Insert internal user if it existed in file but isn't in the current list for some reason
             if (internalUser != null && !usersToSave.Any(u => u.UserID == User.InternalOtherUserId))
@@ -377,11 +374,10 @@ namespace V_Shift
                 // 論理削除 (IsRemoved = true)
                 user.IsRemoved = true;
 
-                _deletedUser = user;  // 渡せるように保持しとく
-
                 // 保存して再読み込み
                 SaveUsers();
                 LoadUsers();  // 再読み込みして UI を更新
+                this.Dispatcher.BeginInvoke(new Action(UpdateAllMenuButtons), DispatcherPriority.Loaded);
             }
         }
 
@@ -624,6 +620,7 @@ namespace V_Shift
                     int toIndex = _viewModel.Users.IndexOf(targetUser);
 
                     if (fromIndex == toIndex) return; // 同じ位置の場合は移動しない
+                    if (fromIndex < toIndex) toIndex--; // Move は先に取り除くので、下向きは1つ手前
 
                     // ドロップ先の中心より下にドロップされた場合
                     if (e.GetPosition(targetItem).Y > targetItem.ActualHeight / 2 && toIndex < _viewModel.Users.Count - 1)

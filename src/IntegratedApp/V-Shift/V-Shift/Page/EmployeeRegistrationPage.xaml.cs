@@ -24,7 +24,6 @@ namespace V_Shift
 
         private bool _isEditingMode = false; // 編集モードの追加
         private Employee _editingEmployee; // 編集中の従業員
-        private Employee _deletedEmp = null; // 削除したオブジェクトを退避
 
         public void Save()
             => EmployeeManager.SaveEmployees(new List<Employee>(_viewModel.Employees));
@@ -107,12 +106,10 @@ namespace V_Shift
             var list = EmployeeManager.LoadEmployees();
             var _default = list.FirstOrDefault(e => e.StaffID == Employee.InternalOtherStaffId);
 
-            // 削除ボタンのより隠した項目があれば
+            // 削除ボタンのより隠した項目（IsRemoved）はファイルから引き継ぐ（画面上の人とは重複させない）
             List<Employee> employees = _viewModel.Employees.ToList();
-            if (_deletedEmp != null)
-            {
-                employees.Add(_deletedEmp);
-            }
+            foreach (var removed in list.Where(x => x.IsRemoved))
+                if (!employees.Any(x => x.StaffID == removed.StaffID)) employees.Add(removed);
             // 退避中 「その他 スペシャル君」 オブジェクトを複製
             if (_default != null && !employees.Any(e => e.StaffID == Employee.InternalOtherStaffId))
                 employees.Insert(0, _default);
@@ -457,9 +454,10 @@ namespace V_Shift
             if (MessageBox.Show($"本当に {employee.FullName} を削除しますか？", "確認", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
                 employee.IsRemoved = true;
-                _deletedEmp = employee;
                 SaveEmployees();
                 LoadEmployees();
+                Dispatcher.BeginInvoke(new Action(UpdateAllMenuButtons),
+                        DispatcherPriority.Loaded);
             }
         }
         private void EditMenuItem_Click(object sender, RoutedEventArgs e)
@@ -827,6 +825,7 @@ namespace V_Shift
                     var itemPosition = e.GetPosition(listBoxItem);
 
                     bool dropAfter = itemPosition.Y > (listBoxItem.ActualHeight / 2);
+                    if (sourceIndex < targetIndex) targetIndex--; // Move は先に取り除くので、下向きは1つ手前
 
                     // ドロップ位置の補正
                     if (dropAfter)
@@ -839,7 +838,7 @@ namespace V_Shift
                     }
 
                     // 同じ位置へのドロップは無視
-                    if (sourceIndex == targetIndex || (dropAfter && sourceIndex == targetIndex - 1))
+                    if (sourceIndex == targetIndex || draggedEmployee == targetEmployee)
                     {
                         return;
                     }
