@@ -518,8 +518,8 @@ namespace V_Shift
         private void InitializeWeekSelection()
         {
             var weeks = new List<WeekSelectionItem>();
-            var startOfYear = new DateTime(DateTime.Today.Year, 1, 1);
-            for (var date = startOfYear; date.Year == DateTime.Today.Year; date = date.AddDays(7))
+            var startOfYear = new DateTime(_selectedDate.Year, 1, 1);
+            for (var date = startOfYear; date.Year == _selectedDate.Year; date = date.AddDays(7))
             {
                 var endDay = date.AddDays(6);
                 weeks.Add(new WeekSelectionItem
@@ -530,13 +530,13 @@ namespace V_Shift
             }
 
             WeekSelectionComboBox.ItemsSource = weeks;
-            WeekSelectionComboBox.SelectedItem = weeks.FirstOrDefault(w => w.StartDate <= DateTime.Today && w.EndDate >= DateTime.Today);
+            WeekSelectionComboBox.SelectedItem = weeks.FirstOrDefault(w => w.StartDate <= _selectedDate.Date && w.EndDate >= _selectedDate.Date);
         }
 
         private void InitializeMonthSelection()
         {
             var months = new List<MonthSelectionItem>();
-            var currentDate = DateTime.Today;
+            var currentDate = _selectedDate;
 
             for (int i = -12; i <= 12; i++)
             {
@@ -664,6 +664,12 @@ namespace V_Shift
                 doc.ColumnWidth = double.PositiveInfinity;
 
                 IDocumentPaginatorSource idpSource = doc;
+
+                // 用紙サイズ・向き・部数を印刷設定に反映
+                var copies = GetCurrentSettings().Copies;
+                printDialog.PrintTicket.PageMediaSize = new PageMediaSize(_mediaSize);
+                printDialog.PrintTicket.PageOrientation = _orientation;
+                if (int.TryParse(copies, out var copyCount)) printDialog.PrintTicket.CopyCount = copyCount;
 
                 printDialog.PrintDocument(idpSource.DocumentPaginator, "印刷ドキュメント");
             }
@@ -2225,7 +2231,7 @@ namespace V_Shift
                             if (entry != null)
                             {
                                 var cell = worksheet.Cell(rowIndex, i + 3);
-                                var cellContent = GetUserCellContent(entry, settings);
+                                var cellContent = GetStaffCellContent(entry, settings);
                                 cell.Value = cellContent;
                                 cell.Style.Alignment.WrapText = true;
                                 cell.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
@@ -2604,6 +2610,10 @@ namespace V_Shift
                             if (_isStaffNameVisible)
                             {
                                 cellContent = "〇";
+                            }
+                            else if (entry.User != null && entry.User.UserID == OtherUserGuid)
+                            {
+                                cellContent = GetUserCellContent(entry, settings); // その他利用者はタイトルを表示
                             }
                             else
                             {
@@ -3014,6 +3024,10 @@ namespace V_Shift
             {
                 { "A4", new Size(210, 297) },
                 { "A3", new Size(297, 420) },
+                { "A2", new Size(420, 594) },
+                { "B4", new Size(250, 353) },
+                { "B5", new Size(176, 250) },
+                { "Legal", new Size(216, 356) },
                 { "Letter", new Size(216, 279) }
             };
 

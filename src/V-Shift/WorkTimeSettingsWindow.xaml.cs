@@ -68,6 +68,13 @@ namespace V_Shift
                 Directory.CreateDirectory(SettingsDirectory);
             }
 
+            // 終了が開始以前なら翌日の時刻として扱う（画面は hh:mm のみ表示）
+            foreach (var setting in settings.Values)
+            {
+                var end = setting.EndTime.Subtract(TimeSpan.FromDays(setting.EndTime.Days));
+                setting.EndTime = end <= setting.StartTime ? end.Add(TimeSpan.FromDays(1)) : end;
+            }
+
             string json = JsonConvert.SerializeObject(settings, Formatting.Indented);
             File.WriteAllText(SettingsPath, json);
         }
