@@ -70,10 +70,10 @@ namespace V_Shift
                 existingAppointment?.ActualStaffColor.ToString() ?? "#FF4285F4",
                 existingAppointment != null,
                 _timeUnit,
-                cellData.Row.User,
+                _isStaffMode ? existingAppointment?.User : cellData.Row.User,
                 existingAppointment?.Staff ?? cellData.Row.StaffInfo,
                 isStaffMode: this._isStaffMode,
-                defaultTimeSlot: selectedTimeSlotIndex,
+                defaultTimeSlot: existingAppointment != null ? -1 : selectedTimeSlotIndex,
                 selectedDate: cellData.Date);
 
             if (dialog.ShowDialog() == true)

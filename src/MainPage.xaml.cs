@@ -161,9 +161,9 @@ namespace V_Shift
         {
             double yOffset = 0;
 
-            foreach (var row in _timelineRows)
+            foreach (var row in _timelineRows.Where(r => r.IsVisible))
             {
-                double rowHeight = row.RowHeight;
+                double rowHeight = row.RowHeight - 1;
 
                 if (absoluteY >= yOffset && absoluteY < yOffset + rowHeight)
                 {
@@ -174,7 +174,7 @@ namespace V_Shift
             }
 
             // Default to last row if we're beyond all rows
-            return _timelineRows.LastOrDefault();
+            return _timelineRows.LastOrDefault(r => r.IsVisible);
         }
 
         private void UpdatePreviewRect(double currentX)
@@ -200,13 +200,13 @@ namespace V_Shift
         {
             double position = 0;
 
-            foreach (var r in _timelineRows)
+            foreach (var r in _timelineRows.Where(r => r.IsVisible))
             {
                 if (r.Id == row.Id)
                 {
                     break;
                 }
-                position += r.RowHeight;
+                position += r.RowHeight - 1;
             }
 
             return position;
@@ -713,7 +713,7 @@ namespace V_Shift
             EditAppointmentDialog dialog = new EditAppointmentDialog(
                 $"{startHour:00}:{startMinute:00}",
                 $"{endHour:00}:{endMinute:00}",
-                _isStaffMode ? _previewRow.StaffInfo.DisplayName : _previewRow.User.DisplayName,
+                _isStaffMode ? _previewRow.StaffInfo?.DisplayName : _previewRow.User?.DisplayName,
                 "",
                 "LightGreen",
                 "LightGreen",
@@ -747,14 +747,14 @@ namespace V_Shift
                     newAppointment.Staff = _previewRow.StaffInfo;
                     newAppointment.User = dialog.SelectedUser;
                     newAppointment.ActualUserColor = (Color)ColorConverter.ConvertFromString(dialog.SelectedColor);
-                    newAppointment.ActualStaffColor = newAppointment.Staff.Color;
+                    newAppointment.ActualStaffColor = newAppointment.Staff?.Color ?? Colors.LightBlue;
                 }
                 else
                 {
                     newAppointment.User = _previewRow.User;
                     newAppointment.Staff = dialog.SelectedStaff;
                     newAppointment.ActualStaffColor = (Color)ColorConverter.ConvertFromString(dialog.SelectedColor);
-                    newAppointment.ActualUserColor = newAppointment.User.Color;
+                    newAppointment.ActualUserColor = newAppointment.User?.Color ?? Colors.LightBlue;
                 }
 
                 newAppointment.RowId = newAppointment.User?.UserID ?? Guid.Empty;

@@ -41,7 +41,7 @@ namespace V_Shift
             };
 
             Grid.SetRow(calendarCanvas, currentRowIndex);
-            Grid.SetColumnSpan(calendarCanvas, 24);
+            Grid.SetColumnSpan(calendarCanvas, int.MaxValue);
             CalendarGrid.Children.Add(calendarCanvas);
             _rowCanvases[row.Id] = calendarCanvas;
 
@@ -385,7 +385,7 @@ namespace V_Shift
         // 行の高さを両方のエリアで更新するメソッド
         private void UpdateRowHeightInBothAreas(TimelineRow row)
         {
-            int rowIndex = _timelineRows.IndexOf(row);
+            int rowIndex = _timelineRows.Where(r => r.IsVisible).ToList().IndexOf(row);
             if (rowIndex < 0 || rowIndex >= CalendarGrid.RowDefinitions.Count)
                 return;
 
@@ -741,7 +741,7 @@ namespace V_Shift
             string name = NameTextBox.Text.Trim();
             if (!string.IsNullOrEmpty(name) && name != "名前を入力")
             {
-                var newRow = new TimelineRow { Name = name };
+                var newRow = new TimelineRow { Id = Guid.NewGuid(), Name = name };
                 _timelineRows.Add(newRow);
                 AddRowToUI(newRow);
                 NameTextBox.Clear();

@@ -50,7 +50,7 @@ namespace V_Shift
                     _isStaffMode ? appointment.User : targetRow?.User,
                     _isStaffMode ? targetRow?.StaffInfo : appointment.Staff,
                     _isStaffMode,
-                    0,
+                    -1,
                     _selectedDate);
 
                 // ダイアログが閉じられたときに視覚的フィードバックを元に戻す
@@ -152,7 +152,7 @@ namespace V_Shift
                 _isStaffMode ? appointment.User : targetRow.User,
                 _isStaffMode ? targetRow.StaffInfo : appointment.Staff,
                 _isStaffMode,
-                0,
+                -1,
                 _selectedDate);
 
             // リサイズ後の値を保持
