@@ -158,7 +158,9 @@ namespace V_Shift
                 }
                 else
                 {
-                    if (newAppointment.OverlapsWith(existingApp))
+                    if (existingApp.Day.Date == newAppointment.Day.Date &&
+                        newAppointment.StartTime.TimeOfDay < existingApp.EndTime.TimeOfDay &&
+                        existingApp.StartTime.TimeOfDay < newAppointment.EndTime.TimeOfDay)
                     {
                         string existingUserName =
                             _timelineRows.FirstOrDefault(r => r.Appointments.Contains(existingApp))?.Name ?? "不明";

@@ -701,13 +701,13 @@ namespace V_Shift
                 {
                     if(_isStaffMode)
                     {
-                        if(string.Equals(appointment.Staff.DisplayName, searchText, StringComparison.OrdinalIgnoreCase))
+                        if(string.Equals(appointment.Staff?.DisplayName, searchText, StringComparison.OrdinalIgnoreCase))
                         {
                             LocationMatchingRows++;
                             matchingAppointments.Add(appointment);
                         }
                     }else{
-                        if(string.Equals(appointment.User.DisplayName, searchText, StringComparison.OrdinalIgnoreCase))
+                        if(string.Equals(appointment.User?.DisplayName, searchText, StringComparison.OrdinalIgnoreCase))
                         {
                             LocationMatchingRows++;
                             matchingAppointments.Add(appointment);

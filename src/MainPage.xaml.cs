@@ -523,6 +523,7 @@ namespace V_Shift
                             StartTime = newTime,
                             EndTime = adjustedEndTime,
                             Staff = _draggedAppointment.Staff,
+                            Day = _draggedAppointment.Day,
                             Id = Guid.NewGuid() // チェック用の一時ID
                         };
 

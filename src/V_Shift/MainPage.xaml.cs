@@ -37,6 +37,7 @@ namespace V_Shift
             {
                 Height = row.RowHeight - 1,
                 Width = CalculateTotalCalendarWidth(),
+                HorizontalAlignment = HorizontalAlignment.Left,
                 Margin = new Thickness(0)
             };
 

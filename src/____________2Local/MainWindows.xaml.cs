@@ -39,8 +39,8 @@ namespace V_Shift
                     {
                         // 検索対象のプロパティを取得
                         string compareValue = _isStaffMode
-                            ? appointment.Staff.DisplayName
-                            : appointment.User.DisplayName;
+                            ? appointment.Staff?.DisplayName
+                            : appointment.User?.DisplayName;
 
                         // 文字列比較（StringComparison.OrdinalIgnoreCase で大文字小文字を無視して比較）
                         if (string.Equals(compareValue, searchText, StringComparison.OrdinalIgnoreCase))

@@ -41,7 +41,7 @@ namespace V_Shift
                 var editDialog = new EditAppointmentDialog(
                     appointment.StartTime.ToString("HH:mm"),
                     appointment.EndTime.ToString("HH:mm"),
-                    _isStaffMode ? appointment.Staff.DisplayName : appointment.User.DisplayName,
+                    _isStaffMode ? appointment.Staff?.DisplayName : appointment.User?.DisplayName,
                     appointment.Notes,
                     appointment.ActualUserColor.ToString(),
                     appointment.ActualStaffColor.ToString(),
@@ -77,14 +77,14 @@ namespace V_Shift
                             appointment.User = editDialog.SelectedUser;
                             appointment.RowId = appointment.User?.UserID ?? Guid.Empty;
                             appointment.ActualUserColor = (Color)ColorConverter.ConvertFromString(editDialog.SelectedColor);
-                            appointment.ActualStaffColor = appointment.Staff.Color;
+                            appointment.ActualStaffColor = appointment.Staff?.Color ?? Colors.LightBlue;
                         }
                         else
                         {
                             appointment.Staff = editDialog.SelectedStaff;
                             appointment.StaffRowId = appointment.Staff?.StaffID ?? Guid.Empty;
                             appointment.ActualStaffColor = (Color)ColorConverter.ConvertFromString(editDialog.SelectedColor);
-                            appointment.ActualUserColor = appointment.User.Color;
+                            appointment.ActualUserColor = appointment.User?.Color ?? Colors.LightBlue;
                         }
 
                         // ドラッグ&ドロップと同様の処理を適用
@@ -143,7 +143,7 @@ namespace V_Shift
             var editDialog = new EditAppointmentDialog(
                 appointment.StartTime.ToString("HH:mm"),
                 appointment.EndTime.ToString("HH:mm"),
-                _isStaffMode ? appointment.Staff.DisplayName : appointment.User.DisplayName,
+                _isStaffMode ? appointment.Staff?.DisplayName : appointment.User?.DisplayName,
                 appointment.Notes,
                 appointment.ActualUserColor.ToString(),
                 appointment.ActualStaffColor.ToString(),
@@ -179,14 +179,14 @@ namespace V_Shift
                         appointment.User = editDialog.SelectedUser;
                         appointment.RowId = appointment.User?.UserID ?? Guid.Empty;
                         appointment.ActualUserColor = (Color)ColorConverter.ConvertFromString(editDialog.SelectedColor);
-                        appointment.ActualStaffColor = appointment.Staff.Color;
+                        appointment.ActualStaffColor = appointment.Staff?.Color ?? Colors.LightBlue;
                     }
                     else
                     {
                         appointment.Staff = editDialog.SelectedStaff;
                         appointment.StaffRowId = appointment.Staff?.StaffID ?? Guid.Empty;
                         appointment.ActualStaffColor = (Color)ColorConverter.ConvertFromString(editDialog.SelectedColor);
-                        appointment.ActualUserColor = appointment.User.Color;
+                        appointment.ActualUserColor = appointment.User?.Color ?? Colors.LightBlue;
                     }
 
                     // ドラッグ&ドロップと同様の処理を適用
