@@ -164,7 +164,7 @@ namespace V_Shift
 
                 // 生成されたシフトを追加
                 int addedCount = 0;
-                foreach (var shift in generatedShifts)
+                foreach (var shift in generatedShifts.Where(s => s.User != null && s.Staff != null))
                 {
                     AddGeneratedShift(shift);
                     addedCount++;
@@ -204,7 +204,7 @@ namespace V_Shift
                     foreach (var date in targetDates)
                     {
                         string dateKey = date.ToString("yyyy-MM-dd");
-                        var dayShifts = generatedShifts.Where(s => s.Day.Date == date).ToList();
+                        var dayShifts = generatedShifts.Where(s => s.Day.Date == date && s.User != null && s.Staff != null).ToList();
                         dataFile.DailyEntries[dateKey] = dayShifts;
                     }
 
@@ -297,7 +297,7 @@ namespace V_Shift
 
                 // 結果メッセージを表示
                 MessageBox.Show(
-                    $"自動シフト生成が完了しました。\n生成されたシフト数: {generatedShifts.Count}",
+                    $"自動シフト生成が完了しました。\n生成されたシフト数: {addedCount}",
                     "完了",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);

@@ -54,7 +54,7 @@ namespace V_Shift
             await Task.Yield();
 
             var userIds = new HashSet<Guid>();
-            foreach (var u in selectedUsers)
+            foreach (var u in _isStaffMode ? selectedStaffs : selectedUsers)
             {
                 if (u.Data is User user) userIds.Add(user.UserID);
                 else if (u.Data is Employee staff) userIds.Add(staff.StaffID);
@@ -333,6 +333,7 @@ namespace V_Shift
 
         private void AutoCreateShiftButton_Click(object sender, RoutedEventArgs e)
         {
+            if (_hasUnsavedChanges && !string.IsNullOrEmpty(_currentFilePath)) SaveData();
             var dialog = new AutoShiftCreateDialog(_selectedDate, _isMonthMode, _currentFilePath);
             dialog.Owner = Window.GetWindow(this);
             if (dialog.ShowDialog() != true) return;
