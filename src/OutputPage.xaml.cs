@@ -566,6 +566,7 @@ namespace V_Shift
         private void InitializeWorkTimeCheckboxes()
         {
             if (WorkTimeSettingsArea == null) return;
+            var settings = GetCurrentSettings();
             
             WorkTimeSettingsArea.Children.Clear();
 
@@ -581,7 +582,6 @@ namespace V_Shift
 
             // 勤務時間区分のチェックボックスを追加
             var panel = new StackPanel();
-            var settings = GetCurrentSettings();
             foreach (var kvp in settings.WorkTimeSettings)
             {
                 var setting = kvp.Value;
@@ -655,6 +655,9 @@ namespace V_Shift
         private void PrintFlowDocument(FlowDocument doc)
         {
             var printDialog = new PrintDialog();
+            var printQueue = new LocalPrintServer().GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
+                .FirstOrDefault(q => q.FullName == PrinterComboBox.SelectedItem as string);
+            if (printQueue != null) printDialog.PrintQueue = printQueue;
             MessageBox.Show($"選択されたプリンタ: {PrinterComboBox.SelectedItem}", "確認");
 
             if (printDialog.ShowDialog() == true)
@@ -1338,7 +1341,7 @@ namespace V_Shift
                                             // 開始時刻を含む時間帯は部分的に色付け
                                             if ((i < startHour) && (i + 1 > startHour))
                                             {
-                                                var cellFill = (1 - (startHour - i)) * 100;
+                                                var cellFill = (startHour - i) * 100;
                                                 cell.Background = CreatePartialFillBrush(entry.ActualStaffColor, cellFill, cellTotalHoursIsNotABean);
                                             }
                                             // 開始から終了までの時間帯はフルカラー
@@ -1478,7 +1481,7 @@ namespace V_Shift
                                         // 開始時刻を含む時間帯は部分的に色付け
                                         if ((i < startHour) && (i + 1 > startHour))
                                         {
-                                            var cellFill = (1 - (startHour - i)) * 100;
+                                            var cellFill = (startHour - i) * 100;
                                             cell.Background = CreatePartialFillBrush(entry.ActualStaffColor, cellFill, cellTotalHoursIsNotABean);
                                         }
                                         // 開始から終了までの時間帯はフルカラー
@@ -1613,7 +1616,7 @@ namespace V_Shift
                                         // 開始時刻を含む時間帯は部分的に色付け
                                         if ((i < startHour) && (i + 1 > startHour))
                                         {
-                                            var cellFill = (1 - (startHour - i)) * 100;
+                                            var cellFill = (startHour - i) * 100;
                                             cell.Background = CreatePartialFillBrush(entry.ActualStaffColor, cellFill, cellTotalHoursIsNotABean);
                                         }
                                         // 開始から終了までの時間帯はフルカラー
@@ -1874,7 +1877,7 @@ namespace V_Shift
                                     // 開始時刻を含む時間帯は部分的に色付け
                                     if ((i < startHour) && (i + 1 > startHour))
                                     {
-                                        var cellFill = (1 - (startHour - i)) * 100;
+                                        var cellFill = (startHour - i) * 100;
                                         cell.Background = CreatePartialFillBrush(entry.ActualUserColor, cellFill, cellTotalHoursIsNotABean);
                                     }
                                     // 開始から終了までの時間帯はフルカラー
