@@ -257,7 +257,7 @@ namespace V_Shift
             string firstName = nameParts[1];
 
             // 同姓のユーザーがいるかチェック（全角・半角対応）
-            bool hasSameLastName = _viewModel.Users.Any(user =>
+            bool hasSameLastName = _viewModel.Users.Where(user => user != _editingUser).Any(user =>
             {
                 var parts = user.FullName.Split(new[] { ' ', '　' }, StringSplitOptions.RemoveEmptyEntries);
                 return parts.Length >= 1 && parts[0] == lastName;

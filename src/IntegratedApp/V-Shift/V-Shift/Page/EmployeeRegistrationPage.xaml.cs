@@ -287,7 +287,7 @@ namespace V_Shift
                 string firstName = nameParts[1];
 
                 // 既存の社員と姓が重複しているかチェック
-                bool hasDuplicateLastName = _viewModel.Employees.Any(emp =>
+                bool hasDuplicateLastName = _viewModel.Employees.Where(emp => emp != _editingEmployee).Any(emp =>
                 {
                     var existingParts = emp.FullName.Split(new[] { ' ', '　' }, StringSplitOptions.RemoveEmptyEntries);
                     return existingParts.Length >= 1 && existingParts[0] == lastName;
