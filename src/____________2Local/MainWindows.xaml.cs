@@ -162,9 +162,10 @@ namespace V_Shift
                 ClearExistingShiftsInRange(generatedShifts);
                 LodingProgressBar.Value = 87;
 
-                // 生成されたシフトを追加
+                // 生成されたシフトを追加（利用者・職員の両方があるシフトのみ：SaveData と同じ規則）
+                var assignedShifts = generatedShifts.Where(s => s.User != null && s.Staff != null).ToList();
                 int addedCount = 0;
-                foreach (var shift in generatedShifts.Where(s => s.User != null && s.Staff != null))
+                foreach (var shift in assignedShifts)
                 {
                     AddGeneratedShift(shift);
                     addedCount++;
@@ -204,7 +205,7 @@ namespace V_Shift
                     foreach (var date in targetDates)
                     {
                         string dateKey = date.ToString("yyyy-MM-dd");
-                        var dayShifts = generatedShifts.Where(s => s.Day.Date == date && s.User != null && s.Staff != null).ToList();
+                        var dayShifts = assignedShifts.Where(s => s.Day.Date == date).ToList();
                         dataFile.DailyEntries[dateKey] = dayShifts;
                     }
 
