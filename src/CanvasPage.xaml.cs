@@ -501,14 +501,15 @@ namespace V_Shift
             if (!_isMonthMode) return;
 
             int daysInMonth = DateTime.DaysInMonth(_selectedDate.Year, _selectedDate.Month);
+            var visibleRows = _timelineRows.Where(r => r.IsVisible).ToList();
 
             for (int day = 1; day <= daysInMonth; day++)
             {
                 var date = new DateTime(_selectedDate.Year, _selectedDate.Month, day);
 
-                for (int rowIndex = 0; rowIndex < _timelineRows.Count; rowIndex++)
+                for (int rowIndex = 0; rowIndex < visibleRows.Count; rowIndex++)
                 {
-                    var row = _timelineRows[rowIndex];
+                    var row = visibleRows[rowIndex];
 
                     var shiftsOnThisDay = row.Appointments
                         .Where(a => a.Day.Date == date.Date)

@@ -264,6 +264,7 @@ namespace V_Shift
                         await Task.Run(() => SaveData());
                     }
                     _isMonthMode = true;
+                    _selectedDate = new DateTime((int)YearComboBox.SelectedItem, (int)MonthComboBox.SelectedItem, 1);
 
                     LodingProgressBar.Value = 20;
                     ClearAllTimelineRows();

@@ -7,8 +7,9 @@ namespace V_Shift
         public EmployeeScheduleDialog()
         {
             InitializeComponent();
-            ScheduleFrame.Content = new EmployeeSchedulePage();
-            ((EmployeeSchedulePage)ScheduleFrame.Content).BackRequested += (s, e) => Close();
+            var schedulePage = new EmployeeSchedulePage();
+            schedulePage.BackRequested += (s, e) => Close();
+            ScheduleFrame.Content = schedulePage;
         }
     }
 }
