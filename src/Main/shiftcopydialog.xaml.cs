@@ -21,7 +21,7 @@ namespace V_Shift
             InitializeComponent();
             ViewModel = new ShiftCopyDialogViewModel();
             this.DataContext = ViewModel;
-            ViewModel.OkCommand = new RelayCommand(() => { this.DialogResult = true; });
+            ViewModel.OkCommand = new RelayCommand(() => { this.DialogResult = true; }, () => ViewModel.CanOk);
             ViewModel.CancelCommand = new RelayCommand(() => { this.DialogResult = false; });
 
             // ユーザー・職員リスト初期化

@@ -233,7 +233,7 @@ namespace V_Shift
                 }
                 string targetKey = targetDate.ToString("yyyy-MM-dd");
                 if (!shiftData.DailyEntries.ContainsKey(targetKey)) shiftData.DailyEntries[targetKey] = new List<ShiftEntry>();
-                var existing = shiftData.DailyEntries[targetKey].FirstOrDefault(a => (_isStaffMode ? a.StaffRowId == appt.StaffRowId : a.RowId == appt.RowId) && ParseTime(a.StartTime) == appt.StartTime && ParseTime(a.EndTime) == appt.EndTime);
+                var existing = shiftData.DailyEntries[targetKey].FirstOrDefault(a => a.RowId == appt.RowId && a.StaffRowId == appt.StaffRowId && ParseTime(a.StartTime) == appt.StartTime && ParseTime(a.EndTime) == appt.EndTime);
                 if (existing != null)
                 {
                     overwriteTargets.Add((targetRow, existing, appt, targetDate));
