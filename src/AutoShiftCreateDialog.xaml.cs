@@ -654,6 +654,7 @@ namespace V_Shift
             // 予定情報を生成期間に基づいて再取得
              DateTime start = StartDatePicker.SelectedDate ?? DateTime.Today;
              DateTime end = EndDatePicker.SelectedDate ?? DateTime.Today;
+             if (Settings.GenerationRange == GenerationRange.Month) start = new DateTime(start.Year, start.Month, 1); // 月生成は1日から
              Settings.VacationSchedules = EmployeeScheduleManager.GetVacationSchedulesForAutoShift(start, end);
              Settings.HalfDaySchedules = EmployeeScheduleManager.GetHalfDaySchedulesForAutoShift(start, end);
         }

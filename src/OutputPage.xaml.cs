@@ -487,7 +487,7 @@ namespace V_Shift
                     var paperSize = GetPaperSizeInPixels(settings);
                     _currentFlowDocument.PageHeight = paperSize.Height;
                     _currentFlowDocument.PageWidth = paperSize.Width;
-                    _currentFlowDocument.PagePadding = new Thickness(50);
+                    _currentFlowDocument.PagePadding = new Thickness(settings.Margin switch { "狭い" => 25, "広い" => 75, _ => 50 });
                     _currentFlowDocument.ColumnGap = 0;
                     _currentFlowDocument.ColumnWidth = double.PositiveInfinity;
                     PrintFlowDocument(_currentFlowDocument);
@@ -662,7 +662,7 @@ namespace V_Shift
 
             if (printDialog.ShowDialog() == true)
             {
-                doc.PagePadding = new Thickness(50);
+                doc.PagePadding = new Thickness(GetCurrentSettings().Margin switch { "狭い" => 25, "広い" => 75, _ => 50 });
                 doc.ColumnGap = 0;
                 doc.ColumnWidth = double.PositiveInfinity;
 
@@ -2989,7 +2989,7 @@ namespace V_Shift
             var margin = marginComboBox?.SelectedItem as ComboBoxItem;
             if (margin != null)
             {
-                settings.Margin = margin.ToString();
+                settings.Margin = margin.Content.ToString();
             }
 
             // 部数

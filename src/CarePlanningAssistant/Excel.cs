@@ -644,7 +644,8 @@ namespace V_Shift
                         {
                             var memoCell = worksheet.Cell(row, memoIndex);
                             string memo = memoCell?.GetString()?.Trim() ?? "";
-                            if (!string.IsNullOrEmpty(memo))
+                            // 既にメモにある行は重ねて追加しない
+                            if (!string.IsNullOrEmpty(memo) && !$"\n{currentUser.Memo}\n".Contains($"\n{memo}\n"))
                             {
                                 currentUser.Memo = string.IsNullOrEmpty(currentUser.Memo)
                                     ? memo
@@ -954,16 +955,16 @@ namespace V_Shift
                 switch (themeIndex)
                 {
                     case 0:
-                        hexValue = colorScheme.Dark1Color?.RgbColorModelHex?.Val;
-                        break;
-                    case 1:
                         hexValue = colorScheme.Light1Color?.RgbColorModelHex?.Val;
                         break;
+                    case 1:
+                        hexValue = colorScheme.Dark1Color?.RgbColorModelHex?.Val;
+                        break;
                     case 2:
-                        hexValue = colorScheme.Dark2Color?.RgbColorModelHex?.Val;
+                        hexValue = colorScheme.Light2Color?.RgbColorModelHex?.Val;
                         break;
                     case 3:
-                        hexValue = colorScheme.Light2Color?.RgbColorModelHex?.Val;
+                        hexValue = colorScheme.Dark2Color?.RgbColorModelHex?.Val;
                         break;
                     case 4:
                         hexValue = colorScheme.Accent1Color?.RgbColorModelHex?.Val;
