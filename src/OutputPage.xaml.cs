@@ -662,14 +662,15 @@ namespace V_Shift
 
             if (printDialog.ShowDialog() == true)
             {
-                doc.PagePadding = new Thickness(GetCurrentSettings().Margin switch { "狭い" => 25, "広い" => 75, _ => 50 });
+                var settings = GetCurrentSettings();
+                doc.PagePadding = new Thickness(settings.Margin switch { "狭い" => 25, "広い" => 75, _ => 50 });
                 doc.ColumnGap = 0;
                 doc.ColumnWidth = double.PositiveInfinity;
 
                 IDocumentPaginatorSource idpSource = doc;
 
                 // 用紙サイズ・向き・部数を印刷設定に反映
-                var copies = GetCurrentSettings().Copies;
+                var copies = settings.Copies;
                 printDialog.PrintTicket.PageMediaSize = new PageMediaSize(_mediaSize);
                 printDialog.PrintTicket.PageOrientation = _orientation;
                 if (int.TryParse(copies, out var copyCount)) printDialog.PrintTicket.CopyCount = copyCount;
