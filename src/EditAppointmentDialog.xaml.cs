@@ -257,6 +257,9 @@ namespace V_Shift
                     }
                 }
 
+                // 「その他」（任意のタイトル入力）を末尾に追加
+                Employees.Add(_employeeOtherOption);
+
                 EmployeeComboBox.ItemsSource = Employees;
                 EmployeeComboBox.DisplayMemberPath = "DisplayName";
             }
@@ -279,6 +282,9 @@ namespace V_Shift
                 {
                     Users.Add(staff);
                 }
+
+                // 「その他」（任意のタイトル入力）を末尾に追加
+                Users.Add(_userOtherOption);
 
                 EmployeeComboBox.ItemsSource = Users;
                 EmployeeComboBox.DisplayMemberPath = "DisplayName";
@@ -661,7 +667,7 @@ namespace V_Shift
                     if (scheduleForDay.ScheduleType == EmployeeSchedulePage.ScheduleType.MorningHalfOff)
                     {
                         DateTime afternoonStart = new DateTime(2000, 1, 1, 12, 0, 0);
-                        if (startDate <= afternoonStart)
+                        if (startDate < afternoonStart)
                         {
                             hasConflict = true;
                             conflictMessage = "この職員は午前半休です。午前の時間帯にシフトを入れようとしています。";
@@ -683,7 +689,7 @@ namespace V_Shift
                             DateTime offStart = new DateTime(2000, 1, 1).Add(scheduleForDay.StartTime.Value);
                             DateTime offEnd = new DateTime(2000, 1, 1).Add(scheduleForDay.EndTime.Value);
                             System.Diagnostics.Debug.WriteLine($"[DEBUG] シフト: {startDate:HH:mm}-{endDate:HH:mm} 休み: {offStart:HH:mm}-{offEnd:HH:mm}");
-                            if (startDate <= offEnd && endDate >= offStart)
+                            if (startDate < offEnd && endDate > offStart)
                             {
                                 hasConflict = true;
                                 conflictMessage = $"この職員は{offStart:HH:mm}～{offEnd:HH:mm}で休みです。重複する時間帯にシフトを入れようとしています。";

@@ -137,6 +137,9 @@ namespace V_Shift
                     data.DailyEntries[dateKey].Add(new ShiftEntry
                     {
                         RowId = row.Id,
+                        StaffRowId = appt.Staff?.StaffID ?? Guid.Empty,
+                        User = appt.User,
+                        Staff = appt.Staff,
                         StartTime = appt.StartTime.ToString("HH:mm"),
                         EndTime = appt.EndTime.ToString("HH:mm"),
                         ActualUserColor = appt.ActualUserColor.ToString(),
@@ -157,7 +160,10 @@ namespace V_Shift
             data.Rows = timelineRows.Select(row => new TimelineRowInfo
             {
                 RowId = row.Id,
+                StaffRowId = row.StaffInfo?.StaffID ?? Guid.Empty,
                 Name = row.Name,
+                User = row.User?.ToUserInfo(),
+                Staff = row.StaffInfo?.ToStaffInfo()
             }).ToList();
         }
 
@@ -275,8 +281,8 @@ namespace V_Shift
                             Notes = entry.Notes,
                             User = entry.User,
                             Staff = entry.Staff,
-                            RowId = entry.User.UserID,
-                            StaffRowId = entry.Staff.StaffID
+                            RowId = entry.User?.UserID ?? entry.RowId,
+                            StaffRowId = entry.Staff?.StaffID ?? entry.StaffRowId
                         };
 
                         row.Appointments.Add(appt);

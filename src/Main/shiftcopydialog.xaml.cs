@@ -53,10 +53,12 @@ namespace V_Shift
                     if (ViewModel.ExcludeDates.Contains((DateTime)date))
                         ViewModel.ExcludeDates.Remove((DateTime)date);
                 }
-                // DataContextから再バインド
+                // DataContextから再バインド（再バインド中の変更通知で除外日が消えないようハンドラを外す）
+                calendar.SelectedDatesChanged -= ExcludeDatesCalendar_SelectedDatesChanged;
                 calendar.SelectedDates.Clear();
                 foreach (var d in ViewModel.ExcludeDates)
                     calendar.SelectedDates.Add(d);
+                calendar.SelectedDatesChanged += ExcludeDatesCalendar_SelectedDatesChanged;
             }
         }
 

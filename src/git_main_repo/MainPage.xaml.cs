@@ -51,7 +51,7 @@ namespace V_Shift
                     _isStaffMode ? targetRow?.StaffInfo : appointment.Staff,
                     _isStaffMode,
                     -1,
-                    _selectedDate);
+                    _isMonthMode ? appointment.Day : _selectedDate);
 
                 // ダイアログが閉じられたときに視覚的フィードバックを元に戻す
                 editDialog.Closed += (s, args) =>
@@ -71,6 +71,10 @@ namespace V_Shift
                         var originalStaff = appointment.Staff;
                         var originalStartTime = appointment.StartTime;
                         var originalEndTime = appointment.EndTime;
+                        var originalNotes = appointment.Notes;
+                        var originalUserColor = appointment.ActualUserColor;
+                        var originalStaffColor = appointment.ActualStaffColor;
+                        var originalDay = appointment.Day;
 
                         if (_isStaffMode)
                         {
@@ -91,10 +95,8 @@ namespace V_Shift
                         appointment.StartTime = ParseTime(editDialog.StartTime);
                         appointment.EndTime = ParseTime(editDialog.EndTime);
 
-                        // 後方互換性のために古いプロパティも設定
-                        appointment.ActualUserColor = (Color)ColorConverter.ConvertFromString(editDialog.SelectedColor);
                         appointment.Notes = editDialog.Notes;
-                        appointment.Day = _selectedDate;
+                        if (!_isMonthMode) appointment.Day = _selectedDate; // 月表示では予定の日付を保つ
 
                         // 職員変更の場合、重複チェック
                         if (!_isStaffMode)
@@ -116,6 +118,10 @@ namespace V_Shift
                                     appointment.StaffRowId = originalStaff?.StaffID ?? Guid.Empty;
                                     appointment.StartTime = originalStartTime;
                                     appointment.EndTime = originalEndTime;
+                                    appointment.Notes = originalNotes;
+                                    appointment.ActualUserColor = originalUserColor;
+                                    appointment.ActualStaffColor = originalStaffColor;
+                                    appointment.Day = originalDay;
                                     return;
                                 }
                             }
@@ -153,7 +159,7 @@ namespace V_Shift
                 _isStaffMode ? targetRow.StaffInfo : appointment.Staff,
                 _isStaffMode,
                 -1,
-                _selectedDate);
+                _isMonthMode ? appointment.Day : _selectedDate);
 
             // リサイズ後の値を保持
             editDialog.ActualStartTime = appointment.StartTime.ToString("HH:mm");
@@ -173,6 +179,10 @@ namespace V_Shift
                     var originalStaff = appointment.Staff;
                     var originalStartTime = appointment.StartTime;
                     var originalEndTime = appointment.EndTime;
+                    var originalNotes = appointment.Notes;
+                    var originalUserColor = appointment.ActualUserColor;
+                    var originalStaffColor = appointment.ActualStaffColor;
+                    var originalDay = appointment.Day;
 
                     if (_isStaffMode)
                     {
@@ -193,10 +203,8 @@ namespace V_Shift
                     appointment.StartTime = ParseTime(editDialog.StartTime);
                     appointment.EndTime = ParseTime(editDialog.EndTime);
 
-                    // 後方互換性のために古いプロパティも設定
-                    appointment.ActualUserColor = (Color)ColorConverter.ConvertFromString(editDialog.SelectedColor);
                     appointment.Notes = editDialog.Notes;
-                    appointment.Day = _selectedDate;
+                    if (!_isMonthMode) appointment.Day = _selectedDate; // 月表示では予定の日付を保つ
 
                     // 職員変更の場合、重複チェック
                     if (!_isStaffMode)
@@ -218,6 +226,10 @@ namespace V_Shift
                                 appointment.StaffRowId = originalStaff?.StaffID ?? Guid.Empty;
                                 appointment.StartTime = originalStartTime;
                                 appointment.EndTime = originalEndTime;
+                                appointment.Notes = originalNotes;
+                                appointment.ActualUserColor = originalUserColor;
+                                appointment.ActualStaffColor = originalStaffColor;
+                                appointment.Day = originalDay;
                                 return;
                             }
                         }
