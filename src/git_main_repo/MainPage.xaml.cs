@@ -95,6 +95,8 @@ namespace V_Shift
                         appointment.StartTime = ParseTime(editDialog.StartTime);
                         appointment.EndTime = ParseTime(editDialog.EndTime);
 
+                        // 後方互換性のために古いプロパティも設定（利用者モードでは利用者の色を保つ）
+                        if (_isStaffMode) appointment.ActualUserColor = (Color)ColorConverter.ConvertFromString(editDialog.SelectedColor);
                         appointment.Notes = editDialog.Notes;
                         if (!_isMonthMode) appointment.Day = _selectedDate; // 月表示では予定の日付を保つ
 
@@ -203,6 +205,8 @@ namespace V_Shift
                     appointment.StartTime = ParseTime(editDialog.StartTime);
                     appointment.EndTime = ParseTime(editDialog.EndTime);
 
+                    // 後方互換性のために古いプロパティも設定（利用者モードでは利用者の色を保つ）
+                    if (_isStaffMode) appointment.ActualUserColor = (Color)ColorConverter.ConvertFromString(editDialog.SelectedColor);
                     appointment.Notes = editDialog.Notes;
                     if (!_isMonthMode) appointment.Day = _selectedDate; // 月表示では予定の日付を保つ
 
