@@ -220,7 +220,7 @@ namespace V_Shift
             }
 
             /* GridSplitterの配置（縦線）*/
-            double totalHeight = _timelineRows.Sum(r => r.RowHeight);
+            double totalHeight = _timelineRows.Where(r => r.IsVisible).Sum(r => r.RowHeight);
 
             for (int i = 1; i <= daysInMonth; i++)
             {
@@ -239,7 +239,7 @@ namespace V_Shift
 
                 Grid.SetColumn(verticalSplitter, i - 1);
                 Grid.SetColumnSpan(verticalSplitter, 1);
-                if (_timelineRows.Count > 0) Grid.SetRowSpan(verticalSplitter, _timelineRows.Count);
+                if (_timelineRows.Any(r => r.IsVisible)) Grid.SetRowSpan(verticalSplitter, _timelineRows.Count(r => r.IsVisible));
                 CalendarGrid.Children.Add(verticalSplitter);
             }
 
@@ -512,7 +512,7 @@ namespace V_Shift
                     var row = visibleRows[rowIndex];
 
                     var shiftsOnThisDay = row.Appointments
-                        .Where(a => a.Day.Date == date.Date)
+                        .Where(a => a.Day.Date == date.Date && IsAppointmentInTimeSlot(a, row))
                         .OrderBy(a => a.StartTime)
                         .ToList();
 

@@ -254,7 +254,7 @@ namespace V_Shift
                 this.IsEnabled = false;
                 System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
 
-                await this.Dispatcher.InvokeAsync(async () =>
+                await await this.Dispatcher.InvokeAsync(async () =>
                 {
                     Week.Visibility = Visibility.Collapsed;
                     
@@ -279,8 +279,8 @@ namespace V_Shift
                     }
                     
                     LodingProgressBar.Value = 80;
-                    YearComboBox.SelectionChanged -= (s, a) => GenerateCalendar();
-                    MonthComboBox.SelectionChanged -= (s, b) => GenerateCalendar();
+                    YearComboBox.SelectionChanged -= CalendarComboBox_SelectionChanged;
+                    MonthComboBox.SelectionChanged -= CalendarComboBox_SelectionChanged;
                     YearComboBox.SelectionChanged += YearComboBox_SelectionChanged;
                     MonthComboBox.SelectionChanged += MonthComboBox_SelectionChanged;
                     LoadDataForSelectedDate();
@@ -314,7 +314,7 @@ namespace V_Shift
                 this.IsEnabled = false;
                 System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
 
-                await this.Dispatcher.InvokeAsync(async () =>
+                await await this.Dispatcher.InvokeAsync(async () =>
                 {
                     Week.Visibility = Visibility.Visible;
                     
@@ -362,8 +362,8 @@ namespace V_Shift
                     
                     YearComboBox.SelectionChanged -= YearComboBox_SelectionChanged;
                     MonthComboBox.SelectionChanged -= MonthComboBox_SelectionChanged;
-                    YearComboBox.SelectionChanged += (s, a) => GenerateCalendar();
-                    MonthComboBox.SelectionChanged += (s, a) => GenerateCalendar();
+                    YearComboBox.SelectionChanged += CalendarComboBox_SelectionChanged;
+                    MonthComboBox.SelectionChanged += CalendarComboBox_SelectionChanged;
 
                     if (DayViewCanvas != null) DayViewCanvas.Visibility = Visibility.Visible;
                     if (MonthViewScroll != null) MonthViewScroll.Visibility = Visibility.Collapsed;
@@ -708,7 +708,8 @@ namespace V_Shift
                             matchingAppointments.Add(appointment);
                         }
                     }else{
-                        if(string.Equals(appointment.User?.DisplayName, searchText, StringComparison.OrdinalIgnoreCase))
+                        // 利用者モードの行は利用者なので、予定は担当職員で照合する
+                        if(string.Equals(appointment.Staff?.DisplayName, searchText, StringComparison.OrdinalIgnoreCase))
                         {
                             LocationMatchingRows++;
                             matchingAppointments.Add(appointment);

@@ -43,12 +43,15 @@ namespace V_Shift
             MonthComboBox.SelectedItem = _selectedDate.Month;
 
             // コンボボックスの変更イベント
-            YearComboBox.SelectionChanged += (s, e) => GenerateCalendar();
-            MonthComboBox.SelectionChanged += (s, e) => GenerateCalendar();
+            YearComboBox.SelectionChanged += CalendarComboBox_SelectionChanged;
+            MonthComboBox.SelectionChanged += CalendarComboBox_SelectionChanged;
 
             // カレンダーの初期生成
             GenerateCalendar();
         }
+
+        // 日表示のコンボボックス変更イベント（月表示への切り替えで同じハンドラを外せるよう名前付き）
+        private void CalendarComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e) => GenerateCalendar();
 
         // 指定した年月のカレンダーを生成
         private void GenerateCalendar()

@@ -292,7 +292,8 @@ namespace V_Shift
                     {
                         row.Name = dialog.NameText;
 
-                        int index = _timelineRows.IndexOf(row);
+                        // 名前欄には表示行だけが並ぶため、表示行の中の位置を使う
+                        int index = _timelineRows.Where(r => r.IsVisible).ToList().IndexOf(row);
                         if (index >= 0 && index < NameListPanel.Children.Count)
                         {
                             if (NameListPanel.Children[index] is Grid rowGrid)
@@ -301,7 +302,7 @@ namespace V_Shift
                                     .FirstOrDefault(tb => Grid.GetColumn(tb) == 0);
                                 if (nameTextBlock != null)
                                 {
-                                    nameTextBlock.Text = row.Name;
+                                    nameTextBlock.Text = GetUserNamePart(row.Name);
                                 }
                             }
                         }
@@ -339,20 +340,22 @@ namespace V_Shift
         {
             int index = _timelineRows.IndexOf(row);
             if (index < 0) return;
+            // 名前欄とカレンダーには表示行だけが並ぶため、表示行の中の位置を使う
+            int uiIndex = _timelineRows.Where(r => r.IsVisible).ToList().IndexOf(row);
 
             // TimelineRowをリストから削除
             _timelineRows.RemoveAt(index);
 
             // NameListPanelから削除
-            if (index < NameListPanel.Children.Count)
+            if (uiIndex >= 0 && uiIndex < NameListPanel.Children.Count)
             {
-                NameListPanel.Children.RemoveAt(index);
+                NameListPanel.Children.RemoveAt(uiIndex);
             }
 
             // CalendarGridから対応するRowDefinitionを削除
-            if (index < CalendarGrid.RowDefinitions.Count)
+            if (uiIndex >= 0 && uiIndex < CalendarGrid.RowDefinitions.Count)
             {
-                CalendarGrid.RowDefinitions.RemoveAt(index);
+                CalendarGrid.RowDefinitions.RemoveAt(uiIndex);
             }
 
             // キャンバスの削除
@@ -373,11 +376,12 @@ namespace V_Shift
                 _calendarAreaLines.Remove(row.Id);
             }
 
-            // 残りの行を正しく再配置
-            for (int i = index; i < _timelineRows.Count; i++)
+            // 残りの表示行を正しく再配置（非表示の行はキャンバスを持たない）
+            var visibleRows = _timelineRows.Where(r => r.IsVisible).ToList();
+            for (int i = Math.Max(uiIndex, 0); i < visibleRows.Count; i++)
             {
-                var remainingCanvas = _rowCanvases[_timelineRows[i].Id];
-                Grid.SetRow(remainingCanvas, i);
+                if (_rowCanvases.TryGetValue(visibleRows[i].Id, out var remainingCanvas))
+                    Grid.SetRow(remainingCanvas, i);
             }
 
             // 時刻線を再描画
@@ -441,16 +445,16 @@ namespace V_Shift
             // 名前パネル側の線の位置更新
             if (_nameAreaLines.TryGetValue(rowId, out var nameLine))
             {
-                nameLine.Y1 = row.RowHeight - 0.5; // 下部に配置
-                nameLine.Y2 = row.RowHeight - 0.5;
+                nameLine.Y1 = row.RowHeight - (row.LineThickness / 2); // 下部に配置
+                nameLine.Y2 = row.RowHeight - (row.LineThickness / 2);
             }
 
             // カレンダー側の線の位置更新
             if (_calendarAreaLines.TryGetValue(rowId, out var calendarLine))
             {
-                calendarLine.Y1 = row.RowHeight - 0.5; // 下部に配置
-                calendarLine.Y2 = row.RowHeight - 0.5;
-                calendarLine.X2 = CalculateTotalCalendarWidth(); // カレンダー幅を更新
+                calendarLine.Y1 = row.RowHeight - (row.LineThickness / 2); // 下部に配置
+                calendarLine.Y2 = row.RowHeight - (row.LineThickness / 2);
+                calendarLine.X2 = CalculateTotalTimeLineWidth(); // 時刻ライン幅を更新（初回描画と同じ）
             }
         }
         // 全体の時刻ラインの幅を計算するヘルパーメソッド

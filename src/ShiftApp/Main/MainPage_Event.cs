@@ -86,10 +86,12 @@ namespace V_Shift
                     break;
             }
 
+            // 選択した人のコピー先のシフトを外す（ファイルへの保存は上書き確認の後。外した件数も確認に含める）
+            int clearedCount = 0;
             foreach (var targetDate in targetDates)
             {
                 if (shiftData.DailyEntries.TryGetValue(targetDate.ToString("yyyy-MM-dd"), out var targetEntries))
-                    targetEntries.RemoveAll(en => userIds.Contains(_isStaffMode ? en.StaffRowId : en.RowId));
+                    clearedCount += targetEntries.RemoveAll(en => userIds.Contains(_isStaffMode ? en.StaffRowId : en.RowId));
             }
 
             List<UserOrStaffItem> addItems = _isStaffMode ? selectedStaffs : selectedUsers;
@@ -252,9 +254,9 @@ namespace V_Shift
             System.Diagnostics.Debug.WriteLine($"[CopyShifts] 追加: {addCount}件, 上書き: {overwriteCount}件, スキップ: {skipCount}件");
 
             // 既存のシフトがある場合は、上書きしてよいかユーザーに確認する（一括1回だけ）
-            if (overwriteTargets.Count > 0)
+            if (overwriteTargets.Count + clearedCount > 0)
             {
-                string msg = $"コピー先に既存のシフトが{overwriteTargets.Count}件あります。上書きしてもよろしいですか？";
+                string msg = $"コピー先に既存のシフトが{overwriteTargets.Count + clearedCount}件あります。上書きしてもよろしいですか？";
                 var result = MessageBox.Show(msg, "上書き確認", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 if (result != MessageBoxResult.Yes)
                 {
