@@ -11,7 +11,7 @@ namespace V_Shift
     /// </summary>
     public static class FavoriteDataManager
     {
-        private const string FavoriteDataFilePath = "favorites.json";
+        private static readonly string FavoriteDataFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "V-Shift", "favorites.json");
 
         /// <summary>
         /// お気に入りデータを保存

@@ -134,7 +134,16 @@ namespace V_Shift
                 DailyEntries = new Dictionary<string, List<ShiftEntry>>()
             };
             string json = JsonConvert.SerializeObject(newFile, Newtonsoft.Json.Formatting.Indented);
-            File.WriteAllText(fullPath, json);
+            try
+            {
+                File.WriteAllText(fullPath, json);
+            }
+            catch (Exception ex)
+            {
+                // 使えない文字を含むファイル名や、書き込めないフォルダ
+                MessageBox.Show("ファイルの作成に失敗しました: " + ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
 
             ShiftDataManager.AddRecentFile(fullPath);
 

@@ -118,6 +118,7 @@ namespace V_Shift
                         };
                         item.ToggleFavoriteCommand = new RelayCommand(() => ToggleFavorite(item));
                         item.DeleteCommand = new RelayCommand(() => DeleteFile(item));
+                        item.FileOpenCommand = new RelayCommand(() => OpenFileInExplorer(item.FilePath));
                         RecentFiles.Add(item);
                     }
 

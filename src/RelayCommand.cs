@@ -61,7 +61,7 @@ namespace V_Shift
         }
 
         public bool CanExecute(object parameter) => _canExecute?.Invoke() ?? true;
-        public void Execute(object parameter) => _execute();
+        public async void Execute(object parameter) => await _execute();
 
         public void RaiseCanExecuteChanged()
         {

@@ -5,6 +5,9 @@ namespace V_Shift
 {
     public partial class AccountManagementView : UserControl
     {
+        private RoutedEventHandler _registerPasswordChanged;
+        private RoutedEventHandler _loginPasswordChanged;
+
         public AccountManagementView()
         {
             InitializeComponent();
@@ -15,14 +18,20 @@ namespace V_Shift
         private void AccountManagementView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             var viewModel = DataContext as AccountManagementViewModel;
+            // 前の DataContext に渡していたハンドラーは外す
+            if (_registerPasswordChanged != null)
+            {
+                RegisterPasswordBox.PasswordChanged -= _registerPasswordChanged;
+                LoginPasswordBox.PasswordChanged -= _loginPasswordChanged;
+            }
             if (viewModel != null)
             {
                 // パスワードボックスの値を手動で渡す
-                RegisterPasswordBox.PasswordChanged += (s, args) =>
+                RegisterPasswordBox.PasswordChanged += _registerPasswordChanged = (s, args) =>
                 {
                     viewModel.Password = RegisterPasswordBox.Password;
                 };
-                LoginPasswordBox.PasswordChanged += (s, args) =>
+                LoginPasswordBox.PasswordChanged += _loginPasswordChanged = (s, args) =>
                 {
                     viewModel.Password = LoginPasswordBox.Password;
                 };

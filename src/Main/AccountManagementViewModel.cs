@@ -409,6 +409,12 @@ namespace V_Shift
             }
             catch (Exception ex)
             {
+                if (ex is HttpRequestException || ex is TaskCanceledException || ex.Message.StartsWith("HTTP "))
+                {
+                    // 通信やサーバーのエラーはパスワードの誤りとして数えない
+                    MessageBox.Show($"ログインエラー: {ex.Message}", "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 // 失敗回数をインクリメント
                 settings.FailedLoginCount++;
                 if (settings.FailedLoginCount >= 5)

@@ -72,7 +72,7 @@ namespace V_Shift
             _knownData[fileType] = json;
 
             var content = new StringContent(JsonConvert.SerializeObject(json), Encoding.UTF8, "application/json");
-            var response = await _httpClient.PutAsync(url, content);
+            using var response = await _httpClient.PutAsync(url, content);
             await EnsureSuccessAsync(response);
 
             System.Diagnostics.Debug.WriteLine($"[FirebaseDatabase] {fileType} をアップロードしました");

@@ -40,7 +40,7 @@ namespace V_Shift
             {
                 var startupPage = FindParentStartupPage();
                 startupPage?.ShowLoadingOverlay();
-                var mail = new MailMessage();
+                using var mail = new MailMessage();
                 mail.From = new MailAddress("feedback@mail.example");
                 mail.To.Add("feedback@mail.example");
                 mail.Subject = $"V-Shiftフィードバック：{title}";
@@ -48,7 +48,8 @@ namespace V_Shift
 
                 using (var smtp = new SmtpClient("smtp.gmail.com", 587))
                 {
-                    smtp.Credentials = new System.Net.NetworkCredential("feedback@mail.example", "YOUR_SMTP_APP_PASSWORD");
+                    // SMTP のアプリパスワードはコードに書かず、環境変数 VSHIFT_SMTP_PASSWORD から読む
+                    smtp.Credentials = new System.Net.NetworkCredential("feedback@mail.example", Environment.GetEnvironmentVariable("VSHIFT_SMTP_PASSWORD"));
                     smtp.EnableSsl = true;
                     await smtp.SendMailAsync(mail);
                 }

@@ -95,6 +95,17 @@ namespace VShift.Tests
         }
 
         [Fact]
+        public async Task ASavedUserWithoutATokenStaysLoggedOut()
+        {
+            await AuthStateManager.Instance.SetCurrentUserAsync(null);
+            File.WriteAllText(Path.Combine(TestEnvironment.AppDataFolder, "user_auth.json"), "{\"uid\":\"u1\",\"email\":\"a@example.com\",\"idToken\":\"\"}");
+
+            Assert.Null(await AuthStateManager.Instance.GetCurrentUserAsync());
+            Assert.Null(await AuthStateManager.Instance.GetCurrentUserAsync());
+            Assert.False(AuthStateManager.Instance.IsLoggedIn);
+        }
+
+        [Fact]
         public void LoginSettingsKeepTheLockoutTimeInUtc()
         {
             var lockout = DateTime.UtcNow;

@@ -148,7 +148,8 @@ namespace V_Shift
                             {
                                 try
                                 {
-                                    var response = await http.SendAsync(new HttpRequestMessage(HttpMethod.Head, url));
+                                    using var request = new HttpRequestMessage(HttpMethod.Head, url);
+                                    using var response = await http.SendAsync(request);
                                     if (response.Content.Headers.LastModified.HasValue)
                                     {
                                         //UTCから現在地のローカル時刻に
@@ -193,6 +194,11 @@ namespace V_Shift
                 {
                     var json = File.ReadAllText(file);
                     var announce = JsonConvert.DeserializeObject<AnnounceModel>(json);
+                    //バージョンはリモート取得時と同じくファイル名（Announce{version}.json）から
+                    if (announce != null && int.TryParse(Path.GetFileNameWithoutExtension(file).Substring("Announce".Length), out int fileVersion))
+                    {
+                        announce.Version = fileVersion;
+                    }
                     if (announce != null && !newAnnouncements.Exists(a => a.Version == announce.Version))
                     {
                         //画像URLもローカル化
@@ -209,7 +215,8 @@ namespace V_Shift
                                 string localImagePath = Path.Combine(localImageDir, imageFileName);
                                 if (!File.Exists(localImagePath))
                                 {
-                                    byte[] imageBytes = await new HttpClient().GetByteArrayAsync(remoteImageUrl);
+                                    using var imageHttp = new HttpClient();
+                                    byte[] imageBytes = await imageHttp.GetByteArrayAsync(remoteImageUrl);
                                     File.WriteAllBytes(localImagePath, imageBytes);
                                 }
                                 announce.ImageUrl = localImagePath;

@@ -52,11 +52,12 @@ namespace V_Shift
                 if (File.Exists(_userDataPath))
                 {
                     var json = File.ReadAllText(_userDataPath);
-                    _currentUser = JsonConvert.DeserializeObject<FirebaseUser>(json);
+                    var savedUser = JsonConvert.DeserializeObject<FirebaseUser>(json);
                     
-                    // 保存されたユーザー情報のIdTokenが有効かチェック
-                    if (_currentUser != null && !string.IsNullOrEmpty(_currentUser.IdToken))
+                    // 保存されたユーザー情報のIdTokenが有効かチェック（有効なときだけログイン中として覚える）
+                    if (savedUser != null && !string.IsNullOrEmpty(savedUser.IdToken))
                     {
+                        _currentUser = savedUser;
                         return _currentUser;
                     }
                 }

@@ -451,6 +451,11 @@ namespace V_Shift
                     ShowError("サーバー側で短時間にログイン試行が多すぎるため、一時的にログインが制限されています。しばらく時間をおいて再度お試しください。");
                     settings.Save();
                 }
+                else if (ex is System.Net.Http.HttpRequestException || ex is TaskCanceledException || ex.Message.StartsWith("HTTP "))
+                {
+                    // 通信やサーバーのエラーはパスワードの誤りとして数えない
+                    ShowError($"ログインに失敗しました: {ex.Message}");
+                }
                 else
                 {
                     settings.FailedLoginCount++;
