@@ -400,6 +400,7 @@ namespace V_Shift
             // 日付ヘッダー用の総日数計算（動的パターン対応版）
             var totalDaysByPattern = new Dictionary<string, int>();
             var totalDaysByDayOfWeek = new Dictionary<string, int>(); // ログ出力用
+            var countedDays = new HashSet<string>(); // パターンごとに同じ日は1日として数える
             
             foreach (var dataFile in referenceData)
             {
@@ -431,12 +432,12 @@ namespace V_Shift
                         }
                         analysis.StaffPatterns[staffPatternKey].Count++;
                         
-                        // 総日数に追加
+                        // 総日数に追加（同じ日は1回だけ）
                         if (!totalDaysByPattern.ContainsKey(percentagePatternKey))
                         {
                             totalDaysByPattern[percentagePatternKey] = 0;
                         }
-                        totalDaysByPattern[percentagePatternKey]++;
+                        if (countedDays.Add($"{percentagePatternKey}_{shift.Day:yyyy-MM-dd}")) totalDaysByPattern[percentagePatternKey]++;
                     }
                     
                     if (shift.User != null)
@@ -450,12 +451,12 @@ namespace V_Shift
                         }
                         analysis.UserPatterns[userPatternKey].Count++;
                         
-                        // 総日数に追加
+                        // 総日数に追加（同じ日は1回だけ）
                         if (!totalDaysByPattern.ContainsKey(percentagePatternKey))
                         {
                             totalDaysByPattern[percentagePatternKey] = 0;
                         }
-                        totalDaysByPattern[percentagePatternKey]++;
+                        if (countedDays.Add($"{percentagePatternKey}_{shift.Day:yyyy-MM-dd}")) totalDaysByPattern[percentagePatternKey]++;
                         
                         System.Diagnostics.Debug.WriteLine($"    ユーザーパターン追加: {userPatternKey} (ユーザー: {shift.User.FullName}, パターン: {patternKey}, 時間帯: {timeSlot})");
                     }
@@ -570,16 +571,17 @@ namespace V_Shift
 
             // 週パターンを計算
             var weeklyPatterns = analysis.Patterns;
-            var weeklyTotalDays = new Dictionary<string, int>(); // 週別件数
+            var weeklyTotalDays = new Dictionary<string, int>(); // 曜日別日数
+            var countedDays = new HashSet<DateTime>(); // 同じ日は1日として数える
             
             foreach (var dataFile in referenceData)
             {
                 System.Diagnostics.Debug.WriteLine($"参照ファイル分析: {dataFile.DailyEntries?.Count ?? 0} 日分のデータ");
                 
-                // シフトごとに週別の件数をカウント
+                // シフトごとに曜日別の件数をカウント（毎週繰り返す曜日をキーにして、生成する週と一致させる）
                 foreach (var shift in dataFile.DailyEntries.Values.SelectMany(entries => entries))
                 {
-                    var weekKey = GetWeekOfYear(shift.Day);
+                    var weekKey = shift.Day.DayOfWeek.ToString();
                     var timeSlot = GetTimeSlot(shift.StartTime, shift.EndTime);
                     
                     // 職員パターン
@@ -604,12 +606,12 @@ namespace V_Shift
                         weeklyPatterns[userPatternKey].Count++;
                     }
                     
-                    // 週ごとの件数を加算
+                    // 曜日ごとの日数を加算
                     if (!weeklyTotalDays.ContainsKey(weekKey))
                     {
                         weeklyTotalDays[weekKey] = 0;
                     }
-                    weeklyTotalDays[weekKey]++;
+                    if (countedDays.Add(shift.Day.Date)) weeklyTotalDays[weekKey]++;
                 }
             }
             
@@ -635,16 +637,17 @@ namespace V_Shift
 
             // 月パターンを計算
             var monthlyPatterns = analysis.Patterns;
-            var monthlyTotalDays = new Dictionary<string, int>(); // 月別件数
+            var monthlyTotalDays = new Dictionary<string, int>(); // 日付（日）別日数
+            var countedDays = new HashSet<DateTime>(); // 同じ日は1日として数える
             
             foreach (var dataFile in referenceData)
             {
                 System.Diagnostics.Debug.WriteLine($"参照ファイル分析: {dataFile.DailyEntries?.Count ?? 0} 日分のデータ");
                 
-                // シフトごとに月別の件数をカウント
+                // シフトごとに日（毎月の同じ日付）別の件数をカウント（生成する月と一致させる）
                 foreach (var shift in dataFile.DailyEntries.Values.SelectMany(entries => entries))
                 {
-                    var monthKey = shift.Day.ToString("yyyy-MM");
+                    var monthKey = shift.Day.ToString("dd");
                     var timeSlot = GetTimeSlot(shift.StartTime, shift.EndTime);
                     
                     // 職員パターン
@@ -669,12 +672,12 @@ namespace V_Shift
                         monthlyPatterns[userPatternKey].Count++;
                     }
                     
-                    // 月ごとの件数を加算
+                    // 日付（日）ごとの日数を加算
                     if (!monthlyTotalDays.ContainsKey(monthKey))
                     {
                         monthlyTotalDays[monthKey] = 0;
                     }
-                    monthlyTotalDays[monthKey]++;
+                    if (countedDays.Add(shift.Day.Date)) monthlyTotalDays[monthKey]++;
                 }
             }
             
@@ -949,8 +952,8 @@ namespace V_Shift
                         OccurrenceCount = pattern.Value,
                         DayOfWeek = parts[0],
                         TimeSlot = parts[1],
-                        StaffId = parts.Length > 2 ? parts[2] : null,
-                        UserId = parts.Length > 2 ? parts[2] : null
+                        StaffId = parts.Length > 2 && Guid.TryParse(parts[2], out _) ? parts[2] : null, // 職員キーは StaffID、利用者キーは氏名
+                        UserId = parts.Length > 2 && !Guid.TryParse(parts[2], out _) ? parts[2] : null
                     };
                     rules.Add(rule);
                     
@@ -1177,7 +1180,7 @@ namespace V_Shift
                 }
 
                 // **優先度2: 週パターン分析での利用率をチェック**
-                var weekKey = GetWeekOfYear(date);
+                var weekKey = date.DayOfWeek.ToString();
                 var weekPatternKey = $"{weekKey}_{timeSlotName}_{user.FullName}";
                 double weeklyPercentage = 0;
                 if (analysis.WeeklyPatterns.Patterns.ContainsKey(weekPatternKey))
@@ -1191,7 +1194,7 @@ namespace V_Shift
                 }
 
                 // **優先度3: 月パターン分析での利用率をチェック**
-                var monthKey = date.ToString("yyyy-MM");
+                var monthKey = date.ToString("dd");
                 var monthPatternKey = $"{monthKey}_{timeSlotName}_{user.FullName}";
                 double monthlyPercentage = 0;
                 if (analysis.MonthlyPatterns.Patterns.ContainsKey(monthPatternKey))
@@ -1435,7 +1438,7 @@ namespace V_Shift
             foreach (var (periodKey, limit) in new (Func<DateTime, string>, int)[] { (d => d.ToString("yyyy-MM-dd"), _settings.DailyWorkLimit), (GetWeekOfYear, _settings.WeeklyWorkLimit), (d => d.ToString("yyyy-MM"), _settings.MonthlyWorkLimit) })
             {
             // 日付ごとにシフトをグループ化
-            var shiftsByDate = shifts.GroupBy(s => periodKey(s.Day.Date)).OrderBy(g => g.Key);
+            var shiftsByDate = shifts.Where(s => s.Staff != null).GroupBy(s => periodKey(s.Day.Date)).OrderBy(g => g.Key); // 職員未割り当てのシフトは対象外
             
             foreach (var dateGroup in shiftsByDate)
             {
@@ -1468,12 +1471,9 @@ namespace V_Shift
                     if (dailyEmployeeHours[staffId] > limit)
                     {
                         var workHours = CalculateWorkHours(shift.StartTime, shift.EndTime);
-                        if (dailyEmployeeHours[staffId] - workHours >= limit)
-                        {
-                            shiftsToRemove.Add(shift);
-                            dailyEmployeeHours[staffId] -= workHours;
-                            System.Diagnostics.Debug.WriteLine($"  労働時間制限によりシフト削除: {staffId} (累計時間: {dailyEmployeeHours[staffId]:F1}時間)");
-                        }
+                        shiftsToRemove.Add(shift);
+                        dailyEmployeeHours[staffId] -= workHours;
+                        System.Diagnostics.Debug.WriteLine($"  労働時間制限によりシフト削除: {staffId} (累計時間: {dailyEmployeeHours[staffId]:F1}時間)");
                     }
                 }
                 
@@ -1580,9 +1580,8 @@ namespace V_Shift
         /// <returns>年週番号</returns>
         private string GetWeekOfYear(DateTime date)
         {
-            var calendar = System.Globalization.CultureInfo.InvariantCulture.Calendar;
-            var weekOfYear = calendar.GetWeekOfYear(date, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
-            return $"{date.Year:0000}-W{weekOfYear:00}";
+            var weekOfYear = System.Globalization.ISOWeek.GetWeekOfYear(date);
+            return $"{System.Globalization.ISOWeek.GetYear(date):0000}-W{weekOfYear:00}"; // 年末年始の週はその週が属する年で表す
         }
 
         /// <summary>
@@ -1619,6 +1618,17 @@ namespace V_Shift
                 AnalyzeSeasonalPatterns(referenceData, analysis);
             }
             
+            // 割合を計算（その人の全シフト数に対する出現回数の割合。キーは「種類_人」で、人は氏名・職員ID・unknown）
+            var shiftCounts = referenceData.SelectMany(d => d.DailyEntries.Values.SelectMany(entries => entries))
+                .GroupBy(s => s.User != null ? $"{s.User.FullName}" : s.Staff != null ? s.Staff.StaffID.ToString() : "unknown").ToDictionary(g => g.Key, g => g.Count());
+            foreach (var (patterns, prefixParts) in new[] { (analysis.ConsecutiveWorkPatterns, 1), (analysis.PostVacationPatterns, 2), (analysis.MonthlyWeekPatterns, 3), (analysis.SeasonalPatterns, 2) })
+            {
+                foreach (var pattern in patterns)
+                {
+                    pattern.Value.Percentage = shiftCounts.TryGetValue(pattern.Key.Split('_', prefixParts + 1)[prefixParts], out var total) ? (double)pattern.Value.Count / total * 100 : 0;
+                }
+            }
+            
             return analysis;
         }
 
@@ -1631,15 +1641,17 @@ namespace V_Shift
             
             foreach (var dataFile in referenceData)
             {
-                var shifts = dataFile.DailyEntries.Values.SelectMany(entries => entries).OrderBy(e => e.Day).ToList();
+                // 人ごとに日付順に並べる（別の人のシフト同士を比べないため）
+                Func<ShiftEntry, string> personOf = e => e.User != null ? e.User.FullName : e.Staff?.StaffID.ToString();
+                var shifts = dataFile.DailyEntries.Values.SelectMany(entries => entries).OrderBy(personOf).ThenBy(e => e.Day).ToList();
                 
                 for (int i = 0; i < shifts.Count - 1; i++)
                 {
                     var currentShift = shifts[i];
                     var nextShift = shifts[i + 1];
                     
-                    // 連続する日付の場合
-                    if ((nextShift.Day - currentShift.Day).Days == 1)
+                    // 同じ人で連続する日付の場合
+                    if ((nextShift.Day - currentShift.Day).Days == 1 && personOf(nextShift) == personOf(currentShift))
                     {
                         var personKey = "unknown";
                         if (currentShift.User != null)
@@ -1669,15 +1681,17 @@ namespace V_Shift
             
             foreach (var dataFile in referenceData)
             {
-                var shifts = dataFile.DailyEntries.Values.SelectMany(entries => entries).OrderBy(e => e.Day).ToList();
+                // 人ごとに日付順に並べる（別の人のシフト同士を比べないため）
+                Func<ShiftEntry, string> personOf = e => e.User != null ? e.User.FullName : e.Staff?.StaffID.ToString();
+                var shifts = dataFile.DailyEntries.Values.SelectMany(entries => entries).OrderBy(personOf).ThenBy(e => e.Day).ToList();
                 
                 for (int i = 1; i < shifts.Count; i++)
                 {
                     var currentShift = shifts[i];
                     var previousShift = shifts[i - 1];
                     
-                    // 1日以上の間隔がある場合（休暇後）
-                    if ((currentShift.Day - previousShift.Day).Days > 1)
+                    // 同じ人で1日以上の間隔がある場合（休暇後）
+                    if ((currentShift.Day - previousShift.Day).Days > 1 && personOf(currentShift) == personOf(previousShift))
                     {
                         var personKey = "unknown";
                         if (currentShift.User != null)
@@ -1809,6 +1823,7 @@ namespace V_Shift
                 System.Diagnostics.Debug.WriteLine($"    季節性スコア: {analysis.SeasonalPatterns[seasonalKey].Percentage:F1}%");
             }
             
+            totalScore /= 100; // 割合（0～100）の重み付き合計を 0～1 のスコアにする（閾値 0.7 と比べるため）
             System.Diagnostics.Debug.WriteLine($"    総追加パターンスコア: {totalScore:F1}");
             return totalScore;
         }
