@@ -418,7 +418,7 @@ namespace V_Shift
         {
             try
             {
-                var privateFonts = new System.Drawing.Text.PrivateFontCollection();
+                using var privateFonts = new System.Drawing.Text.PrivateFontCollection();
                 var settings = GetCurrentSettings();
                 var shiftData = ShiftDataManager.LoadShiftDataFile(_currentFilePath);
 
@@ -481,17 +481,13 @@ namespace V_Shift
                 }
 
                 var settings = GetCurrentSettings();
-                PrintDialog printDialog = new PrintDialog();
-                if (printDialog.ShowDialog() == true)
-                {
-                    var paperSize = GetPaperSizeInPixels(settings);
-                    _currentFlowDocument.PageHeight = paperSize.Height;
-                    _currentFlowDocument.PageWidth = paperSize.Width;
-                    _currentFlowDocument.PagePadding = new Thickness(settings.Margin switch { "狭い" => 25, "広い" => 75, _ => 50 });
-                    _currentFlowDocument.ColumnGap = 0;
-                    _currentFlowDocument.ColumnWidth = double.PositiveInfinity;
-                    PrintFlowDocument(_currentFlowDocument);
-                }
+                var paperSize = GetPaperSizeInPixels(settings);
+                _currentFlowDocument.PageHeight = paperSize.Height;
+                _currentFlowDocument.PageWidth = paperSize.Width;
+                _currentFlowDocument.PagePadding = new Thickness(settings.Margin switch { "狭い" => 25, "広い" => 75, _ => 50 });
+                _currentFlowDocument.ColumnGap = 0;
+                _currentFlowDocument.ColumnWidth = double.PositiveInfinity;
+                PrintFlowDocument(_currentFlowDocument);
 
             }
             catch (Exception ex)
@@ -655,8 +651,9 @@ namespace V_Shift
         private void PrintFlowDocument(FlowDocument doc)
         {
             var printDialog = new PrintDialog();
-            var printQueue = new LocalPrintServer().GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
-                .FirstOrDefault(q => q.FullName == PrinterComboBox.SelectedItem as string);
+            using var printServer = new LocalPrintServer();
+            using var printQueues = printServer.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections });
+            var printQueue = printQueues.FirstOrDefault(q => q.FullName == PrinterComboBox.SelectedItem as string);
             if (printQueue != null) printDialog.PrintQueue = printQueue;
             MessageBox.Show($"選択されたプリンタ: {PrinterComboBox.SelectedItem}", "確認");
 
@@ -1012,14 +1009,12 @@ namespace V_Shift
                                 {
                                     if (entryEnd < entryStart) entryEnd = entryEnd.Add(TimeSpan.FromDays(1));
 
-                                    bool withinRange =
-                                        (entryStart >= startTime && entryStart < endTime) ||
-                                        (entryEnd > startTime && entryEnd <= endTime) ||
-                                        (entryStart <= startTime && entryEnd >= endTime);
+                                    // 勤務時間帯と重なる部分だけを集計
+                                    var overlap = (entryEnd < endTime ? entryEnd : endTime) - (entryStart > startTime ? entryStart : startTime);
 
-                                    if (withinRange)
+                                    if (overlap > TimeSpan.Zero)
                                     {
-                                        totalHours += (entryEnd - entryStart).TotalHours;
+                                        totalHours += overlap.TotalHours;
                                     }
                                 }
                             }
@@ -1267,8 +1262,10 @@ namespace V_Shift
                         {
                             var entries = entriesByDate[date]
                                 .Where(e => e.User?.UserID == user.UserID &&
-                                    TimeSpan.Parse(e.StartTime) == timeSlot.StartTime &&
-                                    TimeSpan.Parse(e.EndTime) == timeSlot.EndTime)
+                                    TimeSpan.TryParse(e.StartTime, out var start) &&
+                                    TimeSpan.TryParse(e.EndTime, out var end) &&
+                                    start == timeSlot.StartTime &&
+                                    end == timeSlot.EndTime)
                                 .ToList();
 
                             entriesForTimeSlot[date] = entries;
@@ -2803,14 +2800,12 @@ namespace V_Shift
                                 {
                                     if (entryEnd < entryStart) entryEnd = entryEnd.Add(TimeSpan.FromDays(1));
 
-                                    bool withinRange =
-                                        (entryStart >= startTime && entryStart < endTime) ||
-                                        (entryEnd > startTime && entryEnd <= endTime) ||
-                                        (entryStart <= startTime && entryEnd >= endTime);
+                                    // 勤務時間帯と重なる部分だけを集計
+                                    var overlap = (entryEnd < endTime ? entryEnd : endTime) - (entryStart > startTime ? entryStart : startTime);
 
-                                    if (withinRange)
+                                    if (overlap > TimeSpan.Zero)
                                     {
-                                        var hoursInThisSetting = (entryEnd - entryStart).TotalHours;
+                                        var hoursInThisSetting = overlap.TotalHours;
                                         totalHours += hoursInThisSetting;
                                         totalHoursForStaff += hoursInThisSetting;
                                     }
@@ -2962,7 +2957,7 @@ namespace V_Shift
                         _mediaSize =PageMediaSizeName.ISOB4;
                         break;
                     case "B5":
-                        _mediaSize = PageMediaSizeName.ISOB5Extra;
+                        _mediaSize = PageMediaSizeName.JISB5;
                         break;
                     case "Legal":
                         _mediaSize = PageMediaSizeName.NorthAmericaLegal;

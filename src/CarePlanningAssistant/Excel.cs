@@ -34,7 +34,7 @@ namespace V_Shift
                 
                 // ファイル形式の確認強化
                 var extension = Path.GetExtension(filePath).ToLower();
-                if (extension != ".xlsx" && extension != ".xls")
+                if (extension != ".xlsx")
                 {
                     result.Errors.Add($"サポートされていないファイル形式です: {extension}");
                     return result;
@@ -590,10 +590,10 @@ namespace V_Shift
                         string userName = nameCell.GetString()?.Trim() ?? "";
                         if (string.IsNullOrEmpty(userName))
                         {
-                            // 時間情報だけがある行は直上の利用者名を使う
+                            // 時間情報だけがある行は直上の利用者名を使う（直上に利用者がなければ読み飛ばす）
                             string sTime = worksheet.Cell(row, startTimeIndex)?.GetString() ?? "";
                             string eTime = worksheet.Cell(row, endTimeIndex)?.GetString() ?? "";
-                            if (!string.IsNullOrEmpty(sTime) || !string.IsNullOrEmpty(eTime))
+                            if ((!string.IsNullOrEmpty(sTime) || !string.IsNullOrEmpty(eTime)) && currentUserName != null)
                             {
                                 userName = currentUserName;
                             }

@@ -106,7 +106,10 @@ namespace V_Shift
         private void TimeTextBox_LostFocus(object sender, RoutedEventArgs e)
         {
             var textBox = sender as TextBox;
-            if (TimeSpan.TryParse(textBox.Text, out TimeSpan time))
+            // コロンなしの入力は末尾2桁を分、2桁以下なら時として読む（例: 830 → 8:30, 8 → 8:00）
+            var text = textBox.Text.Contains(":") ? textBox.Text
+                : textBox.Text.Length > 2 ? textBox.Text.Insert(textBox.Text.Length - 2, ":") : textBox.Text + ":00";
+            if (TimeSpan.TryParse(text, out TimeSpan time))
             {
                 textBox.Text = time.ToString(@"hh\:mm");
             }
@@ -114,6 +117,8 @@ namespace V_Shift
             {
                 textBox.Text = "00:00"; // 無効な値の場合はリセット
             }
+            // 整えた値を設定にも反映する
+            textBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
         }
 
 

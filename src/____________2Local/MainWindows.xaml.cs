@@ -235,7 +235,9 @@ namespace V_Shift
                 catch (Exception saveEx)
                 {
                     System.Diagnostics.Debug.WriteLine($"データ保存エラー: {saveEx.Message}");
-                    // 保存エラーでもUIの更新は続行
+                    // 保存できなかったシフトは画面に残し、未保存として扱い、完了ではなくエラーを表示する
+                    _hasUnsavedChanges = true;
+                    throw;
                 }
                 
                 LodingProgressBar.Value = 95;

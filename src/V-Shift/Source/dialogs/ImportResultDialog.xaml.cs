@@ -339,11 +339,11 @@ namespace V_Shift
 
             var summary = new List<string>();
 
-            // エラーの種類ごとに集計
+            // エラーの種類ごとに集計（複数の語を含むエラーは先に当たった種類だけに数える）
             var fileErrors = Errors.Count(e => e.Contains("ファイル"));
-            var sheetErrors = Errors.Count(e => e.Contains("シート"));
-            var columnErrors = Errors.Count(e => e.Contains("列"));
-            var dataErrors = Errors.Count(e => e.Contains("データ"));
+            var sheetErrors = Errors.Count(e => !e.Contains("ファイル") && e.Contains("シート"));
+            var columnErrors = Errors.Count(e => !e.Contains("ファイル") && !e.Contains("シート") && e.Contains("列"));
+            var dataErrors = Errors.Count(e => !e.Contains("ファイル") && !e.Contains("シート") && !e.Contains("列") && e.Contains("データ"));
             var otherErrors = Errors.Count - fileErrors - sheetErrors - columnErrors - dataErrors;
 
             if (fileErrors > 0) summary.Add($"ファイルエラー: {fileErrors}件");
