@@ -35,8 +35,7 @@ namespace V_Shift
 
         public void Save()
         {
-            var users = new List<User>(_viewModel.Users);
-            UserManager.SaveUsers(users);
+            SaveUsers();
         }
 
         public UserRegistrationPage(ShellWindow shell)
@@ -172,9 +171,6 @@ namespace V_Shift
                     _editingUser.Memo = memo;
                     _editingUser.Color = userColor;
 
-                    // UserIDを新しく生成（Guidスタイルで一意に）
-                    _editingUser.UserID = Guid.NewGuid();
-
                     //もとの位置に置いとく
                     if (index >= 0)
                     {
@@ -283,6 +279,7 @@ namespace V_Shift
             _selectedColorBrush = new SolidColorBrush(Colors.LightBlue);
             ColorPickerButton.Background = _selectedColorBrush;
             TimeSlotPickerControl.SetTimeSlots(Enumerable.Empty<TimeSlot>());
+            _isDisplayNameEdited = false;
             _isEditingMode = false;
             _editingUser = null;
             AddOrUpdateButton.Content = "追加"; // ボタンのテキストをリセット
@@ -304,9 +301,9 @@ namespace V_Shift
                 FullNameTextBox.Text = "姓名をスペース区切りで入力";
                 FullNameTextBox.Foreground = Brushes.Gray;
             }
-            else
+            else if (!_isDisplayNameEdited && !_isEditingMode)
             {
-                // 姓名入力後に表示名を自動生成（フォーカスが外れた時のみ）
+                // 姓名入力後に表示名を自動生成（フォーカスが外れた時のみ、手動編集・編集中は残す）
                 DisplayNameTextBox.Text = GenerateDisplayName(FullNameTextBox.Text.Trim());
             }
         }

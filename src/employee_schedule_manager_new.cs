@@ -14,6 +14,9 @@ namespace V_Shift
         private static readonly string ScheduleDataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "V-Shift");
         private static readonly string ScheduleDataFilePath = Path.Combine(ScheduleDataDirectory, "EmployeeSchedules.json");
 
+        // 読み込めなかったファイルを、次の保存で上書きする前に別名で残すためのフラグ
+        private static bool _loadFailed = false;
+
         /// <summary>
         /// 職員予定を保存
         /// </summary>
@@ -27,11 +30,15 @@ namespace V_Shift
                 }
 
                 string json = JsonConvert.SerializeObject(schedules, Formatting.Indented);
+                if (_loadFailed && File.Exists(ScheduleDataFilePath))
+                    File.Copy(ScheduleDataFilePath, ScheduleDataFilePath + ".bak", true);
                 File.WriteAllText(ScheduleDataFilePath, json);
+                _loadFailed = false;
             }
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine($"職員予定保存エラー: {ex.Message}");
+                System.Windows.MessageBox.Show("職員予定の保存に失敗しました: " + ex.Message);
             }
         }
 
@@ -55,6 +62,7 @@ namespace V_Shift
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine($"職員予定読み込みエラー: {ex.Message}");
+                _loadFailed = true;
                 return new Dictionary<string, List<EmployeeSchedulePage.EmployeeSchedule>>();
             }
         }

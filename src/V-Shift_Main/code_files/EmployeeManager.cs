@@ -26,6 +26,9 @@ namespace V_Shift
             SlidingExpiration = TimeSpan.FromMinutes(30)
         };
 
+        // 読み込めなかったファイルを、次の保存で上書きする前に別名で残すためのフラグ
+        private static bool _loadFailed = false;
+
         static EmployeeManager()
         {
             // 監視対象のフォルダが無いと監視を開始できないため先に作成
@@ -49,9 +52,9 @@ namespace V_Shift
             if (!Directory.Exists(EmployeeDataDirectory))
                 Directory.CreateDirectory(EmployeeDataDirectory);
 
-            // キャッシュがあれば返す
-            if (_cache.Contains(CacheKey))
-                return _cache.Get(CacheKey) as List<Employee>;
+            // キャッシュがあれば返す（確認と取得の間に監視スレッドが消しても null を返さないよう一度で取得）
+            if (_cache.Get(CacheKey) is List<Employee> cached)
+                return cached;
 
             try
             {
@@ -87,6 +90,7 @@ namespace V_Shift
             catch (Exception ex)
             {
                 Console.WriteLine($"職員情報の読み込みに失敗しました: {ex}");
+                _loadFailed = true;
                 return new List<Employee> { Employee.CreateInternalOther() };
             }
         }
@@ -105,7 +109,10 @@ namespace V_Shift
                     ReferenceLoopHandling = ReferenceLoopHandling.Ignore
                 };
                 string json = JsonConvert.SerializeObject(employees, settings);
+                if (_loadFailed && File.Exists(EmployeeDataFilePath))
+                    File.Copy(EmployeeDataFilePath, EmployeeDataFilePath + ".bak", true);
                 File.WriteAllText(EmployeeDataFilePath, json);
+                _loadFailed = false;
 
                 // 保存時にキャッシュを更新
                 _cache.Set(CacheKey, employees, _cachePolicy);

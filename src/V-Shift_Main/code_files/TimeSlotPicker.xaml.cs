@@ -308,9 +308,9 @@ namespace V_Shift
             // エラーメッセージをクリア
             ErrorMessage = "";
 
-            // 入力値の検証
-            if (TimeSpan.TryParse(StartTimeTextBox.Text, out TimeSpan startTime) &&
-                TimeSpan.TryParse(EndTimeTextBox.Text, out TimeSpan endTime))
+            // 入力値の検証（「:」の無い数字だけは日数として読まれるため hh:mm 形式に限る）
+            if (StartTimeTextBox.Text.Contains(":") && TimeSpan.TryParse(StartTimeTextBox.Text, out TimeSpan startTime) &&
+                EndTimeTextBox.Text.Contains(":") && TimeSpan.TryParse(EndTimeTextBox.Text, out TimeSpan endTime))
             {
                 // 終了時間が開始時間より後になっているかチェック
                 if (endTime <= startTime)

@@ -25,6 +25,9 @@ namespace V_Shift
             SlidingExpiration = TimeSpan.FromMinutes(30)
         };
 
+        // 読み込めなかったファイルを、次の保存で上書きする前に別名で残すためのフラグ
+        private static bool _loadFailed = false;
+
         private static readonly JsonSerializerSettings _jsonSettings = new JsonSerializerSettings
         {
             TypeNameHandling = TypeNameHandling.Auto,
@@ -55,9 +58,9 @@ namespace V_Shift
             if (!Directory.Exists(UserDataDirectory))
                 Directory.CreateDirectory(UserDataDirectory);
 
-            // キャッシュがあれば返す
-            if (_cache.Contains(CacheKey))
-                return _cache.Get(CacheKey) as List<User>;
+            // キャッシュがあれば返す（確認と取得の間に監視スレッドが消しても null を返さないよう一度で取得）
+            if (_cache.Get(CacheKey) is List<User> cached)
+                return cached;
 
             try
             {
@@ -71,6 +74,7 @@ namespace V_Shift
             catch (Exception ex)
             {
                 Console.WriteLine($"利用者情報の読み込みに失敗しました: {ex}");
+                _loadFailed = true;
                 return new List<User>();
             }
         }
@@ -83,7 +87,10 @@ namespace V_Shift
                     Directory.CreateDirectory(UserDataDirectory);
 
                 string json = JsonConvert.SerializeObject(users, _jsonSettings);
+                if (_loadFailed && File.Exists(UserDataFilePath))
+                    File.Copy(UserDataFilePath, UserDataFilePath + ".bak", true);
                 File.WriteAllText(UserDataFilePath, json);
+                _loadFailed = false;
 
                 // 保存時にキャッシュを更新
                 _cache.Set(CacheKey, users, _cachePolicy);

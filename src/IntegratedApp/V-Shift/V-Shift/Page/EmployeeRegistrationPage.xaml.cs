@@ -26,7 +26,7 @@ namespace V_Shift
         private Employee _editingEmployee; // 編集中の従業員
 
         public void Save()
-            => EmployeeManager.SaveEmployees(new List<Employee>(_viewModel.Employees));
+            => SaveEmployees();
 
 
         // デフォルトの色リスト
@@ -182,7 +182,6 @@ namespace V_Shift
                     _editingEmployee.Position = position;
                     _editingEmployee.ID = id;
                     _editingEmployee.Color = color;
-                    _editingEmployee.StaffID = Guid.NewGuid();
 
                     // 手動で通知を飛ばす
                     _editingEmployee.OnPropertyChanged(nameof(Employee.FullName));
@@ -320,6 +319,7 @@ namespace V_Shift
             IdTextBox.Text = "";
             _selectedColorBrush = new SolidColorBrush(System.Windows.Media.Colors.LightBlue);
             ColorPickerButton.Background = _selectedColorBrush;
+            _isDisplayNameEdited = false;
 
             // 編集モード解除
             _isEditingMode = false;
@@ -344,9 +344,9 @@ namespace V_Shift
                 FullNameTextBox.Text = "姓名をスペース区切りで入力";
                 FullNameTextBox.Foreground = System.Windows.Media.Brushes.Gray;
             }
-            else
+            else if (!_isDisplayNameEdited && !_isEditingMode)
             {
-                // フォーカスを外したときに表示名を自動生成
+                // フォーカスを外したときに表示名を自動生成（手動編集・編集中は残す）
                 DisplayNameTextBox.Text = GenerateDisplayName(FullNameTextBox.Text.Trim());
             }
         }
@@ -570,7 +570,8 @@ namespace V_Shift
         // ListBoxItemのドラッグ開始イベントハンドラー
         private void ListBoxItem_MouseMove(object sender, MouseEventArgs e)
         {
-            if (!_viewModel.IsReorderMode || e.LeftButton != MouseButtonState.Pressed) return;
+            // メニューボタンを押していない（ドラッグ対象・開始位置がない）場合は何もしない
+            if (!_viewModel.IsReorderMode || e.LeftButton != MouseButtonState.Pressed || _draggedEmployee == null) return;
 
             var currentPoint = e.GetPosition(null);
             if (!_isDraggingRow &&
@@ -599,7 +600,7 @@ namespace V_Shift
                     if (draggedIndex >= 0 && targetIndex >= 0 && draggedIndex != targetIndex)
                     {
                         _viewModel.MoveEmployee(draggedIndex, targetIndex);
-                        _viewModel.Save(); // ドラッグ操作後に保存を実行
+                        SaveEmployees(); // ドラッグ操作後に保存を実行
                     }
                 }
             }
@@ -722,7 +723,7 @@ namespace V_Shift
             foreach (var item in EmployeeListBox.Items)
             {
                 var container = EmployeeListBox.ItemContainerGenerator.ContainerFromItem(item) as ListBoxItem;
-                var grid = FindVisualChild<Grid>(container);
+                var grid = container != null ? FindVisualChild<Grid>(container) : null;
                 Debug.WriteLine($"Item: {item}, Grid: {grid != null}, Container: {container != null}");
             }
 
