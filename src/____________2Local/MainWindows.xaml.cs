@@ -37,10 +37,8 @@ namespace V_Shift
                 {
                     foreach (var appointment in row.Appointments)
                     {
-                        // 検索対象のプロパティを取得（利用者モードでも予定は担当職員で照合し、件数の集計と揃える）
-                        string compareValue = _isStaffMode
-                            ? appointment.Staff?.DisplayName
-                            : appointment.Staff?.DisplayName;
+                        // 検索対象のプロパティを取得（どちらのモードでも予定は担当職員で照合し、件数の集計と揃える）
+                        string compareValue = appointment.Staff?.DisplayName;
 
                         // 文字列比較（StringComparison.OrdinalIgnoreCase で大文字小文字を無視して比較）
                         if (string.Equals(compareValue, searchText, StringComparison.OrdinalIgnoreCase))
