@@ -1,821 +1,647 @@
-using MaterialDesignThemes.Wpf.Converters;
+using V_Shift;
+using ClosedXML.Excel;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
+using System.Data;
+using System.Diagnostics;
+using System.Diagnostics.Eventing.Reader;
 using System.Linq;
-using System.Runtime.Caching;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using MessageBox = System.Windows.MessageBox;
-using Size = System.Windows.Size;
+using static System.Net.Mime.MediaTypeNames;
+using static V_Shift.MainPage;
+using System.Collections.ObjectModel;
+using System.Runtime.Caching;
 
 namespace V_Shift
 {
+    /// <summary>
+    /// MainPage.xaml の相互作用ロジック
+    /// </summary>
     public partial class MainPage : Page
     {
-        private void InitiateAppointmentDrag(UIElement hitElement, Point clickPoint)
+
+        private bool _isDragging;
+        private Point _dragStartPoint;
+        private Canvas _timeLineCanvas;
+        private Rectangle _previewRect;
+        private TimelineRow _previewRow;
+        private double _previewStartX;
+        private double _previewStartY;
+        private DateTime _lastClickTime;
+        private Point _lastClickPosition;
+        private Point _dragRowStartPoint;
+        public ShiftDataFile _currentDataFile { get; set; } = new ShiftDataFile();
+        private string _currentFilePath;
+        private string _currentFileName;
+        internal DateTime _selectedDate;
+        private const double BaseHourWidth = 55; // 1時間あたりの基本幅（100%表示時）
+        private ShellWindow _shell;
+        ObservableCollection<TimelineRow> _timelineRows = new ObservableCollection<TimelineRow>();
+        Dictionary<Guid, Canvas> _rowCanvases = new Dictionary<Guid, Canvas>();
+        Dictionary<Guid, Line> _nameAreaLines = new Dictionary<Guid, Line>();
+        Dictionary<Guid, Line> _calendarAreaLines = new Dictionary<Guid, Line>();
+        private bool isHorizontalSyncing = false;
+        private bool isVerticalSynchronizing = false;
+        private bool _isExistingAppointmentClicked = false;
+        private bool _isAppointmentDragging = false;
+        private CalendarAppointment _draggedAppointment = null;
+        private Rectangle _draggedRect = null;
+        private double _dragOffsetX = 0;
+        private double _dragOffsetY = 0;
+        private TimelineRow _originalRow = null;
+        private TimelineRow _currentDragRow = null;
+        private int _draggedAppointmentZIndex = 0;
+        private int _draggedAppointmentLevel = 0;
+        // ドラッグの閾値（ピクセル）
+        public int DoubleClickMilliseconds { get; set; } = 500; // ダブルクリックの最大間隔（ミリ秒）
+        public double DoubleClickDistanceThreshold { get; set; } = 10; // ダブルクリックの最大移動距離（ピクセル）
+        public double DragThreshold { get; set; } = 5;  // ドラッグと判定する最小移動距離
+        private int _timeUnit = 1;  // デフォルトは1分単位
+        private bool _isReorderMode = false; // 順番変更モードかどうかのフラグ
+        private TimelineRow _draggedRow = null; // ドラッグ中の行
+        private int _draggedRowOriginalIndex = -1; // ドラッグ中の行の元のインデックス
+        private bool _isAutoSaveMode = true; // デフォルトは自動保存モード
+        private bool _hasUnsavedChanges = false; // 未保存の変更があるかどうか
+        private bool _timetoggle = false;
+        private UserStaffMapping _mapping = new UserStaffMapping();
+        private bool _isProcessing = false;
+        private bool _isStaffMode = false;
+        private bool _isMonthMode = false;
+        private ZoomLevel _currentZoomLevel = ZoomLevel.Default;
+        private Dictionary<Guid, UIElement> _appointmentElements = new Dictionary<Guid, UIElement>();
+        private System.Windows.Rect _currentViewport = System.Windows.Rect.Empty;
+        private bool _isZoomSliderSyncing = false;
+
+        private (int timeUnit, double hourWidth) GetZoomSettings(ZoomLevel level)
         {
-            Guid? appointmentId = null;
-            if (hitElement is Rectangle rect && rect.Tag is Guid appId)
+            switch (level)
             {
-                appointmentId = appId;
-                _draggedRect = rect;
-
-                _draggedAppointmentZIndex = Panel.GetZIndex(_draggedRect);
-                _draggedAppointmentLevel = _draggedAppointmentZIndex;
-            }
-            else if (hitElement is TextBlock textBlock && textBlock.Tag is Guid textBlockAppId)
-            {
-                appointmentId = textBlockAppId;
-                Canvas parentCanvas = VisualTreeHelper.GetParent(textBlock) as Canvas;
-                if (parentCanvas != null)
-                {
-                    _draggedRect = parentCanvas.Children.OfType<Rectangle>()
-                        .FirstOrDefault(r => r.Tag != null && (Guid)r.Tag == appointmentId);
-                    
-                    // Store the original Z-index
-                    if (_draggedRect != null)
-                    {
-                        _draggedAppointmentZIndex = Panel.GetZIndex(_draggedRect);
-                        _draggedAppointmentLevel = _draggedAppointmentZIndex;
-                    }
-                }
-            }
-
-            if (appointmentId.HasValue && _draggedRect != null)
-            {
-                _draggedAppointment = FindAppointment(appointmentId);
-                if (_draggedAppointment != null)
-                {
-                    double rectLeft = Canvas.GetLeft(_draggedRect);
-                    double rectTop = Canvas.GetTop(_draggedRect);
-
-                    double yOffset = _draggedAppointment.OverlapLevel * 50;
-
-                    _originalRow = FindRowContainingAppointment(_draggedAppointment);
-                    _currentDragRow = _originalRow;
-
-                    _dragOffsetX = clickPoint.X - rectLeft;
-                    _dragOffsetY = clickPoint.Y - (rectTop - yOffset);
-
-                    _draggedRect.Opacity = 0.7;
-                    _draggedRect.StrokeThickness = 2;
-                    _draggedRect.Stroke = Brushes.DarkBlue;
-
-
-                    Panel.SetZIndex(_draggedRect, 9999);
-                    if (_draggedRect.Parent is Canvas canvas)
-                    {
-                        var textBlockInCanvas = canvas.Children.OfType<TextBlock>()
-                              .FirstOrDefault(t => t.Tag != null && (Guid)t.Tag == appointmentId);
-                        if (textBlockInCanvas != null)
-                        {
-                            Panel.SetZIndex(textBlockInCanvas, 9999);
-                        }
-                    }
-
-
-                    _isAppointmentDragging = true;
-                    _isDragging = false;
-
-                }
+                case ZoomLevel.Default:
+                    return (_timeUnit, BaseHourWidth);  // タイムラインの基本設定を維持
+                case ZoomLevel.HalfHour:
+                    return (_timeUnit, BaseHourWidth * 2);  // タイムラインの基本設定を維持してx2
+                case ZoomLevel.QuarterHour:
+                    return (_timeUnit, BaseHourWidth * 4);  // タイムラインの基本設定を維持してx4
+                default:
+                    return (_timeUnit, BaseHourWidth);
             }
         }
-
-        private TimelineRow FindRowContainingAppointment(CalendarAppointment appointment)
+        private DateTime RoundTimeToUnit(DateTime time, int timeUnit)
         {
-            return _timelineRows.FirstOrDefault(r => r.Appointments.Contains(appointment));
+            int minutes = time.Minute;
+            int roundedMinutes = (minutes / timeUnit) * timeUnit;
+            return new DateTime(time.Year, time.Month, time.Day, time.Hour, roundedMinutes, 0);
         }
-
-        private UIElement GetElementAtPoint(Point point)
+        private bool _isVirtualizationEnabled = true;
+        private double _virtualizationThreshold = 50; // 行数がこの値以上で仮想化を有効化
+        public MainPage(ShellWindow shell, ShiftData loadedData = null,
+               DateTime? selectedDate = null, string filePath = null, string fileName = null,
+               bool isAutoSaveMode = true)
         {
-            Point relativePoint = new Point(point.X, point.Y);
-
-            // Use HitTest to find elements at this point
-            HitTestResult hitResult = VisualTreeHelper.HitTest(CalendarGrid, relativePoint);
-            if (hitResult != null)
+            InitializeComponent();
+            _shell = shell;
+            // 自動保存モードを設定
+            _isAutoSaveMode = isAutoSaveMode;
+            // 基本プロパティの初期化
+            _selectedDate = selectedDate ?? DateTime.Today;
+            _currentFilePath = string.IsNullOrWhiteSpace(filePath) ? (loadedData?.FilePath ?? string.Empty) : filePath;
+            _currentFileName = string.IsNullOrWhiteSpace(fileName) ? (loadedData?.FileName ?? "無題") : fileName;
+            InitializeCalendar();
+            // Ctrl+S ショートカットキーを追加
+            this.InputBindings.Add(new KeyBinding(
+                new RelayCommand(SaveData),
+                Key.S,
+                ModifierKeys.Control
+            ));
+            // コントロールの初期化が完了した後に幅を設定するためにLoadedイベントを使用
+            this.Loaded += (s, e) =>
             {
-                // Start with the actual hit element
-                UIElement element = hitResult.VisualHit as UIElement;
+                TimeGrid.Width = CalculateTotalTimeLineWidth();
+                TimeScrollViewer.ScrollToHorizontalOffset(0);
+                CalendarScrollViewer.ScrollToHorizontalOffset(0);
+       
+                LoadUsersToRows();
 
-                // Walk up the visual tree until we find a Rectangle, Canvas, or reach the root
-                while (element != null &&
-                       !(element is Rectangle) &&
-                       !(element is TextBlock) &&
-                       !(element is Canvas canvas && canvas.Tag != null) &&
-                       !(element is ScrollViewer sv && sv.Name == "CalendarScrollViewer"))
-                {
-                    DependencyObject parent = VisualTreeHelper.GetParent(element);
-                    element = parent as UIElement;
-                }
-
-                return element;
-            }
-
-            return null;
-        }
-        private void InitializePreviewImproved(Point relativePosition, double absoluteY)
-        {
-            _previewRect = new Rectangle
-            {
-                Fill = new SolidColorBrush(Color.FromArgb(150, 100, 181, 246)),
-                RadiusX = 5,
-                RadiusY = 5,
-                Opacity = 0.7,
-                Height = 45
+                EnsureDataFileInitialization();
             };
-
-            _previewStartX = relativePosition.X;
-            _previewStartY = relativePosition.Y;
-
-            _previewRow = DetermineRowAtPosition(absoluteY);
-
-            if (_previewRow != null && _rowCanvases.TryGetValue(_previewRow.Id, out Canvas canvas))
+            InitializeTimeGrid();
+            SetupScrollSync();
+            InitializeTimeLines();
+            ScrollSync();
+            // データの読み込み処理
+            if (loadedData != null)
             {
-                // Calculate which time slot we're in (each slot is 50px high)
-                double relativeY = absoluteY - GetRowTopPosition(_previewRow);
-                int timeSlot = (int)Math.Floor(relativeY / 50);
-                // Ensure the timeSlot is valid
-                timeSlot = Math.Max(0, timeSlot);
+                _currentFilePath = loadedData.FilePath;
+                var dataFile = ShiftDataManager.LoadShiftDataFile(_currentFilePath);
+                _currentDataFile = dataFile;
 
-                // Vertical position with 5px offset
-                double yPos = timeSlot * 50 + 5;
-
-                yPos = Math.Min(yPos, _previewRow.RowHeight - 45 - 5);
-
-                canvas.Children.Add(_previewRect);
-                Canvas.SetTop(_previewRect, yPos);
-                Panel.SetZIndex(_previewRect, 99999);
-
-                UpdatePreviewRect(_previewStartX);
-            }
-        }
-
-        private TimelineRow DetermineRowAtPosition(double absoluteY)
-        {
-            double yOffset = 0;
-
-            foreach (var row in _timelineRows.Where(r => r.IsVisible))
-            {
-                double rowHeight = row.RowHeight - 1;
-
-                if (absoluteY >= yOffset && absoluteY < yOffset + rowHeight)
+                if (dataFile != null)
                 {
-                    return row;
-                }
-
-                yOffset += rowHeight;
-            }
-
-            // Default to last row if we're beyond all rows
-            return _timelineRows.LastOrDefault(r => r.IsVisible);
-        }
-
-        private void UpdatePreviewRect(double currentX)
-        {
-            if (_previewRect == null || _previewRow == null) return;
-
-            double left = Math.Min(_previewStartX, currentX);
-            double width = Math.Abs(currentX - _previewStartX);
-
-            Canvas.SetLeft(_previewRect, left);
-            Panel.SetZIndex(_previewRect, 99999);
-
-            if (_previewRect.Parent is Canvas canvas)
-            {
-                canvas.Children.Remove(_previewRect);
-                canvas.Children.Add(_previewRect);
-            }
-
-            _previewRect.Width = width;
-        }
-
-        private double GetRowTopPosition(TimelineRow row)
-        {
-            double position = 0;
-
-            foreach (var r in _timelineRows.Where(r => r.IsVisible))
-            {
-                if (r.Id == row.Id)
-                {
-                    break;
-                }
-                position += r.RowHeight - 1;
-            }
-
-            return position;
-        }
-
-        private void CalendarGrid_MouseMove(object sender, MouseEventArgs e)
-        {
-            if (_isAppointmentDragging && _draggedAppointment != null && _draggedRect != null)
-            {
-                Point currentPoint = e.GetPosition(CalendarGrid);
-
-                // Calculate horizontal position - use the full calculated total width
-                double newLeft = currentPoint.X - _dragOffsetX;
-                newLeft = Math.Max(0, newLeft);
-
-                // Get the accurate total width in pixels (all 24 hours) from our improved method
-                double totalCalendarWidthPx = CalculateTotalCalendarWidth();
-                double rightLimit = totalCalendarWidthPx - _draggedRect.Width;
-
-                // Apply the right limit based on accurate width calculation
-                newLeft = Math.Min(newLeft, rightLimit);
-
-                // Calculate vertical position - remember this is within a single row
-                double cursorY = currentPoint.Y;
-
-                TimelineRow destinationRow = DetermineRowAtPosition(cursorY);
-
-                // Check if we've changed rows
-                if (destinationRow != null && destinationRow != _currentDragRow)
-                {
-                    MoveAppointmentToNewRow(destinationRow, newLeft, cursorY);
-                }
-                else if (_currentDragRow != null)
-                {
-                    UpdateDraggedPosition(newLeft, cursorY);
+                    LoadRowsFromDataFile(dataFile);
+                    LoadDataForSelectedDate();
                 }
             }
-            else if (_isDragging && _previewRect != null && _previewRow != null)
+            else if (!string.IsNullOrEmpty(filePath))
             {
-                Point currentPoint = e.GetPosition(CalendarGrid);
-                double currentX = currentPoint.X;
+                _currentFilePath = filePath;
+                var dataFile = ShiftDataManager.LoadShiftDataFile(_currentFilePath);
+                _currentDataFile = dataFile;
 
-                UpdatePreviewRect(currentX);
-            }
-        }
-
-        private void MoveAppointmentToNewRow(TimelineRow newRow, double newLeft, double cursorY)
-        {
-            if (_draggedRect == null || _draggedAppointment == null) return;
-
-            Canvas oldCanvas = _draggedRect.Parent as Canvas;
-            if (oldCanvas == null) return;
-
-            // Calculate the vertical position in the new row
-            double newRowTopPos = GetRowTopPosition(newRow);
-            double relativeY = cursorY - newRowTopPos;
-
-            double yOffset = relativeY - (_draggedRect.Height / 2);
-
-            // Ensure it stays within the new row's boundaries
-            yOffset = Math.Max(5, yOffset);
-            yOffset = Math.Min(newRow.RowHeight - _draggedRect.Height - 5, yOffset);
-
-            // Set temporary position during drag
-            Canvas.SetLeft(_draggedRect, newLeft);
-            Canvas.SetTop(_draggedRect, yOffset);
-            Panel.SetZIndex(_draggedRect, 9999);
-
-            var textBlocks = oldCanvas.Children.OfType<TextBlock>()
-            .Where(t => t.Tag != null && (Guid)t.Tag == (Guid)_draggedRect.Tag)
-            .ToList();
-
-            Canvas newCanvas;
-            if (!_rowCanvases.TryGetValue(newRow.Id, out newCanvas)) return;
-
-            oldCanvas.Children.Remove(_draggedRect);
-
-            foreach (var textBlock in textBlocks)
-            {
-                oldCanvas.Children.Remove(textBlock);
-            }
-
-            newCanvas.Children.Add(_draggedRect);
-
-            Canvas.SetLeft(_draggedRect, newLeft);
-            Canvas.SetTop(_draggedRect, yOffset);
-            Panel.SetZIndex(_draggedRect, 9999);
-
-
-            foreach (var textBlock in textBlocks)
-            {
-                newCanvas.Children.Add(textBlock);
-
-                double textTopPosition = yOffset + 1;
-                if(_timetoggle)
+                if (dataFile != null)
                 {
-                    if (textBlock.Text.Contains("～"))
-                    {
-                        textTopPosition = yOffset + 17;
-                    }
-                }
-
-
-                Canvas.SetLeft(textBlock, newLeft + 2);
-                Canvas.SetTop(textBlock, textTopPosition);
-                Panel.SetZIndex(textBlock, 9999);
-            }
-
-            _currentDragRow = newRow;
-        }
-
-        private void UpdateDraggedPosition(double newLeft, double cursorY)
-        {
-            if (_draggedRect == null || _draggedAppointment == null) return;
-
-            // Ensure the width of the appointment stays consistent
-            var (interval, pixelsPerHour) = GetZoomSettings(_currentZoomLevel);
-            double pixelsPerMinute = pixelsPerHour / 60.0;
-            double appointmentWidth = (pixelsPerMinute * _timeUnit);
-
-            double calendarWidthPx = 24 * pixelsPerHour;
-            // Ensure the width doesn't change
-            _draggedRect.Width = Math.Max(appointmentWidth, Math.Min(_draggedRect.Width, calendarWidthPx - newLeft));
-
-            // Ensure the appointment stays within the 24-hour timeline
-            newLeft = Math.Max(0, Math.Min(newLeft, calendarWidthPx - appointmentWidth));
-
-            // Calculate vertical position within the current row
-            double currentRowTopPos = GetRowTopPosition(_currentDragRow);
-            double relativeY = cursorY - currentRowTopPos;
-
-            double yOffset = relativeY - (_draggedRect.Height / 2);
-            yOffset = Math.Max(5, yOffset);
-            yOffset = Math.Min(_currentDragRow.RowHeight - _draggedRect.Height - 5, yOffset);
-
-            Canvas.SetLeft(_draggedRect, newLeft);
-            Canvas.SetTop(_draggedRect, yOffset);
-            Panel.SetZIndex(_draggedRect, 9999);
-
-            if (_draggedRect.Parent is Canvas canvas)
-            {
-                var textBlock = canvas.Children.OfType<TextBlock>()
-                    .FirstOrDefault(t => t.Tag != null && (Guid)t.Tag == (Guid)_draggedRect.Tag);
-
-                if (textBlock != null)
-                {
-                    Canvas.SetLeft(textBlock, newLeft + 2);
-                    Canvas.SetTop(textBlock, yOffset + 1);
-                    Panel.SetZIndex(textBlock, 9999);
-                }
-
-                if (_timetoggle)
-                {
-                    var textBlockF = canvas.Children.OfType<TextBlock>()
-                    .FirstOrDefault(t => t.Tag != null && (Guid)t.Tag == (Guid)_draggedRect.Tag && t.Text.Contains("～"));
-
-                    if (textBlockF != null)
-                    {
-                        Canvas.SetLeft(textBlockF, newLeft + 2);
-                        Canvas.SetTop(textBlockF, yOffset + 17);
-                        Panel.SetZIndex(textBlockF, 9999);
-                    }
+                    LoadRowsFromDataFile(dataFile);
+                    LoadDataForSelectedDate();
                 }
             }
+            else
+            {
+                _currentDataFile = new ShiftDataFile();
+                LoadDataForSelectedDate();
+            }
+            // マウスホイールイベントのハンドラを追加
+            CalendarGrid.PreviewMouseWheel += CalendarGrid_PreviewMouseWheel;
+            // MainPageのUnloadedイベントにハンドラを追加
+            this.Unloaded += MainPage_Unloaded;
+            // TabControlのSelectionChangedイベントハンドラを追加
+            var mainTabControl = FindName("MainTabControl") as System.Windows.Controls.TabControl;
+            if (mainTabControl != null)
+            {
+                mainTabControl.SelectionChanged += TabControl_SelectionChanged;
+            }
+            _mapping.Initialize();
+            this.Title = $"シフト管理 - {_selectedDate:yyyy年MM月dd日}";
+            _isZoomSliderSyncing = true;
+
+            if (ZoomSlider != null)
+            {
+                switch (_currentZoomLevel)
+                {
+                    case ZoomLevel.Default:
+                        ZoomSlider.Value = 0; // 1時間
+                        break;
+                    case ZoomLevel.HalfHour:
+                        ZoomSlider.Value = 1; // 30分
+                        break;
+                    case ZoomLevel.QuarterHour:
+                        ZoomSlider.Value = 2; // 15分
+                        break;
+                }
+            }
+            _isZoomSliderSyncing = false;
         }
 
-        private void CalendarGrid_MouseUp(object sender, MouseButtonEventArgs e)
+
+        // スクロールの同期
+        private void ScrollSync()
         {
-            if (_isAppointmentDragging && _draggedAppointment != null)
+            TimeScrollViewer.ScrollChanged += TimeScrollViewer_ScrollChanged;
+            CalendarScrollViewer.ScrollChanged += CalendarScrollViewer_HorizontalScrollChanged;
+            NameScrollViewer.ScrollChanged += NameScrollViewer_ScrollChanged;
+            CalendarScrollViewer.ScrollChanged += CalendarScrollViewer_VerticalScrollChanged;
+
+        }
+
+
+        private void Window_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            // Shiftキーの状態を確認
+            if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
             {
-                FinishAppointmentDrag(e.GetPosition(CalendarGrid));
+                // Shiftキーが押されている場合、横スクロールとして処理
+                double scrollDelta = e.Delta > 0 ? -50 : 50; // スクロール量は調整可能
+
+                // 横スクロール位置を適用（2つのScrollViewerを同期）
+                double newOffset = Math.Max(0, Math.Min(
+                    TimeScrollViewer.HorizontalOffset + scrollDelta,
+                    TimeScrollViewer.ScrollableWidth));
+
+                TimeScrollViewer.ScrollToHorizontalOffset(newOffset);
+                CalendarScrollViewer.ScrollToHorizontalOffset(newOffset);
+
+                // オリジナルのイベント処理をキャンセル
                 e.Handled = true;
             }
-            else if (_isDragging)
+            // Shiftキーが押されていない場合は通常の処理を継続
+        }
+
+
+        private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            TabControl tabControl = e.Source as TabControl;
+            if (tabControl != null)
             {
-                _isDragging = false;
-
-                Point endPoint = e.GetPosition(CalendarGrid);
-                double currentX = endPoint.X;
-                double currentY = endPoint.Y;
-
-                double distance = (new Point(currentX, currentY) - _dragStartPoint).Length;
-
-                if (distance < DragThreshold)
+                TabItem selectedTab = tabControl.SelectedItem as TabItem;
+                if (selectedTab != null)
                 {
-                    ClearPreview();
-                    return;
-                }
+                    string tabHeader = selectedTab.Header.ToString();
 
-                if ((_isExistingAppointmentClicked || _previewRow != null) && _previewRect != null && _previewRect.Width > 5)
-                {
-                    CreateNewAppointment(new Point(currentX, currentY));
-                }
+                    if (tabHeader == "ファイル")
+                    {
+                        SaveData(); // 現在のシフトデータをファイルに保存
 
-                ClearPreview();
+                        // ファイル一覧ページへ遷移
+                        _shell.NavigateTo(new StartupPage(_shell));
+                    }
+                    else if (tabHeader == "出力")
+                    {
+                        SaveData(); // 現在のシフトデータをファイルに保存
+                                    // 出力ページへ遷移
+                        _shell.NavigateTo(new OutputPage(_shell, new ShiftData
+                        {
+                            FilePath = _currentFilePath,
+                            FileName = _currentFileName,
+                            Date = _selectedDate,
+                            Entries = _timelineRows.SelectMany(row => row.Appointments)
+                                .Select(app => new ShiftEntry
+                                {
+                                    RowId = app.RowId,
+                                    StaffRowId = app.StaffRowId,
+                                    User = app.User,
+                                    Staff = app.Staff,
+                                    Day = app.Day,
+                                    StartTime = app.StartTime.ToString("HH:mm"),
+                                    EndTime = app.EndTime.ToString("HH:mm"),
+                                    ActualUserColor = app.ActualUserColor.ToString(),
+                                    ActualStaffColor = app.ActualStaffColor.ToString(),
+                                    Notes = app.Notes
+                                }).ToList()
+                        }, _selectedDate, _currentFilePath, _currentFileName));
+                    }
+                }
             }
         }
 
-        private void FinishAppointmentDrag(Point finalPosition)
+        // TimeScrollViewerの水平スクロールをCalendarScrollViewerに同期
+        private void TimeScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
-            _isAppointmentDragging = false;
-
-            if (_draggedRect != null && _draggedAppointment != null)
+            if (!isHorizontalSyncing && e.HorizontalChange != 0)
             {
-                var (interval, pixelsPerHour) = GetZoomSettings(_currentZoomLevel);
-                double pixelsPerMinute = pixelsPerHour / 60.0;
+                isHorizontalSyncing = true;
+                CalendarScrollViewer.ScrollToHorizontalOffset(e.HorizontalOffset);
+                isHorizontalSyncing = false;
+            }
+        }
 
-                double finalX = Canvas.GetLeft(_draggedRect);
+        // CalendarScrollViewerの水平スクロールイベントハンドラ
+        private void CalendarScrollViewer_HorizontalScrollChanged(object sender, ScrollChangedEventArgs e)
+        {
+            if (!isHorizontalSyncing && e.HorizontalChange != 0)
+            {
+                isHorizontalSyncing = true;
+                TimeScrollViewer.ScrollToHorizontalOffset(e.HorizontalOffset);
+                isHorizontalSyncing = false;
 
+                UpdateVirtualization();
+            }
+        }
+        // NameScrollViewerの垂直スクロールをCalendarScrollViewerに同期
+        private void NameScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
+        {
+            if (!isVerticalSynchronizing && e.VerticalChange != 0)
+            {
+                isVerticalSynchronizing = true;
+                CalendarScrollViewer.ScrollToVerticalOffset(e.VerticalOffset);
+                isVerticalSynchronizing = false;
+            }
+        }
 
-                DateTime newStartTime = _draggedAppointment.StartTime;
-                DateTime newEndTime = _draggedAppointment.EndTime;
+        // CalendarScrollViewerの垂直スクロールイベントハンドラ
+        private void CalendarScrollViewer_VerticalScrollChanged(object sender, ScrollChangedEventArgs e)
+        {
+            if (isVerticalSynchronizing) return;
 
-                TimeSpan duration = newEndTime - newStartTime;
-
-                double totalMinutes = finalX / pixelsPerMinute;
-
-                int hour = (int)(totalMinutes / 60);
-
-                int minute = (int)(totalMinutes % 60);
-
-                minute = (minute / _timeUnit) * _timeUnit;
-
-                DateTime newTime = DateTime.Today.AddHours(hour).AddMinutes(minute);
-                if (_draggedRect.Parent is Canvas canvas)
+            isVerticalSynchronizing = true;
+            try
+            {
+                // 全ビューで仮想化を維持
+                if (_isMonthMode)
                 {
-                    var textBlockInCanvas = canvas.Children.OfType<TextBlock>()
-                          .FirstOrDefault(t => t.Tag != null && (Guid)t.Tag == (Guid)_draggedRect.Tag);
-                    if (textBlockInCanvas != null)
-                    {
-                        Panel.SetZIndex(textBlockInCanvas, _draggedAppointmentZIndex);
-                    }
-                }
-
-
-                DateTime maxTime = DateTime.Today.AddDays(1).AddMinutes(-1);
-                DateTime adjustedEndTime = newTime + duration;
-
-                if (adjustedEndTime > maxTime)
-                {
-                    adjustedEndTime = maxTime;
-                    newTime = adjustedEndTime - duration;
-
-                    if (newTime < DateTime.Today)
-                    {
-                        newTime = DateTime.Today;
-                        adjustedEndTime = newTime + duration;
-                    }
-                }
-
-                if (_currentDragRow != null && _currentDragRow != _originalRow)
-                {
-                    _originalRow.Appointments.Remove(_draggedAppointment);
-
-                    _draggedAppointment.StartTime = newTime;
-                    _draggedAppointment.EndTime = adjustedEndTime;
-
-                    if (_isStaffMode)
-                    {
-                        _draggedAppointment.Staff = _currentDragRow.StaffInfo;
-                        _draggedAppointment.StaffRowId = _draggedAppointment.Staff?.StaffID ?? Guid.Empty;
-                    }
-                    else
-                    {
-                        _draggedAppointment.User = _currentDragRow.User;
-                        _draggedAppointment.RowId = _draggedAppointment.User?.UserID ?? Guid.Empty;
-                    }
-
-                    // 新しい行での重複チェック (職員モードでない場合のみ)
-                    if (!_isStaffMode && _draggedAppointment.Staff != null)
-                    {
-                        if (CheckForDoubleBooking(_draggedAppointment, _currentDragRow, out string doubleBookingDetails))
-                        {
-                            MessageBoxResult result = MessageBox.Show(
-                                $"選択した職員は既に次の時間帯にシフトが入っています:\n\n{doubleBookingDetails}\n\nこのまま移動しますか？",
-                                "シフトの重複警告",
-                                MessageBoxButton.YesNo,
-                                MessageBoxImage.Warning);
-
-                            if (result != MessageBoxResult.Yes)
-                            {
-                                // 移動をキャンセルし、元の位置に戻す
-                                _draggedAppointment.StartTime = newStartTime;
-                                _draggedAppointment.EndTime = newEndTime;
-                                _draggedAppointment.User = _originalRow.User;
-                                _draggedAppointment.RowId = _draggedAppointment.User?.UserID ?? Guid.Empty;
-                                _originalRow.Appointments.Add(_draggedAppointment);
-                                ResetAppointmentToOriginalPosition();
-
-                                // ドラッグ状態をリセット
-                                _draggedAppointment = null;
-                                _draggedRect = null;
-                                _originalRow = null;
-                                _currentDragRow = null;
-                                return;
-                            }
-                            // Yesの場合はそのまま続行して重複を許可
-                        }
-                    }
-
-                    _currentDragRow.Appointments.Add(_draggedAppointment);
+                    UpdateVirtualization();
                 }
                 else
                 {
-                    // 「元の場所に戻す」処理の部分 - 職員モードでない場合のみ重複チェック
-                    if (!_isStaffMode && _draggedAppointment.Staff != null)
+                    // 日間表示でもパフォーマンスが問題になる場合は仮想化を有効化
+                    if (_timelineRows.Count >= _virtualizationThreshold)
                     {
-                        // このシフトを一時的に配列から削除してから重複チェック
-                        _originalRow.Appointments.Remove(_draggedAppointment);
-
-                        // 新しい重複チェック用のシフトオブジェクト作成（レスポンスに影響しないよう一時オブジェクト）
-                        var testAppointment = new CalendarAppointment
-                        {
-                            StartTime = newTime,
-                            EndTime = adjustedEndTime,
-                            Staff = _draggedAppointment.Staff,
-                            Day = _draggedAppointment.Day,
-                            Id = Guid.NewGuid() // チェック用の一時ID
-                        };
-
-                        // 重複チェック
-                        if (CheckForDoubleBooking(testAppointment, _originalRow, out string doubleBookingDetails))
-                        {
-                            MessageBoxResult result = MessageBox.Show(
-                                $"選択した職員は既に次の時間帯にシフトが入っています:\n\n{doubleBookingDetails}\n\nこのまま変更しますか？",
-                                "シフトの重複警告",
-                                MessageBoxButton.YesNo,
-                                MessageBoxImage.Warning);
-
-                            if (result != MessageBoxResult.Yes)
-                            {
-                                // 変更をキャンセルし、元の状態に戻す
-                                _originalRow.Appointments.Add(_draggedAppointment);
-                                _draggedAppointment.StartTime = newStartTime; // 変更前の時間
-                                _draggedAppointment.EndTime = newEndTime; // 変更前の時間
-
-                                // 表示を更新して元に戻す
-                                UpdateAllAppointments();
-
-                                // ドラッグ状態をリセット
-                                _draggedAppointment = null;
-                                _draggedRect = null;
-                                _originalRow = null;
-                                _currentDragRow = null;
-                                return;
-                            }
-                            // Yesの場合はそのまま処理を続行
-                        }
-
-                        // 重複がない場合は元の配列に戻す
-                        _originalRow.Appointments.Add(_draggedAppointment);
+                        UpdateVirtualization();
                     }
-
-                    _draggedAppointment.StartTime = newTime;
-                    _draggedAppointment.EndTime = adjustedEndTime;
                 }
 
-                UpdateAllAppointments();
+                // スクロール同期
+                NameScrollViewer.ScrollToVerticalOffset(e.VerticalOffset);
+                TimeScrollViewer.ScrollToVerticalOffset(e.VerticalOffset);
             }
-
-            _draggedAppointment = null;
-            _draggedRect = null;
-            _originalRow = null;
-            _currentDragRow = null;
-            _draggedAppointmentZIndex = 0;
-            _draggedAppointmentLevel = 0;
-
-            OnDataChanged();
-        }
-
-        private void CalendarArea_MouseLeave(object sender, MouseEventArgs e)
-        {
-            if (_isAppointmentDragging)
+            catch (Exception ex)
             {
-                if (_draggedRect != null && _draggedAppointment != null && _originalRow != null)
-                {
-                    ResetAppointmentToOriginalPosition();
-                }
-
-                _isAppointmentDragging = false;
-                _draggedAppointment = null;
-                _draggedRect = null;
-                _originalRow = null;
-                _currentDragRow = null;
+                Debug.WriteLine($"Scroll error: {ex.Message}");
+                _isVirtualizationEnabled = false;
             }
-
-            if (_isDragging)
+            finally
             {
-                _isDragging = false;
-
-                if (_previewRect != null)
-                {
-                    if (_previewRect.Parent is Canvas canvas && canvas.Children.Contains(_previewRect))
-                    {
-                        canvas.Children.Remove(_previewRect);
-                    }
-                    _previewRect = null;
-                    _previewRow = null;
-                }
+                isVerticalSynchronizing = false;
             }
         }
-
-        private void ResetAppointmentToOriginalPosition()
+        private void InitializeTimeGrid()
         {
-            foreach (var row in _timelineRows)
+            // 既存の列定義をクリア
+            CalendarGrid.ColumnDefinitions.Clear();
+            TimeGrid.ColumnDefinitions.Clear();
+
+            // 最初の列を追加
+            TimeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(BaseHourWidth) });
+
+            // 現在のズーム設定からタイムユニットと時間幅を取得
+            var (baseTimeUnit, hourWidth) = GetZoomSettings(_currentZoomLevel);
+
+            // 分割数の計算 - タイムユニットに基づいて分割
+            int displayTimeUnit = GetDisplayTimeUnit(_currentZoomLevel);
+            int divisions = 60 / displayTimeUnit; // 15分単位なら4、1時間単位なら1になる
+            int totalHours = 24 * divisions; // 15分単位なら24時間を4分割
+
+            // 時間ラベル（TextBlock）のみを削除
+            TimeGrid.Children.OfType<TextBlock>().ToList().ForEach(label => TimeGrid.Children.Remove(label));
+
+            for (int i = 0; i < totalHours; i++)
             {
-                if (_rowCanvases.TryGetValue(row.Id, out Canvas canvas))
+                // 各列の幅を計算（ズームレベルに応じて）
+                double phwidth = hourWidth / divisions;
+                CalendarGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(phwidth) });
+                TimeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(phwidth) });
+
+                // 時間とラベル表示の設定
+                int hour = i / divisions;
+                int minute = (i % divisions) * displayTimeUnit;
+
+                // ズームレベルに応じた表示制御
+                var (shouldDisplay, labelText, verticalAlignment, fontWeight) = GetTimeLabelDisplayInfo(_currentZoomLevel, hour, minute);
+
+                // ラベル表示の判定
+                if (!shouldDisplay) continue; // 表示しない時間はスキップ
+
+                // ラベルの作成
+                TextBlock timeLabel = new TextBlock
                 {
-                    var appointmentsToRemove = canvas.Children.OfType<FrameworkElement>()
-                        .Where(e => (e is Rectangle && e.Tag != null) || e is TextBlock)
-                        .ToList();
-
-                    // Remove all current appointment elements
-                    foreach (var element in appointmentsToRemove)
-                    {
-                        canvas.Children.Remove(element);
-                    }
-
-                    // Re-render all appointments
-                    foreach (var appointment in row.Appointments)
-                    {
-                        RenderAppointment(row, appointment);
-                    }
-                }
-            }
-        }
-
-        private void HandleExistingAppointmentClick(UIElement hitElement)
-        {
-            if (hitElement == null) return;
-
-            Guid? appointmentId = null;
-
-            if (hitElement is Rectangle rect && rect.Tag is Guid)
-            {
-                appointmentId = (Guid)rect.Tag;
-            }
-            else if (hitElement is TextBlock textBlock && textBlock.Tag is Guid)
-            {
-                appointmentId = (Guid)textBlock.Tag;
-            }
-
-            if (appointmentId.HasValue)
-            {
-                CalendarAppointment appointment = FindAppointment(appointmentId);
-
-                if (appointment != null)
-                {
-                    Rectangle appointmentRect = null;
-
-                    if (hitElement is Rectangle rectangle)
-                    {
-                        appointmentRect = rectangle;
-                    }
-                    else
-                    {
-                        Canvas canvas = VisualTreeHelper.GetParent(hitElement) as Canvas;
-                        if (canvas != null)
-                        {
-                            appointmentRect = canvas.Children.OfType<Rectangle>()
-                                .FirstOrDefault(r => r.Tag != null && (Guid)r.Tag == appointmentId);
-                        }
-                    }
-
-                    if (appointmentRect != null)
-                    {
-                        // Use the visual feedback method
-                        EditAppointmentWithVisualFeedback(appointment, appointmentRect);
-                    }
-                    else
-                    {
-                        // Fallback if we can't find the rectangle
-                        EditAppointment(appointment);
-                    }
-                }
-            }
-        }
-        private void CreateNewAppointment(Point absolutePosition)
-        {
-            if (_previewRow == null || _previewRect == null) return;
-
-
-            double startX = Math.Min(_previewStartX, absolutePosition.X);
-            double endX = Math.Max(_previewStartX, absolutePosition.X);
-
-            var (interval, pixelsPerHour) = GetZoomSettings(_currentZoomLevel);
-            int rulerInterval = interval;
-
-            double pixelsPerMinute = pixelsPerHour / 60.0;
-            double startMinutes = startX / pixelsPerMinute;
-            double endMinutes = endX / pixelsPerMinute;
-
-            int startHour = (int)(startMinutes / 60);
-            int startMinute = (int)(startMinutes % 60);
-
-            int endHour = (int)(endMinutes / 60);
-            int endMinute = (int)(endMinutes % 60);
-
-            startMinute = (startMinute / rulerInterval) * rulerInterval;
-            endMinute = (endMinute / rulerInterval) * rulerInterval;
-
-            startHour = Math.Max(0, Math.Min(23, startHour));
-            endHour = Math.Max(0, Math.Min(23, endHour));
-
-            EditAppointmentDialog dialog = new EditAppointmentDialog(
-                $"{startHour:00}:{startMinute:00}",
-                $"{endHour:00}:{endMinute:00}",
-                _isStaffMode ? _previewRow.StaffInfo?.DisplayName : _previewRow.User?.DisplayName,
-                "",
-                "LightGreen",
-                "LightGreen",
-                false,
-                _timeUnit,
-                _previewRow.User,
-                _previewRow.StaffInfo,
-                _isStaffMode, // StaffModeのフラグを渡す
-                0,
-                _selectedDate);
-
-            if (_previewRow.User?.TimeSlots != null && _previewRow.User.TimeSlots.Count > 0)
-            {
-                dialog.TimeSlotComboBox.SelectedIndex = 0;
-            }
-
-            if (dialog.ShowDialog() == true)
-            {
-                CalendarAppointment newAppointment = new CalendarAppointment
-                {
-                    StartTime = ParseTime(dialog.StartTime),
-                    EndTime = ParseTime(dialog.EndTime),
-                    Notes = dialog.Notes,
-                    User = dialog.SelectedUser,
-                    Staff = dialog.SelectedStaff,
-                    Day = _selectedDate
+                    Text = labelText,
+                    VerticalAlignment = verticalAlignment,
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    Margin = new Thickness(-140, 5, 0, 0),
+                    FontWeight = fontWeight,
+                    SnapsToDevicePixels = true,
+                    UseLayoutRounding = true
                 };
 
-                if (_isStaffMode)
+                // グリッドに配置
+                Grid.SetColumn(timeLabel, i + 1);
+                TimeGrid.Children.Add(timeLabel);
+            }
+
+            // 全体の幅を再計算して更新
+            double totalWidth = hourWidth * 24;
+            TimeGrid.Width = totalWidth;
+            CalendarGrid.Width = totalWidth;
+
+            // レイアウト更新を確実に行う
+            TimeScrollViewer.UpdateLayout();
+            CalendarScrollViewer.UpdateLayout();
+
+            // タイムラインの再初期化
+            InitializeTimeLines();
+        }
+
+        // ヘルパーメソッド：ズームレベルに応じたタイム単位を取得（表示用）
+        private int GetDisplayTimeUnit(ZoomLevel zoomLevel)
+        {
+            switch (zoomLevel)
+            {
+                case ZoomLevel.Default:
+                    return 60; // 1時間単位
+                case ZoomLevel.HalfHour:
+                    return 30; // 30分単位
+                case ZoomLevel.QuarterHour:
+                    return 15; // 15分単位
+                default:
+                    return 60;
+            }
+        }
+
+        // ヘルパーメソッド：ズームレベルに応じたラベル表示情報を取得
+        private (bool shouldDisplay, string labelText, VerticalAlignment alignment, System.Windows.FontWeight fontWeight)
+            GetTimeLabelDisplayInfo(ZoomLevel zoomLevel, int hour, int minute)
+        {
+            switch (zoomLevel)
+            {
+                case ZoomLevel.Default:
+                    // 1時間単位表示：1時間ごとにラベル表示
+                    return (minute == 0, $"{hour}:00", VerticalAlignment.Center, FontWeights.Normal);
+
+                case ZoomLevel.HalfHour:
+                    // 30分単位表示：全てのラベルを表示（0分は大きく、30分は小さく）
+                    if (minute == 0)
+                        return (true, $"{hour}:00", VerticalAlignment.Center, FontWeights.Bold);
+                    else
+                        return (true, minute == 30 ? "30" : $"{minute:D2}", VerticalAlignment.Bottom, FontWeights.Light);
+
+                case ZoomLevel.QuarterHour:
+                    // 15分単位表示：時間ごとに大きく表示、その他は小さく
+                    if (minute == 0)
+                        return (true, $"{hour}:00", VerticalAlignment.Center, FontWeights.Bold);
+                    else
+                        return (minute % 15 == 0, $"{minute:D2}", VerticalAlignment.Bottom, FontWeights.Light);
+
+                default:
+                    return (false, null, VerticalAlignment.Center, FontWeights.Normal);
+            }
+        }
+
+        private void RedrawTimeLines()
+        {
+            if (_timeLineCanvas == null) return;
+            _timeLineCanvas.Children.Clear();
+
+            // 常に滑らかに表示するためのアプローチ
+            double height = 0;
+
+            // 最優先: 現在のビューの高さを取得
+            if (CalendarGrid.ActualHeight > 0)
+            {
+                // CalendarGridの高さがある場合（これが最も確実）
+                height = CalendarGrid.ActualHeight;
+            }
+            else if (CalendarScrollViewer.ViewportHeight > 0)
+            {
+                // スクロールビューポートから取得
+                height = CalendarScrollViewer.ViewportHeight;
+            }
+            else if (CalendarScrollViewer.ActualHeight > 0)
+            {
+                // スクロールビューアの実際の高さ
+                height = CalendarScrollViewer.ActualHeight;
+            }
+            else if (_timelineRows.Count > 0)
+            {
+                // 表示行数から必要な高さを計算
+
+                if (_isMonthMode)
                 {
-                    newAppointment.Staff = _previewRow.StaffInfo;
-                    newAppointment.User = dialog.SelectedUser;
-                    newAppointment.ActualUserColor = (Color)ColorConverter.ConvertFromString(dialog.SelectedColor);
-                    newAppointment.ActualStaffColor = newAppointment.Staff?.Color ?? Colors.LightBlue;
+                    // 月間表示の場合: 行の総数からおおよその高さを計算
+                    height = _timelineRows.Sum(row => row.RowHeight + 1);
                 }
                 else
                 {
-                    newAppointment.User = _previewRow.User;
-                    newAppointment.Staff = dialog.SelectedStaff;
-                    newAppointment.ActualStaffColor = (Color)ColorConverter.ConvertFromString(dialog.SelectedColor);
-                    newAppointment.ActualUserColor = newAppointment.User?.Color ?? Colors.LightBlue;
+                    // 日間表示の場合: 直接計算可能
+                    height = _timelineRows.Sum(row => row.RowHeight);
+                }
+            }
+            else
+            {
+                // デフォルト値
+                height = 600;
+            }
+
+            // 現在のズームレベルに応じた設定を取得
+            var (currentTimeUnit, hourWidth) = GetZoomSettings(_currentZoomLevel);
+
+            // 各時間単位での列幅を計算
+            int divisions = 60 / currentTimeUnit;
+            double columnWidth = hourWidth / divisions;
+
+            // 全時間単位分の線を描画（すべて薄い線）
+            for (int i = 0; i < 24 * divisions; i++)
+            {
+                int hour = i / divisions;
+                int min = (i % divisions) * currentTimeUnit;
+
+                // デフォルトの色（描画しない場合は透明）
+                Brush lineBrush = Brushes.Transparent;
+
+                // ズームレベルに応じて描画するかどうかを決定
+                switch (_currentZoomLevel)
+                {
+                    case ZoomLevel.Default: // 1時間単位では0分のみ表示
+                        if (min == 0)
+                            lineBrush = Brushes.LightGray;
+                        break;
+
+                    case ZoomLevel.HalfHour: // 30分単位では0分と30分を表示
+                        if (min % 30 == 0)
+                            lineBrush = min == 0 ?
+                                new SolidColorBrush(System.Windows.Media.Color.FromArgb(200, 191, 191, 191)) :
+                                new SolidColorBrush(System.Windows.Media.Color.FromArgb(180, 211, 211, 211)); // より薄く表示
+                        break;
+
+                    case ZoomLevel.QuarterHour: // 15分単位では15分ごとに表示
+                        if (min % 15 == 0)
+                            lineBrush = min == 0 ?
+                                new SolidColorBrush(System.Windows.Media.Color.FromArgb(250, 191, 191, 191)) :
+                                (min % 30 == 0 ? // 30分ごとは少し濃く表示
+                                    new SolidColorBrush(System.Windows.Media.Color.FromArgb(180, 211, 211, 211)) :
+                                    new SolidColorBrush(System.Windows.Media.Color.FromArgb(120, 211, 211, 211))); // 最も薄く表示
+                        break;
                 }
 
-                newAppointment.RowId = newAppointment.User?.UserID ?? Guid.Empty;
-                newAppointment.StaffRowId = newAppointment.Staff?.StaffID ?? Guid.Empty;
-
-                if (!_isStaffMode && newAppointment.Staff != null)
+                // 線を描画（Brushes.Transparentでない場合のみ）
+                if (lineBrush != Brushes.Transparent)
                 {
-                    if (CheckForDoubleBooking(newAppointment, _previewRow, out string doubleBookingDetails))
+                    Line line = new Line
                     {
-                        MessageBoxResult result = MessageBox.Show(
-                            $"選択した職員は既に次の時間帯にシフトが入っています:\n\n{doubleBookingDetails}\n\nこのまま追加しますか？",
-                            "シフトの重複警告",
-                            MessageBoxButton.YesNo,
-                            MessageBoxImage.Warning);
+                        X1 = i * columnWidth,
+                        X2 = i * columnWidth,
+                        Y1 = 0,
+                        Y2 = height,
+                        Stroke = lineBrush,
+                        StrokeThickness = 1,
+                        SnapsToDevicePixels = true,
+                        UseLayoutRounding = true
+                    };
 
-                        // Yesを選択した場合のみ続行
-                        if (result != MessageBoxResult.Yes)
-                        {
-                            // キャンセルの場合は処理を中止
-                            return;
-                        }
-                        // Yesの場合はそのまま続行
+                    Panel.SetZIndex(_timeLineCanvas, -1); // キャンバス自体を背景に設定
+                    _timeLineCanvas.Children.Add(line);
+                }
+            }
+        }
+
+        private void InitializeTimeLines()
+        {
+            // 既存のキャンバスを削除
+            if (_timeLineCanvas != null && CalendarGrid.Children.Contains(_timeLineCanvas))
+            {
+                CalendarGrid.Children.Remove(_timeLineCanvas);
+            }
+
+            _timeLineCanvas = new Canvas
+            {
+                Background = Brushes.Transparent,
+                IsHitTestVisible = false // マウスイベントを受け取らないように設定
+            };
+
+            Panel.SetZIndex(_timeLineCanvas, 0);// zーインデックスを背景に
+            Grid.SetRowSpan(_timeLineCanvas, int.MaxValue);
+            Grid.SetColumnSpan(_timeLineCanvas, int.MaxValue);
+            CalendarGrid.Children.Add(_timeLineCanvas);
+
+            // キャンバス作成後にタイムラインを描画
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, new Action(() =>
+            {
+                RedrawTimeLines();
+            }));
+        }
+
+        private void SetupScrollSync()
+        {
+            // 水平方向のスクロール同期
+            TimeScrollViewer.ScrollChanged += (s, e) => {
+                if (!isHorizontalSyncing && e.HorizontalChange != 0)
+                {
+                    isHorizontalSyncing = true;
+                    CalendarScrollViewer.ScrollToHorizontalOffset(e.HorizontalOffset);
+                    isHorizontalSyncing = false;
+                }
+            };
+
+            // CalendarScrollViewerのスクロールハンドラー
+            CalendarScrollViewer.ScrollChanged += (s, e) => {
+                if (!isVerticalSynchronizing)
+                {
+                    // 垂直スクロールの同期
+                    if (e.VerticalChange != 0)
+                    {
+                        isVerticalSynchronizing = true;
+                        NameScrollViewer.ScrollToVerticalOffset(e.VerticalOffset);
+                        isVerticalSynchronizing = false;
+                    }
+
+                    // 水平スクロールの同期（TimeScrollViewerとの同期）
+                    if (e.HorizontalChange != 0 && !isHorizontalSyncing)
+                    {
+                        isHorizontalSyncing = true;
+                        TimeScrollViewer.ScrollToHorizontalOffset(e.HorizontalOffset);
+                        isHorizontalSyncing = false;
                     }
                 }
+            };
 
-                _previewRow.Appointments.Add(newAppointment);
-                RenderAppointment(_previewRow, newAppointment);
-            }
-
-            OnDataChanged();
-        }
-
-        private void ClearPreview()
-        {
-            if (_previewRow != null && _rowCanvases.TryGetValue(_previewRow.Id, out Canvas canvas))
-            {
-                canvas.Children.Remove(_previewRect);
-            }
-
-            _previewRect = null;
-            _previewRow = null;
-
-            _isExistingAppointmentClicked = false;
-        }
-
-
-        private CalendarAppointment FindAppointment(Guid? id)
-        {
-            if (!id.HasValue) return null;
-
-            return _timelineRows.SelectMany(r => r.Appointments)
-                .FirstOrDefault(a => a.Id == id.Value);
-        }
-
-        public DateTime ParseTime(string time)
-        {
-            string[] parts = time.Split(':');
-
-            DateTime today = DateTime.Today.AddHours(int.Parse(parts[0]));
-            return today.AddMinutes(int.Parse(parts[1]));
+            // NameScrollViewerのスクロールハンドラー
+            NameScrollViewer.ScrollChanged += (s, e) => {
+                if (!isVerticalSynchronizing && e.VerticalChange != 0)
+                {
+                    isVerticalSynchronizing = true;
+                    CalendarScrollViewer.ScrollToVerticalOffset(e.VerticalOffset);
+                    isVerticalSynchronizing = false;
+                }
+            };
         }
     }
+
 }
