@@ -22,7 +22,7 @@ namespace V_Shift
         public ICommand SelectRecentCommand { get; }
         public ICommand SelectFavoriteCommand { get; }
 
-        public ICommand BrowseFolderCommand { get; }
+        public ICommand BrowseFileCommand { get; }
 
         public string EmptyMessage => ShowFavoritesOnly ? "お気に入りはありません" : "最近使ったファイルはありません";
 
@@ -84,10 +84,10 @@ namespace V_Shift
 
             SelectRecentCommand = new RelayCommand(() => ShowFavoritesOnly = false);
             SelectFavoriteCommand = new RelayCommand(() => ShowFavoritesOnly = true);
-            BrowseFolderCommand = new RelayCommand(OpenFolder);
+            BrowseFileCommand = new RelayCommand(BrowseAndOpenFile);
         }
 
-        private void OpenFolder()
+        private void BrowseAndOpenFile()
         {
             var dialog = new Microsoft.Win32.OpenFileDialog
             {
