@@ -428,8 +428,8 @@ namespace V_Shift
                         var data = ShiftDataManager.LoadShiftData(path);
                         if (data != null)
                         {
-                            string Name = System.IO.Path.GetFileName(path);
-                            _shell.NavigateTo(new MainPage(_shell, data, DateTime.Today, path, Name, isAutoSaveMode: true));
+                            string fileName = System.IO.Path.GetFileName(path);
+                            _shell.NavigateTo(new MainPage(_shell, data, DateTime.Today, path, fileName, isAutoSaveMode: true));
                         }
                     });
                     break;
