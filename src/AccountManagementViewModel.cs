@@ -584,7 +584,7 @@ namespace V_Shift
         private void OnDataChanged(string fileType, string data)
         {
             // UIスレッドでログを追加
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 // アップロード完了通知の場合は特別な処理
                 if (fileType.EndsWith("_uploaded"))
@@ -599,7 +599,7 @@ namespace V_Shift
                     // ローカルファイルも更新
                     UpdateLocalData(fileType, data);
                 }
-            }));
+            });
         }
 
         private void UpdateLocalData(string fileType, string data)
