@@ -569,7 +569,7 @@ namespace V_Shift
         {
             try
             {
-                // 新しい設定システムから読み込み
+                // LoginSettings から読み込み
                 var settings = LoginSettings.Load();
                 if (settings.EnableAutoLogin && !string.IsNullOrEmpty(settings.SavedEmail))
                 {
@@ -587,7 +587,7 @@ namespace V_Shift
         {
             try
             {
-                // 新しい設定システムに保存
+                // LoginSettings に保存
                 var settings = LoginSettings.Load();
                 System.Diagnostics.Debug.WriteLine($"[SaveLoginInfo] EnableAutoLoginプロパティ: {EnableAutoLogin}");
                 System.Diagnostics.Debug.WriteLine($"[SaveLoginInfo] AuthStateManager.Instance.CurrentUser: {(AuthStateManager.Instance.CurrentUser == null ? "null" : "not null")}");
@@ -690,10 +690,10 @@ namespace V_Shift
                             {
                                 _lockoutTimer.Stop();
                                 LockoutRemainingSeconds = 0;
-                                var s2 = LoginSettings.Load();
-                                s2.FailedLoginCount = 0;
-                                s2.LockoutStartTime = null;
-                                s2.Save();
+                                var unlockedSettings = LoginSettings.Load();
+                                unlockedSettings.FailedLoginCount = 0;
+                                unlockedSettings.LockoutStartTime = null;
+                                unlockedSettings.Save();
                                 HideError();
                                 OnPropertyChanged(nameof(IsLoginEnabled));
                                 (LoginCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
