@@ -3,7 +3,7 @@ using System;
 namespace V_Shift
 {
     /// <summary>
-    /// お知らせモデル（YAML: announcements.yaml の各要素に対応）
+    /// お知らせモデル（JSON: Announce{version}.json の内容に対応）
     /// </summary>
     public class AnnounceModel
     {
