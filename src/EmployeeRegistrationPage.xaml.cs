@@ -104,15 +104,15 @@ namespace V_Shift
         private void SaveEmployees()
         {
             var list = EmployeeManager.LoadEmployees();
-            var _default = list.FirstOrDefault(e => e.StaffID == Employee.InternalOtherStaffId);
+            var internalEmployee = list.FirstOrDefault(e => e.StaffID == Employee.InternalOtherStaffId);
 
             // 削除ボタンのより隠した項目（IsRemoved）はファイルから引き継ぐ（画面上の人とは重複させない）
             List<Employee> employees = _viewModel.Employees.ToList();
             foreach (var removed in list.Where(x => x.IsRemoved))
                 if (!employees.Any(x => x.StaffID == removed.StaffID)) employees.Add(removed);
-            // 退避中 「その他 スペシャル君」 オブジェクトを複製
-            if (_default != null && !employees.Any(e => e.StaffID == Employee.InternalOtherStaffId))
-                employees.Insert(0, _default);
+            // ファイルにある内部用の「その他」が一覧に無ければ先頭に戻す
+            if (internalEmployee != null && !employees.Any(e => e.StaffID == Employee.InternalOtherStaffId))
+                employees.Insert(0, internalEmployee);
 
             EmployeeManager.SaveEmployees(employees);
         }
