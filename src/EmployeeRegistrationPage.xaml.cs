@@ -62,8 +62,8 @@ namespace V_Shift
 
             LoadEmployees();
 
-            // 色選択コンボボックスの初期化
-            InitializeColorComboBox();
+            // 色リストの初期化
+            InitializeDefaultColors();
 
             // プレースホルダーの初期化
             FullNameTextBox.Text = "姓名をスペース区切りで入力";
@@ -121,9 +121,9 @@ namespace V_Shift
 
 
         /// <summary>
-        /// 色選択コンボボックスの初期化
+        /// 色リストの初期化
         /// </summary>
-        private void InitializeColorComboBox()
+        private void InitializeDefaultColors()
         {
             // デフォルトの色を初期化
             _defaultColors = EmployeeColorManager.LoadColors();

@@ -56,7 +56,7 @@ namespace V_Shift
             ColorPickerButton.Background = _selectedColorBrush; // ボタンの背景を初期化
 
             LoadUsers(); // リストを初期化した後にデータを読み込む
-            InitializeColorComboBox();
+            InitializeDefaultColors();
 
             // FullNameTextBoxの初期設定
             FullNameTextBox.Text = "姓名をスペース区切りで入力";
@@ -120,7 +120,7 @@ namespace V_Shift
             UserManager.SaveUsers(usersToSave);
         }
 
-        private void InitializeColorComboBox()
+        private void InitializeDefaultColors()
         {
             _defaultColors = UserColorManager.LoadColors();
 
