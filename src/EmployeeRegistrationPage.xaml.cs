@@ -22,7 +22,7 @@ namespace V_Shift
         private Employee _draggedEmployee;
         private bool _isDraggingRow = false;
 
-        private bool _isEditingMode = false; // 編集モードの追加
+        private bool _isEditingMode = false; // 編集モード中か
         private Employee _editingEmployee; // 編集中の従業員
 
         public void Save()
@@ -83,7 +83,7 @@ namespace V_Shift
             var list = EmployeeManager.LoadEmployees();
             _viewModel.Employees.Clear();
             foreach (var emp in list)
-                // ★ システム用 “そのほか” と退避中データを除外
+                // システム用 “そのほか” と退避中データを除外
                 if (emp.StaffID != Employee.InternalOtherStaffId && !emp.IsRemoved)
                     _viewModel.Employees.Add(emp);
 
@@ -275,7 +275,7 @@ namespace V_Shift
 
 
 
-        // 改善された表示名生成メソッド
+        // 氏名から表示名を生成
         private string GenerateDisplayName(string fullName)
         {
             // スペースで分割（全角スペースと半角スペースの両方に対応）
@@ -608,7 +608,7 @@ namespace V_Shift
 
 
 
-        // 歯車ボタンのイベントハンドラーを追加
+        // 歯車ボタンのイベントハンドラー
         private void MenuButton_Click(object sender, RoutedEventArgs e)
         {
             if (sender is Button button && button.Tag is Employee employee && !employee.IsSortMode)

@@ -277,7 +277,7 @@ namespace V_Shift
                         string newText = text.Remove(deleteIndex, deleteLength);
                         textBox.Text = newText;
 
-                        // ★ キャレット位置を clamp (0～newText.Length)
+                        // キャレット位置を clamp (0～newText.Length)
                         int newCaret = deleteIndex;
                         if (newCaret < 0) newCaret = 0;
                         if (newCaret > newText.Length) newCaret = newText.Length;
@@ -286,7 +286,7 @@ namespace V_Shift
                         // 処理完了
                         e.Handled = true;
 
-                        // ★ バリデーションを強制的に走らせる
+                        // バリデーションを強制的に走らせる
                         var fakeEvent = new TextChangedEventArgs(
                             TextBoxBase.TextChangedEvent,
                             UndoAction.None
