@@ -76,7 +76,7 @@ namespace V_Shift
             DataContext = this;
 
             // ItemsControlにデータソースを直接アタッチ
-            TimeSlotsListBox.ItemsSource = TimeSlots;
+            TimeSlotsItemsControl.ItemsSource = TimeSlots;
 
             // コレクション変更時に件数を更新
             TimeSlots.CollectionChanged += (sender, e) =>
