@@ -22,7 +22,7 @@ namespace V_Shift
         private Employee _draggedEmployee;
         private bool _isDraggingRow = false;
 
-        private bool _isEditingMode = false; // 編集モードの追加
+        private bool _isEditingMode = false; // 編集モード中か
         private Employee _editingEmployee; // 編集中の従業員
 
         public void Save()
@@ -62,8 +62,8 @@ namespace V_Shift
 
             LoadEmployees();
 
-            // 色選択コンボボックスの初期化
-            InitializeColorComboBox();
+            // 色リストの初期化
+            InitializeDefaultColors();
 
             // プレースホルダーの初期化
             FullNameTextBox.Text = "姓名をスペース区切りで入力";
@@ -83,7 +83,7 @@ namespace V_Shift
             var list = EmployeeManager.LoadEmployees();
             _viewModel.Employees.Clear();
             foreach (var emp in list)
-                // ★ システム用 “そのほか” と退避中データを除外
+                // システム用 “そのほか” と退避中データを除外
                 if (emp.StaffID != Employee.InternalOtherStaffId && !emp.IsRemoved)
                     _viewModel.Employees.Add(emp);
 
@@ -104,15 +104,15 @@ namespace V_Shift
         private void SaveEmployees()
         {
             var list = EmployeeManager.LoadEmployees();
-            var _default = list.FirstOrDefault(e => e.StaffID == Employee.InternalOtherStaffId);
+            var internalEmployee = list.FirstOrDefault(e => e.StaffID == Employee.InternalOtherStaffId);
 
             // 削除ボタンのより隠した項目（IsRemoved）はファイルから引き継ぐ（画面上の人とは重複させない）
             List<Employee> employees = _viewModel.Employees.ToList();
             foreach (var removed in list.Where(x => x.IsRemoved))
                 if (!employees.Any(x => x.StaffID == removed.StaffID)) employees.Add(removed);
-            // 退避中 「その他 スペシャル君」 オブジェクトを複製
-            if (_default != null && !employees.Any(e => e.StaffID == Employee.InternalOtherStaffId))
-                employees.Insert(0, _default);
+            // ファイルにある内部用の「その他」が一覧に無ければ先頭に戻す
+            if (internalEmployee != null && !employees.Any(e => e.StaffID == Employee.InternalOtherStaffId))
+                employees.Insert(0, internalEmployee);
 
             EmployeeManager.SaveEmployees(employees);
         }
@@ -121,9 +121,9 @@ namespace V_Shift
 
 
         /// <summary>
-        /// 色選択コンボボックスの初期化
+        /// 色リストの初期化
         /// </summary>
-        private void InitializeColorComboBox()
+        private void InitializeDefaultColors()
         {
             // デフォルトの色を初期化
             _defaultColors = EmployeeColorManager.LoadColors();
@@ -275,7 +275,7 @@ namespace V_Shift
 
 
 
-        // 改善された表示名生成メソッド
+        // 氏名から表示名を生成
         private string GenerateDisplayName(string fullName)
         {
             // スペースで分割（全角スペースと半角スペースの両方に対応）
@@ -608,7 +608,7 @@ namespace V_Shift
 
 
 
-        // 歯車ボタンのイベントハンドラーを追加
+        // 歯車ボタンのイベントハンドラー
         private void MenuButton_Click(object sender, RoutedEventArgs e)
         {
             if (sender is Button button && button.Tag is Employee employee && !employee.IsSortMode)
