@@ -148,11 +148,11 @@ namespace V_Shift
 
             foreach (var existingApp in allStaffAppointments)
             {
-                if (existingApp.RowId == Guid.Parse("00000000-0000-0000-0000-000000000002"))
+                if (existingApp.RowId == User.InternalOtherUserId)
                 {
                     continue;
                 }
-                else if (existingApp.StaffRowId == Guid.Parse("00000000-0000-0000-0000-000000000001"))
+                else if (existingApp.StaffRowId == Employee.InternalOtherStaffId)
                 {
                     continue;
                 }
@@ -427,23 +427,23 @@ namespace V_Shift
                     ? (
                          _timetoggle
                          ? (_isStaffMode
-                            ? (appointment.User.UserID == Guid.Parse("00000000-0000-0000-0000-000000000002")
+                            ? (appointment.User.UserID == User.InternalOtherUserId
                                 ? (string.IsNullOrEmpty(appointment.Notes)
                                     ? $"{appointment.StartTime:HH:mm}～{appointment.EndTime:HH:mm}\n（タイトルなし）"
                                     : $"{appointment.StartTime:HH:mm}～{appointment.EndTime:HH:mm}\n{appointment.Notes}")
                                 : $"{appointment.StartTime:HH:mm}～{appointment.EndTime:HH:mm}\n{appointment.User?.DisplayName ?? "不明"}")
-                            : (appointment.Staff.StaffID == Guid.Parse("00000000-0000-0000-0000-000000000001")
+                            : (appointment.Staff.StaffID == Employee.InternalOtherStaffId
                                 ? (string.IsNullOrEmpty(appointment.Notes)
                                     ? $"{appointment.StartTime:HH:mm}～{appointment.EndTime:HH:mm}\n（タイトルなし）"
                                     : $"{appointment.StartTime:HH:mm}～{appointment.EndTime:HH:mm}\n{appointment.Notes}")
                                 : $"{appointment.StartTime:HH:mm}～{appointment.EndTime:HH:mm}\n{appointment.Staff?.DisplayName ?? "不明"}"))
                          : (_isStaffMode
-                            ? (appointment.User.UserID == Guid.Parse("00000000-0000-0000-0000-000000000002")
+                            ? (appointment.User.UserID == User.InternalOtherUserId
                                 ? (string.IsNullOrEmpty(appointment.Notes)
                                     ? "（タイトルなし）"
                                     : appointment.Notes)
                                 : appointment.User?.DisplayName)
-                            : (appointment.Staff.StaffID == Guid.Parse("00000000-0000-0000-0000-000000000001")
+                            : (appointment.Staff.StaffID == Employee.InternalOtherStaffId
                                 ? (string.IsNullOrEmpty(appointment.Notes)
                                     ? "（タイトルなし）"
                                     : appointment.Notes)

@@ -610,7 +610,7 @@ namespace V_Shift
             string displayText = "";
             if (_isStaffMode)
             {
-                if (appointment.User?.UserID == Guid.Parse("00000000-0000-0000-0000-000000000002"))
+                if (appointment.User?.UserID == User.InternalOtherUserId)
                 {
                     // スタッフユーザーの場合はNotesを表示
                     displayText = string.IsNullOrEmpty(appointment.Notes) ? "(タイトルなし)" : appointment.Notes;
@@ -624,7 +624,7 @@ namespace V_Shift
             else
             {
                 // 職員ID所属の予定は「（タイトルなし）」を表示
-                if (appointment.Staff?.StaffID == Guid.Parse("00000000-0000-0000-0000-000000000001"))
+                if (appointment.Staff?.StaffID == Employee.InternalOtherStaffId)
                 {
                     displayText = string.IsNullOrEmpty(appointment.Notes) ? "(タイトルなし)" : appointment.Notes;
                 }
