@@ -222,7 +222,7 @@ namespace V_Shift
                 double newLeft = currentPoint.X - _dragOffsetX;
                 newLeft = Math.Max(0, newLeft);
 
-                // Get the accurate total width in pixels (all 24 hours) from our improved method
+                // Get the accurate total width in pixels (all 24 hours)
                 double totalCalendarWidthPx = CalculateTotalCalendarWidth();
                 double rightLimit = totalCalendarWidthPx - _draggedRect.Width;
 

@@ -25,7 +25,7 @@ namespace V_Shift
 {
     public partial class MainPage : Page
     {
-        // 編集用の新しいメソッド（ビジュアルフィードバック付き）
+        // 編集用のメソッド（ビジュアルフィードバック付き）
         private void EditAppointmentWithVisualFeedback(CalendarAppointment appointment, Rectangle targetRect)
         {
             // 編集ダイアログの表示をDispatcherで実行
@@ -375,7 +375,7 @@ namespace V_Shift
             OnDataChanged();
         }
 
-        // 右クリックイベントハンドラを追加
+        // 右クリックイベントハンドラ
         private void CalendarGrid_MouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
             // カレンダーグリッドからの位置を取得
@@ -459,7 +459,7 @@ namespace V_Shift
             OnDataChanged();
         }
 
-        // 予約の再レイアウトを行うための改善されたメソッド
+        // 予約の再レイアウトを行うメソッド
         private void RefreshAllAppointments()
         {
             int daysInMonth = DateTime.DaysInMonth(_selectedDate.Year, _selectedDate.Month);
@@ -595,7 +595,7 @@ namespace V_Shift
                         var text = texts.First();
 
                         var (slotWidth, dayWidth) = GetZoomSettings(_currentZoomLevel);
-                        // 新しい位置計算を適用
+                        // 重なりレベルに応じた位置を計算
                         double rectLeft = appointment.CalculateLeftPosition(dayWidth);
                         double rectWidth = appointment.CalculateWidth(dayWidth);
                         double rectTop = appointment.OverlapLevel * 20; // 重なりレベルに応じて垂直方向にオフセット

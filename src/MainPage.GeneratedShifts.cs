@@ -84,7 +84,7 @@ namespace V_Shift
                 System.Diagnostics.Debug.WriteLine($"生成されたシフト数: {generatedShifts.Count}");
                 System.Diagnostics.Debug.WriteLine($"現在のタイムライン行数: {_timelineRows.Count}");
 
-                // ★ 新機能：複数日付にまたがるシフトがある場合、月表示モードに切り替え
+                // 複数日付にまたがるシフトがある場合、月表示モードに切り替え
                 var uniqueDates = generatedShifts.Select(s => s.Day.Date).Distinct().ToList();
                 if (uniqueDates.Count > 1 && !_isMonthMode)
                 {
@@ -126,7 +126,7 @@ namespace V_Shift
                     });
                 }
 
-                // ★ 重要：ファイルから最新データを確実に読み込む
+                // ファイルから最新データを確実に読み込む
                 if (!string.IsNullOrEmpty(_currentFilePath) && File.Exists(_currentFilePath))
                 {
                     try
@@ -408,7 +408,7 @@ namespace V_Shift
                 }
             }
 
-            // ★ 月表示モード時の表示更新を追加
+            // 月表示モードでは表示を更新
             if (_isMonthMode)
             {
                 System.Diagnostics.Debug.WriteLine("月表示モードでの既存シフトクリア - UI更新開始");
@@ -473,7 +473,7 @@ namespace V_Shift
                     Day = shift.Day
                 };
 
-                // ★ デバッグログ追加：作成されたAppointmentの内容確認
+                // 作成されたAppointmentの内容をデバッグ出力
                 System.Diagnostics.Debug.WriteLine($"CalendarAppointment作成: User={appointment.User?.FullName}, Staff={appointment.Staff?.FullName}");
                 System.Diagnostics.Debug.WriteLine($"User.DisplayName={appointment.User?.DisplayName}, Staff.DisplayName={appointment.Staff?.DisplayName}");
                 System.Diagnostics.Debug.WriteLine($"User.UserID={appointment.User?.UserID}, Staff.StaffID={appointment.Staff?.StaffID}");
@@ -481,13 +481,13 @@ namespace V_Shift
                 // 利用者・職員のIDに基づいて対応する行を検索
                 TimelineRow targetRow = null;
 
-                // デバッグログ追加
+                // デバッグ出力
                 System.Diagnostics.Debug.WriteLine($"シフト検索: User={shift.User?.FullName} (ID={shift.User?.UserID}), Staff={shift.Staff?.FullName} (ID={shift.Staff?.StaffID})");
                 System.Diagnostics.Debug.WriteLine($"シフト時間: {shift.StartTime}-{shift.EndTime}");
 
                 if (shift.User != null)
                 {
-                    // ★ 改善された検索ロジック：時間帯も考慮
+                    // 時間帯も考慮して行を検索
                     var shiftStart = TimeSpan.Parse(shift.StartTime);
                     var shiftEnd = TimeSpan.Parse(shift.EndTime);
 
@@ -524,7 +524,7 @@ namespace V_Shift
                 }
                 else if (shift.Staff != null)
                 {
-                    // ★ 改善された検索ロジック：時間帯も考慮
+                    // 時間帯も考慮して行を検索
                     var shiftStart = TimeSpan.Parse(shift.StartTime);
                     var shiftEnd = TimeSpan.Parse(shift.EndTime);
 

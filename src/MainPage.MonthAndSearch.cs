@@ -32,7 +32,7 @@ namespace V_Shift
 {
     public partial class MainPage : Page
     {
-        // Date cell event handling - Fix click/context menu issues
+        // Month view cell: add, edit or delete an appointment through the edit dialog
         private void ShowEditAppointmentDialog(MonthViewCell cellData, CalendarAppointment existingAppointment)
         {
             // 行名のタブ以降から「開始~終了」の時間帯文字列を取り出す
@@ -660,7 +660,7 @@ namespace V_Shift
 
             return container;
         }
-        // Add a search button click event handler
+        // Search button click event handler
         private void SearchButton_Click(object sender, RoutedEventArgs e)
         {
             string searchText = NameTextBox.Text.Trim();

@@ -53,7 +53,7 @@ namespace V_Shift
                     var userRow = new TimelineRow
                     {
                         Id = rowInfo?.RowId ?? Guid.NewGuid(),
-                        Name = user.FullName, // ここを表示名に変更
+                        Name = user.FullName,
                         User = user
                     };
 

@@ -365,7 +365,7 @@ namespace V_Shift
                 _rowCanvases.Remove(row.Id);
             }
 
-            // 線の削除の追加
+            // 線の削除
             if (_nameAreaLines.TryGetValue(row.Id, out var nameLine))
             {
                 _nameAreaLines.Remove(row.Id);
@@ -682,7 +682,7 @@ namespace V_Shift
                 Panel.SetZIndex(textBlock2, overlapLevel);
                 canvas.Children.Add(textBlock2);
             }
-            // 行の高さ自動拡張のための計算を追加
+            // 行の高さ自動拡張のための計算
             double requiredHeight = top + 45 + 5; // 予定バーの高さ + 余白
 
             // 重なる予定も考慮して最大の高さを計算
@@ -768,13 +768,13 @@ namespace V_Shift
             // 開始地点を記録
             _dragStartPoint = new System.Windows.Point(x, y);
 
-            // ★重要な追加★：クリック直下に既存の予定があるか判定
+            // クリック直下に既存の予定があるか判定
             var elem = GetElementAtPoint(mousePos);
             _isExistingAppointmentClicked = (elem is Rectangle r && r.Tag != null)
                                             || (elem is TextBlock tb && tb.Tag != null);
 
 
-            // ★ここで「Ctrlキーが押されているか」＆「既存予定上か」判定★
+            // 「Ctrlキーが押されているか」＆「既存予定上か」判定
             if ((Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
                 && _isExistingAppointmentClicked)
             {
@@ -793,7 +793,7 @@ namespace V_Shift
                                      (mousePos - _lastClickPosition).Length < DoubleClickDistanceThreshold;
 
                 _lastClickTime = now;
-                _lastClickPosition = mousePos;  // ★ダブルクリック判定には常にCalendarGrid座標を使用★
+                _lastClickPosition = mousePos;  // ダブルクリック判定には常にCalendarGrid座標を使用
 
                 if (isDoubleClick && _isExistingAppointmentClicked)
                 {
