@@ -120,7 +120,7 @@ namespace V_Shift
 
             return null;
         }
-        private void InitializePreviewImproved(Point relativePosition, double absoluteY)
+        private void InitializePreview(Point relativePosition, double absoluteY)
         {
             _previewRect = new Rectangle
             {
@@ -360,14 +360,14 @@ namespace V_Shift
 
                 if (_timetoggle)
                 {
-                    var textBlockF = canvas.Children.OfType<TextBlock>()
+                    var timeTextBlock = canvas.Children.OfType<TextBlock>()
                     .FirstOrDefault(t => t.Tag != null && (Guid)t.Tag == (Guid)_draggedRect.Tag && t.Text.Contains("～"));
 
-                    if (textBlockF != null)
+                    if (timeTextBlock != null)
                     {
-                        Canvas.SetLeft(textBlockF, newLeft + 2);
-                        Canvas.SetTop(textBlockF, yOffset + 17);
-                        Panel.SetZIndex(textBlockF, 9999);
+                        Canvas.SetLeft(timeTextBlock, newLeft + 2);
+                        Canvas.SetTop(timeTextBlock, yOffset + 17);
+                        Panel.SetZIndex(timeTextBlock, 9999);
                     }
                 }
             }
@@ -417,10 +417,10 @@ namespace V_Shift
                 double finalX = Canvas.GetLeft(_draggedRect);
 
 
-                DateTime newStartTime = _draggedAppointment.StartTime;
-                DateTime newEndTime = _draggedAppointment.EndTime;
+                DateTime originalStartTime = _draggedAppointment.StartTime;
+                DateTime originalEndTime = _draggedAppointment.EndTime;
 
-                TimeSpan duration = newEndTime - newStartTime;
+                TimeSpan duration = originalEndTime - originalStartTime;
 
                 double totalMinutes = finalX / pixelsPerMinute;
 
@@ -489,8 +489,8 @@ namespace V_Shift
                             if (result != MessageBoxResult.Yes)
                             {
                                 // 移動をキャンセルし、元の位置に戻す
-                                _draggedAppointment.StartTime = newStartTime;
-                                _draggedAppointment.EndTime = newEndTime;
+                                _draggedAppointment.StartTime = originalStartTime;
+                                _draggedAppointment.EndTime = originalEndTime;
                                 _draggedAppointment.User = _originalRow.User;
                                 _draggedAppointment.RowId = _draggedAppointment.User?.UserID ?? Guid.Empty;
                                 _originalRow.Appointments.Add(_draggedAppointment);
@@ -540,8 +540,8 @@ namespace V_Shift
                             {
                                 // 変更をキャンセルし、元の状態に戻す
                                 _originalRow.Appointments.Add(_draggedAppointment);
-                                _draggedAppointment.StartTime = newStartTime; // 変更前の時間
-                                _draggedAppointment.EndTime = newEndTime; // 変更前の時間
+                                _draggedAppointment.StartTime = originalStartTime; // 変更前の時間
+                                _draggedAppointment.EndTime = originalEndTime; // 変更前の時間
 
                                 // 表示を更新して元に戻す
                                 UpdateAllAppointments();

@@ -594,10 +594,10 @@ namespace V_Shift
                         var rect = rects.First();
                         var text = texts.First();
 
-                        var (slotWidth, dayWidth) = GetZoomSettings(_currentZoomLevel);
+                        var (_, hourWidth) = GetZoomSettings(_currentZoomLevel);
                         // 重なりレベルに応じた位置を計算
-                        double rectLeft = appointment.CalculateLeftPosition(dayWidth);
-                        double rectWidth = appointment.CalculateWidth(dayWidth);
+                        double rectLeft = appointment.CalculateLeftPosition(hourWidth);
+                        double rectWidth = appointment.CalculateWidth(hourWidth);
                         double rectTop = appointment.OverlapLevel * 20; // 重なりレベルに応じて垂直方向にオフセット
 
                         // 矩形の位置を更新

@@ -514,12 +514,12 @@ namespace V_Shift
             // カレンダーの行のキャンバスを取得
             if (!_rowCanvases.TryGetValue(row.Id, out var canvas)) return;
 
-            // タイムスロットの幅を取得
-            var (_, timeSlotWidth) = GetZoomSettings(_currentZoomLevel);
+            // 1時間あたりの幅を取得
+            var (_, hourWidth) = GetZoomSettings(_currentZoomLevel);
 
             // カレンダー上での開始位置と幅を計算
-            double left = appointment.CalculateLeftPosition(timeSlotWidth);
-            double width = appointment.CalculateWidth(timeSlotWidth);
+            double left = appointment.CalculateLeftPosition(hourWidth);
+            double width = appointment.CalculateWidth(hourWidth);
 
             // 重なる予定がないかチェック
             var overlappingAppointments = row.Appointments
@@ -578,7 +578,7 @@ namespace V_Shift
             // 長方形を作成
             var rect = new Rectangle
             {
-                Width = Math.Max(0, appointment.CalculateWidth(timeSlotWidth)),
+                Width = Math.Max(0, appointment.CalculateWidth(hourWidth)),
                 Height = 45,
                 Fill = new SolidColorBrush(_isStaffMode ? appointment.ActualUserColor : appointment.ActualStaffColor),
                 RadiusX = 5,
@@ -594,7 +594,7 @@ namespace V_Shift
             double top = 5 + overlapLevel * 50;
 
             // Canvas上の位置を設定
-            Canvas.SetLeft(rect, appointment.CalculateLeftPosition(timeSlotWidth));
+            Canvas.SetLeft(rect, appointment.CalculateLeftPosition(hourWidth));
             Canvas.SetTop(rect, top);
 
             // Z-Indexを設定（重なり時の調整）
@@ -648,36 +648,36 @@ namespace V_Shift
                 ToolTip = CreateAppointmentToolTip(appointment),
                 Cursor = Cursors.Hand,
                 TextTrimming = TextTrimming.CharacterEllipsis,
-                MaxWidth = Math.Max(0, appointment.CalculateWidth(timeSlotWidth) - 10)
+                MaxWidth = Math.Max(0, appointment.CalculateWidth(hourWidth) - 10)
             };
             textBlock.ContextMenu = CreateAppointmentContextMenu(appointment);
 
-            Canvas.SetLeft(textBlock, appointment.CalculateLeftPosition(timeSlotWidth) + 2);
+            Canvas.SetLeft(textBlock, appointment.CalculateLeftPosition(hourWidth) + 2);
             Canvas.SetTop(textBlock, top - 3);
             Panel.SetZIndex(textBlock, overlapLevel);
             canvas.Children.Add(textBlock);
 
             if (_timetoggle)
             {
-                int starttime = appointment.StartTime.Minute;
-                int endtime = appointment.EndTime.Minute;
-                string s = appointment.StartTime.Minute.ToString();
-                string ed = appointment.EndTime.Minute.ToString();
-                if (starttime < 10) { s = "0" + s; }
-                if (endtime < 10) { ed = "0" + ed; }
+                int startMinute = appointment.StartTime.Minute;
+                int endMinute = appointment.EndTime.Minute;
+                string startMinuteText = appointment.StartTime.Minute.ToString();
+                string endMinuteText = appointment.EndTime.Minute.ToString();
+                if (startMinute < 10) { startMinuteText = "0" + startMinuteText; }
+                if (endMinute < 10) { endMinuteText = "0" + endMinuteText; }
                 var textBlock2 = new TextBlock
                 {
-                    Text = appointment.StartTime.Hour.ToString() + ":" + s + "～" + appointment.EndTime.Hour.ToString() + ":" + ed,
+                    Text = appointment.StartTime.Hour.ToString() + ":" + startMinuteText + "～" + appointment.EndTime.Hour.ToString() + ":" + endMinuteText,
                     Foreground = textColor,
                     Margin = new Thickness(5),
                     Tag = appointment.Id,
                     ToolTip = CreateAppointmentToolTip(appointment),
                     Cursor = Cursors.Hand,
                     TextTrimming = TextTrimming.CharacterEllipsis,
-                    MaxWidth = Math.Max(0, appointment.CalculateWidth(timeSlotWidth) - 10)
+                    MaxWidth = Math.Max(0, appointment.CalculateWidth(hourWidth) - 10)
                 };
                 textBlock2.ContextMenu = CreateAppointmentContextMenu(appointment);
-                Canvas.SetLeft(textBlock2, appointment.CalculateLeftPosition(timeSlotWidth) + 2);
+                Canvas.SetLeft(textBlock2, appointment.CalculateLeftPosition(hourWidth) + 2);
                 Canvas.SetTop(textBlock2, top + 14);
                 Panel.SetZIndex(textBlock2, overlapLevel);
                 canvas.Children.Add(textBlock2);
@@ -804,7 +804,7 @@ namespace V_Shift
                 else
                 {
                     // 通常時またはダブルクリックでない場合は新しい予定のドラッグを開始
-                    InitializePreviewImproved(mousePos, y);
+                    InitializePreview(mousePos, y);
                 }
             }
         }

@@ -368,17 +368,17 @@ namespace V_Shift
             // 分割数の計算 - タイムユニットに基づいて分割
             int displayTimeUnit = GetDisplayTimeUnit(_currentZoomLevel);
             int divisions = 60 / displayTimeUnit; // 15分単位なら4、1時間単位なら1になる
-            int totalHours = 24 * divisions; // 15分単位なら24時間を4分割
+            int totalColumns = 24 * divisions; // 15分単位なら24時間を4分割
 
             // 時間ラベル（TextBlock）のみを削除
             TimeGrid.Children.OfType<TextBlock>().ToList().ForEach(label => TimeGrid.Children.Remove(label));
 
-            for (int i = 0; i < totalHours; i++)
+            for (int i = 0; i < totalColumns; i++)
             {
                 // 各列の幅を計算（ズームレベルに応じて）
-                double phwidth = hourWidth / divisions;
-                CalendarGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(phwidth) });
-                TimeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(phwidth) });
+                double columnWidth = hourWidth / divisions;
+                CalendarGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(columnWidth) });
+                TimeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(columnWidth) });
 
                 // 時間とラベル表示の設定
                 int hour = i / divisions;
