@@ -57,7 +57,7 @@ namespace V_Shift
         private void GenerateCalendar()
         {
             // 既存のカレンダーをクリア
-            CalendarGrid2.Children.Clear();
+            MiniCalendarGrid.Children.Clear();
 
             if (YearComboBox.SelectedItem == null || MonthComboBox.SelectedItem == null)
                 return;
@@ -75,7 +75,7 @@ namespace V_Shift
             // 月の初日の曜日まで空のスペースを追加
             for (int i = 0; i < firstDayOfWeek; i++)
             {
-                CalendarGrid2.Children.Add(new Border()); // 空のスペース
+                MiniCalendarGrid.Children.Add(new Border()); // 空のスペース
             }
 
             // 日付ボタンを追加
@@ -162,7 +162,7 @@ namespace V_Shift
                 };
 
                 // カレンダーに追加
-                CalendarGrid2.Children.Add(button);
+                MiniCalendarGrid.Children.Add(button);
             }
         }
 
@@ -508,26 +508,26 @@ namespace V_Shift
         private void LoadStaffModeData(ShiftDataFile dataFile)
         {
             // 従業員データを読み込む
-            var users = EmployeeManager.LoadEmployees();
+            var employees = EmployeeManager.LoadEmployees();
 
             // 読み込んだ行を追加
-            foreach (var user in users)
+            foreach (var employee in employees)
             {
-                if (user.IsHidden)
+                if (employee.IsHidden)
                     continue;
                 bool isVisible = true;
 
                 // 最終アクティブ日が設定されている場合
-                if (user.LastActiveDate.HasValue)
+                if (employee.LastActiveDate.HasValue)
                 {
                     // 最終アクティブ日の翌月の日付を計算
-                    DateTime nextMonthAfterLastActive = user.LastActiveDate.Value.AddMonths(1);
+                    DateTime nextMonthAfterLastActive = employee.LastActiveDate.Value.AddMonths(1);
 
                     // 現在表示している年月の1日
                     DateTime firstDayOfCurrentMonth = new DateTime(_selectedDate.Year, _selectedDate.Month, 1);
 
                     // 現在表示している月が最終アクティブ日の翌月以降かつ削除フラグがtrue
-                    if (firstDayOfCurrentMonth >= nextMonthAfterLastActive && user.IsRemoved)
+                    if (firstDayOfCurrentMonth >= nextMonthAfterLastActive && employee.IsRemoved)
                     {
                         isVisible = false;
                     }
@@ -535,9 +535,9 @@ namespace V_Shift
 
                 var row = new TimelineRow
                 {
-                    Id = user.StaffID,
-                    Name = user.DisplayName,
-                    StaffInfo = user,
+                    Id = employee.StaffID,
+                    Name = employee.DisplayName,
+                    StaffInfo = employee,
                     IsLastRow = true,
                     IsVisible = isVisible  // 表示状態を設定
                 };
@@ -933,8 +933,8 @@ namespace V_Shift
             double mouseX = cursorPos.X;
 
             // 現在の縮尺でのマウス位置の時間を計算
-            var (oldTimeUnit, oldPixel) = GetZoomSettings(_currentZoomLevel);
-            double oldHours = (mouseX / oldPixel) % 24;
+            var (oldTimeUnit, oldPixelPerHour) = GetZoomSettings(_currentZoomLevel);
+            double oldHours = (mouseX / oldPixelPerHour) % 24;
 
             // 次のズームレベルを決定
             if (zoomIn)
@@ -1008,11 +1008,11 @@ namespace V_Shift
                 UpdateAllAppointments();
 
                 // 移動後のスクロール位置のためのマウス相対位置の計算
-                double newHours = oldHours * pixelPerHour;
+                double newCursorX = oldHours * pixelPerHour;
 
                 // カーソル位置の時間が画面上の同じ位置に来るようにスクロール位置を調整
                 double viewportWidth = TimeScrollViewer.ViewportWidth;
-                double targetOffset = newHours - (cursorPos.X - TimeScrollViewer.HorizontalOffset);
+                double targetOffset = newCursorX - (cursorPos.X - TimeScrollViewer.HorizontalOffset);
 
                 // 有効なスクロール範囲に収める
                 targetOffset = Math.Max(0, Math.Min(targetOffset, TimeScrollViewer.ScrollableWidth));

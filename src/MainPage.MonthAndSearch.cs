@@ -273,9 +273,9 @@ namespace V_Shift
                     InitializeMonthTimeGrid();
                     
                     LodingProgressBar.Value = 60;
-                    if (CalendarGrid2 != null)
+                    if (MiniCalendarGrid != null)
                     {
-                        CalendarGrid2.Visibility = Visibility.Collapsed;
+                        MiniCalendarGrid.Visibility = Visibility.Collapsed;
                     }
                     
                     LodingProgressBar.Value = 80;
@@ -326,9 +326,9 @@ namespace V_Shift
                     _isMonthMode = false;
 
                     LodingProgressBar.Value = 20;
-                    if (CalendarGrid2 != null)
+                    if (MiniCalendarGrid != null)
                     {
-                        CalendarGrid2.Visibility = Visibility.Visible;
+                        MiniCalendarGrid.Visibility = Visibility.Visible;
                     }
 
                     LodingProgressBar.Value = 30;
