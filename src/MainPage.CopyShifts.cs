@@ -53,11 +53,11 @@ namespace V_Shift
             await Task.Delay(50);
             await Task.Yield();
 
-            var userIds = new HashSet<Guid>();
+            var selectedIds = new HashSet<Guid>();
             foreach (var u in _isStaffMode ? selectedStaffs : selectedUsers)
             {
-                if (u.Data is User user) userIds.Add(user.UserID);
-                else if (u.Data is Employee staff) userIds.Add(staff.StaffID);
+                if (u.Data is User user) selectedIds.Add(user.UserID);
+                else if (u.Data is Employee staff) selectedIds.Add(staff.StaffID);
             }
             LodingProgressBar.Value = 30;
             await Task.Delay(50);
@@ -91,7 +91,7 @@ namespace V_Shift
             foreach (var targetDate in targetDates)
             {
                 if (shiftData.DailyEntries.TryGetValue(targetDate.ToString("yyyy-MM-dd"), out var targetEntries))
-                    clearedCount += targetEntries.RemoveAll(en => userIds.Contains(_isStaffMode ? en.StaffRowId : en.RowId));
+                    clearedCount += targetEntries.RemoveAll(en => selectedIds.Contains(_isStaffMode ? en.StaffRowId : en.RowId));
             }
 
             List<UserOrStaffItem> addItems = _isStaffMode ? selectedStaffs : selectedUsers;

@@ -36,24 +36,24 @@ namespace V_Shift
         private void ShowEditAppointmentDialog(MonthViewCell cellData, CalendarAppointment existingAppointment)
         {
             // 行名のタブ以降から「開始~終了」の時間帯文字列を取り出す
-            string staffTimeFilter = null;
+            string rowTimeSlot = null;
             if (!string.IsNullOrEmpty(cellData.Row.Name) && cellData.Row.Name.Contains('\t'))
             {
                 var parts = cellData.Row.Name.Split('\t');
                 if (parts.Length >= 2 && parts[1].Contains("~"))
                 {
-                    staffTimeFilter = parts[1].Trim();
+                    rowTimeSlot = parts[1].Trim();
                 }
             }
 
             int selectedTimeSlotIndex = -1;
-            if (cellData.Row.User?.TimeSlots != null && staffTimeFilter != null)
+            if (cellData.Row.User?.TimeSlots != null && rowTimeSlot != null)
             {
                 for (int i = 0; i < cellData.Row.User.TimeSlots.Count; i++)
                 {
                     var ts = cellData.Row.User.TimeSlots[i];
                     var slotKey = $"{ts.StartTime.Hours}:{ts.StartTime.Minutes:00}~{ts.EndTime.Hours}:{ts.EndTime.Minutes:00}";
-                    if (slotKey.Equals(staffTimeFilter))
+                    if (slotKey.Equals(rowTimeSlot))
                     {
                         selectedTimeSlotIndex = i;
                         break;
@@ -682,8 +682,8 @@ namespace V_Shift
             var matchingAppointments = new List<CalendarAppointment>();
 
             // Count rows and appointments whose name matches the search text
-            int LocationMatchingRows=0;
-            int UserMatchingRows=0;
+            int appointmentMatchCount=0;
+            int rowMatchCount=0;
             string message;
 
             foreach (var row in _timelineRows)
@@ -692,7 +692,7 @@ namespace V_Shift
                     string.Equals(row.Name, searchText, StringComparison.OrdinalIgnoreCase)
                     )
                 {
-                    UserMatchingRows++;
+                    rowMatchCount++;
                     matchingRows.Add(row);
                 }
             }
@@ -704,23 +704,23 @@ namespace V_Shift
                     {
                         if(string.Equals(appointment.Staff?.DisplayName, searchText, StringComparison.OrdinalIgnoreCase))
                         {
-                            LocationMatchingRows++;
+                            appointmentMatchCount++;
                             matchingAppointments.Add(appointment);
                         }
                     }else{
                         // 利用者モードの行は利用者なので、予定は担当職員で照合する
                         if(string.Equals(appointment.Staff?.DisplayName, searchText, StringComparison.OrdinalIgnoreCase))
                         {
-                            LocationMatchingRows++;
+                            appointmentMatchCount++;
                             matchingAppointments.Add(appointment);
                         }
                     }
                     
                 }
             }
-            message = $"職員\t {LocationMatchingRows}件\n" + 
-            $"利用者\t {UserMatchingRows}件"; 
-            if(LocationMatchingRows + UserMatchingRows == 0){
+            message = $"職員\t {appointmentMatchCount}件\n" + 
+            $"利用者\t {rowMatchCount}件"; 
+            if(appointmentMatchCount + rowMatchCount == 0){
                 message = "該当する項目が見つかりませんでした";
             }
 

@@ -41,7 +41,7 @@ namespace V_Shift
 
             if (dataFile != null && dataFile.DailyEntries.TryGetValue(_selectedDate.ToString("yyyy-MM-dd"), out var entries))
             {
-                var entriesByStaffName = entries
+                var entriesByRowName = entries
                     .GroupBy(e => dataFile.Rows.FirstOrDefault(r => r.RowId == e.RowId)?.Name)
                     .Where(g => g.Key != null)
                     .ToDictionary(g => g.Key, g => g.ToList());
@@ -57,9 +57,9 @@ namespace V_Shift
                         User = user
                     };
 
-                    if (entriesByStaffName.TryGetValue(user.FullName, out var staffEntries))
+                    if (entriesByRowName.TryGetValue(user.FullName, out var userEntries))
                     {
-                        foreach (var entry in staffEntries)
+                        foreach (var entry in userEntries)
                         {
                             Employee staff = EmployeeManager.LoadEmployees().FirstOrDefault(e => e.DisplayName == entry.Staff.DisplayName);
 
