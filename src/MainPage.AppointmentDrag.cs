@@ -95,10 +95,8 @@ namespace V_Shift
 
         private UIElement GetElementAtPoint(Point point)
         {
-            Point relativePoint = new Point(point.X, point.Y);
-
             // Use HitTest to find elements at this point
-            HitTestResult hitResult = VisualTreeHelper.HitTest(CalendarGrid, relativePoint);
+            HitTestResult hitResult = VisualTreeHelper.HitTest(CalendarGrid, point);
             if (hitResult != null)
             {
                 // Start with the actual hit element
@@ -693,7 +691,6 @@ namespace V_Shift
             double endX = Math.Max(_previewStartX, absolutePosition.X);
 
             var (interval, pixelsPerHour) = GetZoomSettings(_currentZoomLevel);
-            int rulerInterval = interval;
 
             double pixelsPerMinute = pixelsPerHour / 60.0;
             double startMinutes = startX / pixelsPerMinute;
@@ -705,8 +702,8 @@ namespace V_Shift
             int endHour = (int)(endMinutes / 60);
             int endMinute = (int)(endMinutes % 60);
 
-            startMinute = (startMinute / rulerInterval) * rulerInterval;
-            endMinute = (endMinute / rulerInterval) * rulerInterval;
+            startMinute = (startMinute / interval) * interval;
+            endMinute = (endMinute / interval) * interval;
 
             startHour = Math.Max(0, Math.Min(23, startHour));
             endHour = Math.Max(0, Math.Min(23, endHour));

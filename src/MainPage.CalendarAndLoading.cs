@@ -1116,7 +1116,7 @@ namespace V_Shift
         // ユーザーシフトデータを従業員シフトデータに変換する
         private List<TimelineRow> ConvertToStaffRows(ShiftDataFile dataFile)
         {
-            var staffWorkList = EmployeeManager.LoadEmployees();
+            var employees = EmployeeManager.LoadEmployees();
             var staffRows = new List<TimelineRow>();
 
             // 現在の表示日付に対応するデータだけを処理
@@ -1128,7 +1128,7 @@ namespace V_Shift
                                             .ToDictionary(g => g.Key, g => g.ToList());
 
                 // 全スタッフに対して行を作成（シフトがなくても）
-                foreach (var staff in staffWorkList)
+                foreach (var staff in employees)
                 {
                     // 行情報を取得（保存されているもの）
                     var rowInfo = dataFile.Rows.FirstOrDefault(r => r.Staff != null && r.Staff.DisplayName == staff.DisplayName);
