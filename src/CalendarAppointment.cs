@@ -12,10 +12,10 @@ namespace V_Shift
         private DateTime _startTime;
         private DateTime _endTime;
         private string _notes;
-        private Color _actualusercolor;
-        private Color _actualstaffcolor;
-        private Guid _rowid;
-        private Guid _staffrowid;
+        private Color _actualUserColor;
+        private Color _actualStaffColor;
+        private Guid _rowId;
+        private Guid _staffRowId;
         private User _user;
         private Employee _staff;
         private DateTime _day;
@@ -59,40 +59,40 @@ namespace V_Shift
 
         public Color ActualUserColor
         {
-            get => _actualusercolor;
+            get => _actualUserColor;
             set
             {
-                _actualusercolor = value;
+                _actualUserColor = value;
                 OnPropertyChanged(nameof(ActualUserColor));
             }
         }
 
         public Color ActualStaffColor
         {
-            get => _actualstaffcolor;
+            get => _actualStaffColor;
             set
             {
-                _actualstaffcolor = value;
+                _actualStaffColor = value;
                 OnPropertyChanged(nameof(ActualStaffColor));
             }
         }
 
         public Guid RowId
         {
-            get => _rowid;
+            get => _rowId;
             set
             {
-                _rowid = value;
+                _rowId = value;
                 OnPropertyChanged(nameof(RowId));
             }
         }
 
         public Guid StaffRowId
         {
-            get => _staffrowid;
+            get => _staffRowId;
             set
             {
-                _staffrowid = value;
+                _staffRowId = value;
                 OnPropertyChanged(nameof(StaffRowId));
             }
         }
