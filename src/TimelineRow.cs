@@ -11,7 +11,7 @@ namespace V_Shift
         private string _name;
         private User _user;
         private Employee _staffInfo;  // 员工信息
-        private bool _isFirstRow;
+        private bool _isLastRow;
 
         public Guid Id
         {
@@ -86,12 +86,12 @@ namespace V_Shift
 
         public bool IsLastRow
         {
-            get => _isFirstRow;
+            get => _isLastRow;
             set
             {
-                if (_isFirstRow != value)
+                if (_isLastRow != value)
                 {
-                    _isFirstRow = value;
+                    _isLastRow = value;
                     OnPropertyChanged(nameof(IsLastRow));
                 }
             }
