@@ -105,7 +105,7 @@ namespace V_Shift
             { DisplayText = displayText; StartTimeString = start; EndTimeString = end; IsCustom = isCustom; }
         }
         private System.Collections.ObjectModel.ObservableCollection<TimeSlotItem> _timeSlotItems = new System.Collections.ObjectModel.ObservableCollection<TimeSlotItem>();
-        public EditAppointmentDialog(string startTime, string endTime, string title = "", string notes = "", string actualusercolor = "LightGreen", string actualstaffcolor = "LightGreen", bool isEditMode = false, int timeUnitMinutes = 1, User selectedUser = null, Employee selectedStaff = null, bool isStaffMode = false, int defaultTimeSlot = 0, DateTime? selectedDate = null)
+        public EditAppointmentDialog(string startTime, string endTime, string title = "", string notes = "", string actualUserColor = "LightGreen", string actualStaffColor = "LightGreen", bool isEditMode = false, int timeUnitMinutes = 1, User selectedUser = null, Employee selectedStaff = null, bool isStaffMode = false, int defaultTimeSlot = 0, DateTime? selectedDate = null)
         {
             InitializeComponent();
 
@@ -126,7 +126,7 @@ namespace V_Shift
             ActualStartTime = startTime;
             ActualEndTime = endTime;
             _defaultTimeSlotIndex = defaultTimeSlot;
-            System.Diagnostics.Debug.WriteLine($"Selected Time Slot Index1: {_defaultTimeSlotIndex}");
+            System.Diagnostics.Debug.WriteLine($"Default Time Slot Index: {_defaultTimeSlotIndex}");
             // データ読み込み
             if (isStaffMode)
             {
@@ -163,29 +163,29 @@ namespace V_Shift
             NotesTextBox.Text = notes;
 
             // 渡された色を選択
-            Color usercolor = (Color)ColorConverter.ConvertFromString(actualusercolor);
-            _selectedColorBrush = new SolidColorBrush(usercolor);
+            Color userColor = (Color)ColorConverter.ConvertFromString(actualUserColor);
+            _selectedColorBrush = new SolidColorBrush(userColor);
             ColorPickerButton.Background = _selectedColorBrush;
 
             if (_isStaffMode)
             {
                 if (selectedUser != null)
                 {
-                    User staff = Users.FirstOrDefault(u => u.UserID == selectedUser.UserID);
-                    EmployeeComboBox.SelectedItem = staff ?? _userOtherOption ?? null;
+                    User user = Users.FirstOrDefault(u => u.UserID == selectedUser.UserID);
+                    EmployeeComboBox.SelectedItem = user ?? _userOtherOption ?? null;
 
-                    if (staff != null)
+                    if (user != null)
                     {
-                        _selectedColorBrush = new SolidColorBrush(staff.Color);
+                        _selectedColorBrush = new SolidColorBrush(user.Color);
                         ColorPickerButton.Background = _selectedColorBrush;
                     }
                 }
                 else
                 {
                     EmployeeComboBox.SelectedIndex = 0;
-                    if (Users.Count > 0 && EmployeeComboBox.SelectedItem is User selectedStaffMember)
+                    if (Users.Count > 0 && EmployeeComboBox.SelectedItem is User selectedUserItem)
                     {
-                        _selectedColorBrush = new SolidColorBrush(selectedStaffMember.Color);
+                        _selectedColorBrush = new SolidColorBrush(selectedUserItem.Color);
                         ColorPickerButton.Background = _selectedColorBrush;
                     }
                 }
@@ -276,11 +276,11 @@ namespace V_Shift
                 Users.Clear();
 
                 // UserManagerからデータを読み込む
-                List<User> dbEmployees = UserManager.LoadUsers();
+                List<User> dbUsers = UserManager.LoadUsers();
 
-                foreach (User staff in dbEmployees)
+                foreach (User user in dbUsers)
                 {
-                    Users.Add(staff);
+                    Users.Add(user);
                 }
 
                 // 「その他」（任意のタイトル入力）を末尾に追加
@@ -892,8 +892,8 @@ namespace V_Shift
                     if (!foundMatch)
                     {
                         TimeSlotComboBox.SelectedItem = _timeSlotItems.FirstOrDefault(s => s.IsCustom);
-                        StartTimePicker.SelectedTime = TimeSpan.TryParse(ActualStartTime, out TimeSpan cs) ? DateTime.Today.Add(cs) : (DateTime?)null;
-                        EndTimePicker.SelectedTime = TimeSpan.TryParse(ActualEndTime, out TimeSpan ce) ? DateTime.Today.Add(ce) : (DateTime?)null;
+                        StartTimePicker.SelectedTime = TimeSpan.TryParse(ActualStartTime, out TimeSpan customStart) ? DateTime.Today.Add(customStart) : (DateTime?)null;
+                        EndTimePicker.SelectedTime = TimeSpan.TryParse(ActualEndTime, out TimeSpan customEnd) ? DateTime.Today.Add(customEnd) : (DateTime?)null;
                     }
                 }
             }
