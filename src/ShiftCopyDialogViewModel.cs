@@ -88,9 +88,9 @@ namespace V_Shift
                 return;
             var first = new DateTime(SelectedYear, SelectedMonth, 1);
             int days = DateTime.DaysInMonth(SelectedYear, SelectedMonth);
-            int jan1dow = (int)first.DayOfWeek; // 0=Sun, 6=Sat
+            int firstDow = (int)first.DayOfWeek; // 0=Sun, 6=Sat
             // 空白セル
-            for (int i = 0; i < jan1dow; i++)
+            for (int i = 0; i < firstDow; i++)
                 CalendarDays.Add(new CalendarDayViewModel { IsSelectable = false });
             for (int d = 1; d <= days; d++)
             {
