@@ -19,9 +19,6 @@ namespace V_Shift
     /// </summary>
     public partial class OutputPage : Page, INotifyPropertyChanged
     {
-        private static readonly Guid OtherStaffGuid = Guid.Parse("00000000-0000-0000-0000-000000000001");
-        private static readonly Guid OtherUserGuid = Guid.Parse("00000000-0000-0000-0000-000000000002");
-
         private ShellWindow _shell;
         private ShiftData _currentData;
         private string _currentFilePath;
@@ -711,7 +708,7 @@ namespace V_Shift
         private string GetStaffNameWithTimeAndMemo(ShiftEntry entry, OutputSettings settings, Boolean isMemoEmpty)
         {
             // 職員が「その他」の場合は、時間表示とタイトル表示を同じに扱う
-            if (entry.Staff != null && entry.Staff.StaffID == OtherStaffGuid)
+            if (entry.Staff != null && entry.Staff.StaffID == Employee.InternalOtherStaffId)
             {
                 if (settings.ShowTimeNeverRadio || settings.ShowTimeConditionalRadio)
                 {
@@ -769,7 +766,7 @@ namespace V_Shift
         private string GetStaffNameWithOtherTimeAndMemo(ShiftEntry entry, OutputSettings settings, Boolean isMemoEmpty)
         {
             // 職員が「その他」の場合は、時間表示とタイトル表示を同じに扱う
-            if (entry.Staff != null && entry.Staff.StaffID == OtherStaffGuid)
+            if (entry.Staff != null && entry.Staff.StaffID == Employee.InternalOtherStaffId)
             {
                 if (settings.ShowTimeNeverRadio)
                 {
@@ -827,7 +824,7 @@ namespace V_Shift
         private string GetUserNameWithTimeAndMemo2(ShiftEntry entry, OutputSettings settings, Boolean isMemoEmpty)
         {
             // 利用者が「その他」の場合は、時間表示とタイトル表示を同じに扱う
-            if (entry.User != null && entry.User.UserID == OtherUserGuid)
+            if (entry.User != null && entry.User.UserID == User.InternalOtherUserId)
             {
                 if (settings.ShowTimeNeverRadio )
                 {
@@ -2421,7 +2418,7 @@ namespace V_Shift
             {
                 return "〇";
             }
-            else if (entry.Staff != null && entry.Staff.StaffID == OtherStaffGuid)
+            else if (entry.Staff != null && entry.Staff.StaffID == Employee.InternalOtherStaffId)
             {
                 // その他職員の場合
                 if (settings.ShowTimeNeverRadio)
@@ -2473,7 +2470,7 @@ namespace V_Shift
             {
                 return "〇";
             }
-            else if (entry.User != null && entry.User.UserID == OtherUserGuid)
+            else if (entry.User != null && entry.User.UserID == User.InternalOtherUserId)
             {
                 // その他利用者の場合
                 if (settings.ShowTimeNeverRadio)
@@ -2612,7 +2609,7 @@ namespace V_Shift
                             {
                                 cellContent = "〇";
                             }
-                            else if (entry.User != null && entry.User.UserID == OtherUserGuid)
+                            else if (entry.User != null && entry.User.UserID == User.InternalOtherUserId)
                             {
                                 cellContent = GetUserCellContent(entry, settings); // その他利用者はタイトルを表示
                             }
