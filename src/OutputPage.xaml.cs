@@ -871,7 +871,7 @@ namespace V_Shift
         }
 
         // 部分的な色付きの背景を作成するヘルパーメソッド
-        private Brush CreatePartialFillBrush(string color, double fillPercentage, Boolean after0)
+        private Brush CreatePartialFillBrush(string color, double fillPercentage, Boolean fillAfter)
         {
             var brush = new LinearGradientBrush
             {
@@ -880,7 +880,7 @@ namespace V_Shift
                 MappingMode = BrushMappingMode.RelativeToBoundingBox
             };
 
-            if (after0)
+            if (fillAfter)
             {
                 // 指定位置から後方向に色付き
                 brush.GradientStops.Add(new GradientStop(Colors.Transparent, 0));
@@ -1332,12 +1332,12 @@ namespace V_Shift
                                         {
                                             double startHour = entryStart.TotalHours;
                                             double endHour = entryEnd.TotalHours;
-                                            bool cellTotalHoursIsNotABean = entryStart.Minutes > 0;
+                                            bool startsMidHour = entryStart.Minutes > 0;
                                             // 開始時刻を含む時間帯は部分的に色付け
                                             if ((i < startHour) && (i + 1 > startHour))
                                             {
                                                 var cellFill = (startHour - i) * 100;
-                                                cell.Background = CreatePartialFillBrush(entry.ActualStaffColor, cellFill, cellTotalHoursIsNotABean);
+                                                cell.Background = CreatePartialFillBrush(entry.ActualStaffColor, cellFill, startsMidHour);
                                             }
                                             // 開始から終了までの時間帯はフルカラー
                                             else if (i >= Math.Floor(startHour) && i < Math.Floor(endHour))
@@ -1472,12 +1472,12 @@ namespace V_Shift
                                     {
                                         double startHour = entryStart.TotalHours;
                                         double endHour = entryEnd.TotalHours;
-                                        bool cellTotalHoursIsNotABean = entryStart.Minutes > 0;
+                                        bool startsMidHour = entryStart.Minutes > 0;
                                         // 開始時刻を含む時間帯は部分的に色付け
                                         if ((i < startHour) && (i + 1 > startHour))
                                         {
                                             var cellFill = (startHour - i) * 100;
-                                            cell.Background = CreatePartialFillBrush(entry.ActualStaffColor, cellFill, cellTotalHoursIsNotABean);
+                                            cell.Background = CreatePartialFillBrush(entry.ActualStaffColor, cellFill, startsMidHour);
                                         }
                                         // 開始から終了までの時間帯はフルカラー
                                         else if (i >= Math.Floor(startHour) && i < Math.Floor(endHour))
@@ -1607,12 +1607,12 @@ namespace V_Shift
                                     {
                                         double startHour = entryStart.TotalHours;
                                         double endHour = entryEnd.TotalHours;
-                                        bool cellTotalHoursIsNotABean = entryStart.Minutes > 0;
+                                        bool startsMidHour = entryStart.Minutes > 0;
                                         // 開始時刻を含む時間帯は部分的に色付け
                                         if ((i < startHour) && (i + 1 > startHour))
                                         {
                                             var cellFill = (startHour - i) * 100;
-                                            cell.Background = CreatePartialFillBrush(entry.ActualStaffColor, cellFill, cellTotalHoursIsNotABean);
+                                            cell.Background = CreatePartialFillBrush(entry.ActualStaffColor, cellFill, startsMidHour);
                                         }
                                         // 開始から終了までの時間帯はフルカラー
                                         else if (i >= Math.Floor(startHour) && i < Math.Floor(endHour))
@@ -1868,12 +1868,12 @@ namespace V_Shift
                                 {
                                     double startHour = entryStart.TotalHours;
                                     double endHour = entryEnd.TotalHours;
-                                    bool cellTotalHoursIsNotABean = entryStart.Minutes > 0;
+                                    bool startsMidHour = entryStart.Minutes > 0;
                                     // 開始時刻を含む時間帯は部分的に色付け
                                     if ((i < startHour) && (i + 1 > startHour))
                                     {
                                         var cellFill = (startHour - i) * 100;
-                                        cell.Background = CreatePartialFillBrush(entry.ActualUserColor, cellFill, cellTotalHoursIsNotABean);
+                                        cell.Background = CreatePartialFillBrush(entry.ActualUserColor, cellFill, startsMidHour);
                                     }
                                     // 開始から終了までの時間帯はフルカラー
                                     else if (i >= Math.Floor(startHour) && i < Math.Floor(endHour))
