@@ -27,10 +27,10 @@ namespace V_Shift
         private int _rowHeight = 40;
         private int _rowHeightHalf = 20;
         private int _minColumnWidth = 60;
-        private bool _isStaffNameVisible = true; // 職員名表示/非表示（デフォルトは表示）
+        private bool _showMarkOnly = true; // true: 名前や時間の代わりに〇のみ表示
         private bool _isTotalHoursVisible = true; // 総時間表示/非表示（デフォルトは表示）
         private bool _isTimeLineVisible = false;  // タイムライン表示/非表示（デフォルトは非表示）
-        private bool _isStaffExportMode = true;   // 勤務時間表具出力トグル状態
+        private bool _isShiftOutputMode = true;   // true: シフト出力, false: 勤務時間出力
         private bool _isMemoVisible = false; // メモ表示/非表示（デフォルトは非表示）
         private PageMediaSizeName _mediaSize = PageMediaSizeName.ISOA4;
         private PageOrientation _orientation = PageOrientation.Portrait;
@@ -192,7 +192,7 @@ namespace V_Shift
             await System.Threading.Tasks.Task.Yield();
             await System.Threading.Tasks.Task.Delay(50);
 
-            _isStaffNameVisible = false;
+            _showMarkOnly = false;
             TargetDayPicker.SelectedDate = _selectedDate;
             LodingProgressBar.Value = 70;
 
@@ -269,7 +269,7 @@ namespace V_Shift
                     DisplayModeSwitchArea.Visibility = Visibility.Visible;
                     MemoDisplayModeSwitchArea.Visibility = Visibility.Visible;
                     WorkTimeSettingsArea.Visibility = Visibility.Collapsed;
-                    _isStaffExportMode = true; // 勤務時間表出力切り替え
+                    _isShiftOutputMode = true; // 勤務時間表出力切り替え
                 }
                 else
                 {
@@ -278,7 +278,7 @@ namespace V_Shift
                     DisplayModeSwitchArea.Visibility = Visibility.Collapsed;
                     MemoDisplayModeSwitchArea.Visibility = Visibility.Collapsed;
                     WorkTimeSettingsArea.Visibility = Visibility.Visible;
-                    _isStaffExportMode = false; // 勤務時間表出力切り替え
+                    _isShiftOutputMode = false; // 勤務時間表出力切り替え
                 }
 
                 UpdatePreview();
@@ -437,7 +437,7 @@ namespace V_Shift
                     using (var workbook = new XLWorkbook())
                     {
                         IXLWorksheet worksheet;
-                        if (_isStaffExportMode)
+                        if (_isShiftOutputMode)
                         {
                             if (_isUserMode) // 利用者モード
                             {
@@ -593,7 +593,7 @@ namespace V_Shift
                 panel.Children.Add(checkBox);
             }
 
-            var Button = new Button
+            var editButton = new Button
             {
                 Content = "勤務時間設定を編集",
                 Style = (Style)this.FindResource("RectangleButtonStyle"),
@@ -602,7 +602,7 @@ namespace V_Shift
             };
 
             WorkTimeSettingsArea.Children.Add(panel);
-            WorkTimeSettingsArea.Children.Add(Button);
+            WorkTimeSettingsArea.Children.Add(editButton);
         }
 
         // プレビューの更新
@@ -621,7 +621,7 @@ namespace V_Shift
                     return;
                 }
 
-                if (_isStaffExportMode)
+                if (_isShiftOutputMode)
                 {
                     if (_isUserMode) // 利用者モード
                     {
@@ -704,7 +704,7 @@ namespace V_Shift
             }
         }
 
-        // 利用者名表示用のヘルパーメソッド
+        // 職員名表示用のヘルパーメソッド（利用者モードで使用）
         private string GetStaffNameWithTimeAndMemo(ShiftEntry entry, OutputSettings settings, Boolean isMemoEmpty)
         {
             // 職員が「その他」の場合は、時間表示とタイトル表示を同じに扱う
@@ -821,7 +821,7 @@ namespace V_Shift
             }
         }
         // 利用者名表示用のヘルパーメソッド（職員モードで使用）
-        private string GetUserNameWithTimeAndMemo2(ShiftEntry entry, OutputSettings settings, Boolean isMemoEmpty)
+        private string GetUserNameWithTimeAndMemo(ShiftEntry entry, OutputSettings settings, Boolean isMemoEmpty)
         {
             // 利用者が「その他」の場合は、時間表示とタイトル表示を同じに扱う
             if (entry.User != null && entry.User.UserID == User.InternalOtherUserId)
@@ -1310,7 +1310,7 @@ namespace V_Shift
                                 var entry = rowIdx < entries.Count ? entries[rowIdx] : null;
 
                                 timeSlotRow.Cells.Add(new TableCell(new Paragraph(new Run(entry != null ?
-                                    (_isStaffNameVisible ? "〇" : GetStaffNameWithTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
+                                    (_showMarkOnly ? "〇" : GetStaffNameWithTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
                                 { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor.ToString())) : Brushes.Transparent, LineHeight = itemLineHeight, Padding = new Thickness(0) }));
                             }
 
@@ -1451,7 +1451,7 @@ namespace V_Shift
                             var entry = rowIndex < entries.Count ? entries[rowIndex] : null;
 
                             row.Cells.Add(new TableCell(new Paragraph(new Run(entry != null ?
-                                (_isStaffNameVisible ? "〇" : GetStaffNameWithOtherTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
+                                (_showMarkOnly ? "〇" : GetStaffNameWithOtherTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
                             { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor.ToString())) : Brushes.Transparent, LineHeight = itemLineHeight, Padding = new Thickness(0) }));
                         }
                         if ((settings.RangeType == "日") && dates.Count == 1 && rowIndex < maxRowsForNoTimeSlot && _isTimeLineVisible)
@@ -1586,7 +1586,7 @@ namespace V_Shift
                             var entry = rowIndex < entries.Count ? entries[rowIndex] : null;
 
                             row.Cells.Add(new TableCell(new Paragraph(new Run(entry != null ?
-                                (_isStaffNameVisible ? "〇" : GetStaffNameWithTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
+                                (_showMarkOnly ? "〇" : GetStaffNameWithTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
                             { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor.ToString())) : Brushes.Transparent, LineHeight = itemLineHeight, Padding = new Thickness(0) }));
                         }
                         if ((settings.RangeType == "日") && dates.Count == 1 && rowIndex < maxRows && _isTimeLineVisible)
@@ -1846,7 +1846,7 @@ namespace V_Shift
                         var entry = rowIndex < entries.Count ? entries[rowIndex] : null;
 
                         staffRow.Cells.Add(new TableCell(new Paragraph(new Run(entry != null ?
-                            (_isStaffNameVisible ? "〇" : GetUserNameWithTimeAndMemo2(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
+                            (_showMarkOnly ? "〇" : GetUserNameWithTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
                         { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualUserColor.ToString())) : Brushes.Transparent, LineHeight = itemLineHeight }));
                     }
 
@@ -2414,7 +2414,7 @@ namespace V_Shift
         // Excel出力用のセル内容生成（利用者シフト表の職員表示）
         private string GetStaffCellContent(ShiftEntry entry, OutputSettings settings)
         {
-            if (_isStaffNameVisible)
+            if (_showMarkOnly)
             {
                 return "〇";
             }
@@ -2466,7 +2466,7 @@ namespace V_Shift
         // Excel出力用のセル内容生成（利用者表示）
         private string GetUserCellContent(ShiftEntry entry, OutputSettings settings)
         {
-            if (_isStaffNameVisible)
+            if (_showMarkOnly)
             {
                 return "〇";
             }
@@ -2605,7 +2605,7 @@ namespace V_Shift
                             var cell = worksheet.Cell(rowIndex + timeSlotRow, i + 2);
                             var cellContent = "";
 
-                            if (_isStaffNameVisible)
+                            if (_showMarkOnly)
                             {
                                 cellContent = "〇";
                             }
