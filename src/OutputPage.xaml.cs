@@ -174,27 +174,27 @@ namespace V_Shift
             await System.Threading.Tasks.Task.Delay(200);
 
             InitializeWeekSelection();
-            LodingProgressBar.Value = 20;
+            LoadingProgressBar.Value = 20;
 
             await System.Threading.Tasks.Task.Yield();
             await System.Threading.Tasks.Task.Delay(50);
 
             InitializeMonthSelection();
-            LodingProgressBar.Value = 40;
+            LoadingProgressBar.Value = 40;
 
             await System.Threading.Tasks.Task.Yield();
             await System.Threading.Tasks.Task.Delay(50);
 
             PreviewScrollViewer.PreviewMouseWheel += PreviewScrollViewer_PreviewMouseWheel;
             InitializeWorkTimeCheckboxes();
-            LodingProgressBar.Value = 60;
+            LoadingProgressBar.Value = 60;
 
             await System.Threading.Tasks.Task.Yield();
             await System.Threading.Tasks.Task.Delay(50);
 
             _showMarkOnly = false;
             TargetDayPicker.SelectedDate = _selectedDate;
-            LodingProgressBar.Value = 70;
+            LoadingProgressBar.Value = 70;
 
             await System.Threading.Tasks.Task.Yield();
             await System.Threading.Tasks.Task.Delay(50);
@@ -202,7 +202,7 @@ namespace V_Shift
             var today = _selectedDate;
             var firstDayOfMonth = new DateTime(today.Year, today.Month, 1);
             var lastDayOfMonth = firstDayOfMonth.AddMonths(1).AddDays(-1);
-            LodingProgressBar.Value = 80;
+            LoadingProgressBar.Value = 80;
 
             await System.Threading.Tasks.Task.Yield();
             await System.Threading.Tasks.Task.Delay(50);
@@ -211,7 +211,7 @@ namespace V_Shift
             DateToPicker.SelectedDate = lastDayOfMonth;
 
             UpdatePreview();
-            LodingProgressBar.Value = 100;
+            LoadingProgressBar.Value = 100;
 
             await System.Threading.Tasks.Task.Yield();
             await System.Threading.Tasks.Task.Delay(50);
@@ -289,12 +289,12 @@ namespace V_Shift
         {
             var rangeType = RangeTypeComboBox?.SelectedItem as ComboBoxItem;
             if (rangeType != null &&
-                DailyRangePanel != null &&
+                CustomRangePanel != null &&
                 WeeklyRangePanel != null &&
                 MonthlyRangePanel != null)
             {
                 var type = rangeType.Content.ToString();
-                DailyRangePanel.Visibility = Visibility.Collapsed;
+                CustomRangePanel.Visibility = Visibility.Collapsed;
                 DayRangePanel.Visibility = Visibility.Collapsed;
                 WeeklyRangePanel.Visibility = Visibility.Collapsed;
                 MonthlyRangePanel.Visibility = Visibility.Collapsed;
@@ -313,7 +313,7 @@ namespace V_Shift
                         TimeLineSwitchArea.Visibility = Visibility.Visible;
                         break;
                     case "範囲指定":
-                        DailyRangePanel.Visibility = Visibility.Visible;
+                        CustomRangePanel.Visibility = Visibility.Visible;
                         break;
                 }
 
