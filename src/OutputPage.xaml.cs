@@ -1311,7 +1311,7 @@ namespace V_Shift
 
                                 timeSlotRow.Cells.Add(new TableCell(new Paragraph(new Run(entry != null ?
                                     (_showMarkOnly ? "〇" : GetStaffNameWithTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
-                                { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor.ToString())) : Brushes.Transparent, LineHeight = itemLineHeight, Padding = new Thickness(0) }));
+                                { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor)) : Brushes.Transparent, LineHeight = itemLineHeight, Padding = new Thickness(0) }));
                             }
 
                             if ((settings.RangeType == "日") && dates.Count == 1 && rowIdx < timeSlotRowCount && _isTimeLineVisible)
@@ -1342,7 +1342,7 @@ namespace V_Shift
                                             // 開始から終了までの時間帯はフルカラー
                                             else if (i >= Math.Floor(startHour) && i < Math.Floor(endHour))
                                             {
-                                                cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor.ToString()));
+                                                cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor));
                                             }
                                             // 終了時刻を含む時間帯は部分的に色付け
                                             else if (i == Math.Floor(endHour) && endHour > i)
@@ -1452,7 +1452,7 @@ namespace V_Shift
 
                             row.Cells.Add(new TableCell(new Paragraph(new Run(entry != null ?
                                 (_showMarkOnly ? "〇" : GetStaffNameWithOtherTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
-                            { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor.ToString())) : Brushes.Transparent, LineHeight = itemLineHeight, Padding = new Thickness(0) }));
+                            { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor)) : Brushes.Transparent, LineHeight = itemLineHeight, Padding = new Thickness(0) }));
                         }
                         if ((settings.RangeType == "日") && dates.Count == 1 && rowIndex < maxRowsForNoTimeSlot && _isTimeLineVisible)
                         {
@@ -1482,7 +1482,7 @@ namespace V_Shift
                                         // 開始から終了までの時間帯はフルカラー
                                         else if (i >= Math.Floor(startHour) && i < Math.Floor(endHour))
                                         {
-                                            cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor.ToString()));
+                                            cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor));
                                         }
                                         // 終了時刻を含む時間帯は部分的に色付け
                                         else if (i == Math.Floor(endHour) && endHour > i)
@@ -1587,7 +1587,7 @@ namespace V_Shift
 
                             row.Cells.Add(new TableCell(new Paragraph(new Run(entry != null ?
                                 (_showMarkOnly ? "〇" : GetStaffNameWithTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
-                            { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor.ToString())) : Brushes.Transparent, LineHeight = itemLineHeight, Padding = new Thickness(0) }));
+                            { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor)) : Brushes.Transparent, LineHeight = itemLineHeight, Padding = new Thickness(0) }));
                         }
                         if ((settings.RangeType == "日") && dates.Count == 1 && rowIndex < maxRows && _isTimeLineVisible)
                         {
@@ -1617,7 +1617,7 @@ namespace V_Shift
                                         // 開始から終了までの時間帯はフルカラー
                                         else if (i >= Math.Floor(startHour) && i < Math.Floor(endHour))
                                         {
-                                            cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor.ToString()));
+                                            cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor));
                                         }
                                         // 終了時刻を含む時間帯は部分的に色付け
                                         else if (i == Math.Floor(endHour) && endHour > i)
@@ -1847,7 +1847,7 @@ namespace V_Shift
 
                         staffRow.Cells.Add(new TableCell(new Paragraph(new Run(entry != null ?
                             (_showMarkOnly ? "〇" : GetUserNameWithTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
-                        { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualUserColor.ToString())) : Brushes.Transparent, LineHeight = itemLineHeight }));
+                        { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualUserColor)) : Brushes.Transparent, LineHeight = itemLineHeight }));
                     }
 
                     if ((settings.RangeType == "日") && dates.Count == 1 && rowIndex < maxRows && _isTimeLineVisible)
@@ -1878,7 +1878,7 @@ namespace V_Shift
                                     // 開始から終了までの時間帯はフルカラー
                                     else if (i >= Math.Floor(startHour) && i < Math.Floor(endHour))
                                     {
-                                        cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualUserColor.ToString()));
+                                        cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualUserColor));
                                     }
                                     // 終了時刻を含む時間帯は部分的に色付け
                                     else if (i == Math.Floor(endHour) && endHour > i)
