@@ -18,7 +18,7 @@ namespace V_Shift
         public bool ShowTotalHours { get; set; } = true;
         public bool ShowMemo { get; set; } = false;
 
-        // 個別設定ステップアップ用
+        // 個別の表示設定
         public bool ShowEmployeeNameCheckBox { get; set; } = false;
         public bool ShowTimeAlwaysRadio { get; set; } = false;
         public bool ShowTimeConditionalRadio { get; set; } = false;

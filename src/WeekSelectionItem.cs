@@ -1,5 +1,4 @@
 using System;
-using V_Shift;
 
 namespace V_Shift
 {
