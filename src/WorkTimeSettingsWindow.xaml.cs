@@ -157,7 +157,7 @@ namespace V_Shift
 
         private Dictionary<string, WorkTimeSetting> LoadDefaultSettings()
         {
-            var workTimeSettings = new Dictionary<string, WorkTimeSetting>
+            return new Dictionary<string, WorkTimeSetting>
             {
                 ["日勤"] = new WorkTimeSetting
                 {
@@ -202,7 +202,6 @@ namespace V_Shift
                     IncludeHoliday = true,
                 }
             };
-            return workTimeSettings;
         }
     }
 
