@@ -19,9 +19,6 @@ namespace V_Shift
     /// </summary>
     public partial class OutputPage : Page, INotifyPropertyChanged
     {
-        private static readonly Guid OtherStaffGuid = Guid.Parse("00000000-0000-0000-0000-000000000001");
-        private static readonly Guid OtherUserGuid = Guid.Parse("00000000-0000-0000-0000-000000000002");
-
         private ShellWindow _shell;
         private ShiftData _currentData;
         private string _currentFilePath;
@@ -30,10 +27,10 @@ namespace V_Shift
         private int _rowHeight = 40;
         private int _rowHeightHalf = 20;
         private int _minColumnWidth = 60;
-        private bool _isStaffNameVisible = true; // 職員名表示/非表示（デフォルトは表示）
+        private bool _showMarkOnly = true; // true: 名前や時間の代わりに〇のみ表示
         private bool _isTotalHoursVisible = true; // 総時間表示/非表示（デフォルトは表示）
         private bool _isTimeLineVisible = false;  // タイムライン表示/非表示（デフォルトは非表示）
-        private bool _isStaffExportMode = true;   // 勤務時間表具出力トグル状態
+        private bool _isShiftOutputMode = true;   // true: シフト出力, false: 勤務時間出力
         private bool _isMemoVisible = false; // メモ表示/非表示（デフォルトは非表示）
         private PageMediaSizeName _mediaSize = PageMediaSizeName.ISOA4;
         private PageOrientation _orientation = PageOrientation.Portrait;
@@ -177,27 +174,27 @@ namespace V_Shift
             await System.Threading.Tasks.Task.Delay(200);
 
             InitializeWeekSelection();
-            LodingProgressBar.Value = 20;
+            LoadingProgressBar.Value = 20;
 
             await System.Threading.Tasks.Task.Yield();
             await System.Threading.Tasks.Task.Delay(50);
 
             InitializeMonthSelection();
-            LodingProgressBar.Value = 40;
+            LoadingProgressBar.Value = 40;
 
             await System.Threading.Tasks.Task.Yield();
             await System.Threading.Tasks.Task.Delay(50);
 
             PreviewScrollViewer.PreviewMouseWheel += PreviewScrollViewer_PreviewMouseWheel;
             InitializeWorkTimeCheckboxes();
-            LodingProgressBar.Value = 60;
+            LoadingProgressBar.Value = 60;
 
             await System.Threading.Tasks.Task.Yield();
             await System.Threading.Tasks.Task.Delay(50);
 
-            _isStaffNameVisible = false;
+            _showMarkOnly = false;
             TargetDayPicker.SelectedDate = _selectedDate;
-            LodingProgressBar.Value = 70;
+            LoadingProgressBar.Value = 70;
 
             await System.Threading.Tasks.Task.Yield();
             await System.Threading.Tasks.Task.Delay(50);
@@ -205,7 +202,7 @@ namespace V_Shift
             var today = _selectedDate;
             var firstDayOfMonth = new DateTime(today.Year, today.Month, 1);
             var lastDayOfMonth = firstDayOfMonth.AddMonths(1).AddDays(-1);
-            LodingProgressBar.Value = 80;
+            LoadingProgressBar.Value = 80;
 
             await System.Threading.Tasks.Task.Yield();
             await System.Threading.Tasks.Task.Delay(50);
@@ -214,7 +211,7 @@ namespace V_Shift
             DateToPicker.SelectedDate = lastDayOfMonth;
 
             UpdatePreview();
-            LodingProgressBar.Value = 100;
+            LoadingProgressBar.Value = 100;
 
             await System.Threading.Tasks.Task.Yield();
             await System.Threading.Tasks.Task.Delay(50);
@@ -272,7 +269,7 @@ namespace V_Shift
                     DisplayModeSwitchArea.Visibility = Visibility.Visible;
                     MemoDisplayModeSwitchArea.Visibility = Visibility.Visible;
                     WorkTimeSettingsArea.Visibility = Visibility.Collapsed;
-                    _isStaffExportMode = true; // 勤務時間表出力切り替え
+                    _isShiftOutputMode = true; // 勤務時間表出力切り替え
                 }
                 else
                 {
@@ -281,7 +278,7 @@ namespace V_Shift
                     DisplayModeSwitchArea.Visibility = Visibility.Collapsed;
                     MemoDisplayModeSwitchArea.Visibility = Visibility.Collapsed;
                     WorkTimeSettingsArea.Visibility = Visibility.Visible;
-                    _isStaffExportMode = false; // 勤務時間表出力切り替え
+                    _isShiftOutputMode = false; // 勤務時間表出力切り替え
                 }
 
                 UpdatePreview();
@@ -292,12 +289,12 @@ namespace V_Shift
         {
             var rangeType = RangeTypeComboBox?.SelectedItem as ComboBoxItem;
             if (rangeType != null &&
-                DailyRangePanel != null &&
+                CustomRangePanel != null &&
                 WeeklyRangePanel != null &&
                 MonthlyRangePanel != null)
             {
                 var type = rangeType.Content.ToString();
-                DailyRangePanel.Visibility = Visibility.Collapsed;
+                CustomRangePanel.Visibility = Visibility.Collapsed;
                 DayRangePanel.Visibility = Visibility.Collapsed;
                 WeeklyRangePanel.Visibility = Visibility.Collapsed;
                 MonthlyRangePanel.Visibility = Visibility.Collapsed;
@@ -316,7 +313,7 @@ namespace V_Shift
                         TimeLineSwitchArea.Visibility = Visibility.Visible;
                         break;
                     case "範囲指定":
-                        DailyRangePanel.Visibility = Visibility.Visible;
+                        CustomRangePanel.Visibility = Visibility.Visible;
                         break;
                 }
 
@@ -440,7 +437,7 @@ namespace V_Shift
                     using (var workbook = new XLWorkbook())
                     {
                         IXLWorksheet worksheet;
-                        if (_isStaffExportMode)
+                        if (_isShiftOutputMode)
                         {
                             if (_isUserMode) // 利用者モード
                             {
@@ -596,7 +593,7 @@ namespace V_Shift
                 panel.Children.Add(checkBox);
             }
 
-            var Button = new Button
+            var editButton = new Button
             {
                 Content = "勤務時間設定を編集",
                 Style = (Style)this.FindResource("RectangleButtonStyle"),
@@ -605,7 +602,7 @@ namespace V_Shift
             };
 
             WorkTimeSettingsArea.Children.Add(panel);
-            WorkTimeSettingsArea.Children.Add(Button);
+            WorkTimeSettingsArea.Children.Add(editButton);
         }
 
         // プレビューの更新
@@ -624,7 +621,7 @@ namespace V_Shift
                     return;
                 }
 
-                if (_isStaffExportMode)
+                if (_isShiftOutputMode)
                 {
                     if (_isUserMode) // 利用者モード
                     {
@@ -707,11 +704,11 @@ namespace V_Shift
             }
         }
 
-        // 利用者名表示用のヘルパーメソッド
+        // 職員名表示用のヘルパーメソッド（利用者モードで使用）
         private string GetStaffNameWithTimeAndMemo(ShiftEntry entry, OutputSettings settings, Boolean isMemoEmpty)
         {
             // 職員が「その他」の場合は、時間表示とタイトル表示を同じに扱う
-            if (entry.Staff != null && entry.Staff.StaffID == OtherStaffGuid)
+            if (entry.Staff != null && entry.Staff.StaffID == Employee.InternalOtherStaffId)
             {
                 if (settings.ShowTimeNeverRadio || settings.ShowTimeConditionalRadio)
                 {
@@ -769,7 +766,7 @@ namespace V_Shift
         private string GetStaffNameWithOtherTimeAndMemo(ShiftEntry entry, OutputSettings settings, Boolean isMemoEmpty)
         {
             // 職員が「その他」の場合は、時間表示とタイトル表示を同じに扱う
-            if (entry.Staff != null && entry.Staff.StaffID == OtherStaffGuid)
+            if (entry.Staff != null && entry.Staff.StaffID == Employee.InternalOtherStaffId)
             {
                 if (settings.ShowTimeNeverRadio)
                 {
@@ -824,10 +821,10 @@ namespace V_Shift
             }
         }
         // 利用者名表示用のヘルパーメソッド（職員モードで使用）
-        private string GetUserNameWithTimeAndMemo2(ShiftEntry entry, OutputSettings settings, Boolean isMemoEmpty)
+        private string GetUserNameWithTimeAndMemo(ShiftEntry entry, OutputSettings settings, Boolean isMemoEmpty)
         {
             // 利用者が「その他」の場合は、時間表示とタイトル表示を同じに扱う
-            if (entry.User != null && entry.User.UserID == OtherUserGuid)
+            if (entry.User != null && entry.User.UserID == User.InternalOtherUserId)
             {
                 if (settings.ShowTimeNeverRadio )
                 {
@@ -874,7 +871,7 @@ namespace V_Shift
         }
 
         // 部分的な色付きの背景を作成するヘルパーメソッド
-        private Brush CreatePartialFillBrush(string color, double fillPercentage, Boolean after0)
+        private Brush CreatePartialFillBrush(string color, double fillPercentage, Boolean fillAfter)
         {
             var brush = new LinearGradientBrush
             {
@@ -883,7 +880,7 @@ namespace V_Shift
                 MappingMode = BrushMappingMode.RelativeToBoundingBox
             };
 
-            if (after0)
+            if (fillAfter)
             {
                 // 指定位置から後方向に色付き
                 brush.GradientStops.Add(new GradientStop(Colors.Transparent, 0));
@@ -1313,8 +1310,8 @@ namespace V_Shift
                                 var entry = rowIdx < entries.Count ? entries[rowIdx] : null;
 
                                 timeSlotRow.Cells.Add(new TableCell(new Paragraph(new Run(entry != null ?
-                                    (_isStaffNameVisible ? "〇" : GetStaffNameWithTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
-                                { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor.ToString())) : Brushes.Transparent, LineHeight = itemLineHeight, Padding = new Thickness(0) }));
+                                    (_showMarkOnly ? "〇" : GetStaffNameWithTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
+                                { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor)) : Brushes.Transparent, LineHeight = itemLineHeight, Padding = new Thickness(0) }));
                             }
 
                             if ((settings.RangeType == "日") && dates.Count == 1 && rowIdx < timeSlotRowCount && _isTimeLineVisible)
@@ -1335,17 +1332,17 @@ namespace V_Shift
                                         {
                                             double startHour = entryStart.TotalHours;
                                             double endHour = entryEnd.TotalHours;
-                                            bool cellTotalHoursIsNotABean = entryStart.Minutes > 0;
+                                            bool startsMidHour = entryStart.Minutes > 0;
                                             // 開始時刻を含む時間帯は部分的に色付け
                                             if ((i < startHour) && (i + 1 > startHour))
                                             {
                                                 var cellFill = (startHour - i) * 100;
-                                                cell.Background = CreatePartialFillBrush(entry.ActualStaffColor, cellFill, cellTotalHoursIsNotABean);
+                                                cell.Background = CreatePartialFillBrush(entry.ActualStaffColor, cellFill, startsMidHour);
                                             }
                                             // 開始から終了までの時間帯はフルカラー
                                             else if (i >= Math.Floor(startHour) && i < Math.Floor(endHour))
                                             {
-                                                cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor.ToString()));
+                                                cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor));
                                             }
                                             // 終了時刻を含む時間帯は部分的に色付け
                                             else if (i == Math.Floor(endHour) && endHour > i)
@@ -1454,8 +1451,8 @@ namespace V_Shift
                             var entry = rowIndex < entries.Count ? entries[rowIndex] : null;
 
                             row.Cells.Add(new TableCell(new Paragraph(new Run(entry != null ?
-                                (_isStaffNameVisible ? "〇" : GetStaffNameWithOtherTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
-                            { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor.ToString())) : Brushes.Transparent, LineHeight = itemLineHeight, Padding = new Thickness(0) }));
+                                (_showMarkOnly ? "〇" : GetStaffNameWithOtherTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
+                            { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor)) : Brushes.Transparent, LineHeight = itemLineHeight, Padding = new Thickness(0) }));
                         }
                         if ((settings.RangeType == "日") && dates.Count == 1 && rowIndex < maxRowsForNoTimeSlot && _isTimeLineVisible)
                         {
@@ -1475,17 +1472,17 @@ namespace V_Shift
                                     {
                                         double startHour = entryStart.TotalHours;
                                         double endHour = entryEnd.TotalHours;
-                                        bool cellTotalHoursIsNotABean = entryStart.Minutes > 0;
+                                        bool startsMidHour = entryStart.Minutes > 0;
                                         // 開始時刻を含む時間帯は部分的に色付け
                                         if ((i < startHour) && (i + 1 > startHour))
                                         {
                                             var cellFill = (startHour - i) * 100;
-                                            cell.Background = CreatePartialFillBrush(entry.ActualStaffColor, cellFill, cellTotalHoursIsNotABean);
+                                            cell.Background = CreatePartialFillBrush(entry.ActualStaffColor, cellFill, startsMidHour);
                                         }
                                         // 開始から終了までの時間帯はフルカラー
                                         else if (i >= Math.Floor(startHour) && i < Math.Floor(endHour))
                                         {
-                                            cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor.ToString()));
+                                            cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor));
                                         }
                                         // 終了時刻を含む時間帯は部分的に色付け
                                         else if (i == Math.Floor(endHour) && endHour > i)
@@ -1589,8 +1586,8 @@ namespace V_Shift
                             var entry = rowIndex < entries.Count ? entries[rowIndex] : null;
 
                             row.Cells.Add(new TableCell(new Paragraph(new Run(entry != null ?
-                                (_isStaffNameVisible ? "〇" : GetStaffNameWithTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
-                            { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor.ToString())) : Brushes.Transparent, LineHeight = itemLineHeight, Padding = new Thickness(0) }));
+                                (_showMarkOnly ? "〇" : GetStaffNameWithTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
+                            { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor)) : Brushes.Transparent, LineHeight = itemLineHeight, Padding = new Thickness(0) }));
                         }
                         if ((settings.RangeType == "日") && dates.Count == 1 && rowIndex < maxRows && _isTimeLineVisible)
                         {
@@ -1610,17 +1607,17 @@ namespace V_Shift
                                     {
                                         double startHour = entryStart.TotalHours;
                                         double endHour = entryEnd.TotalHours;
-                                        bool cellTotalHoursIsNotABean = entryStart.Minutes > 0;
+                                        bool startsMidHour = entryStart.Minutes > 0;
                                         // 開始時刻を含む時間帯は部分的に色付け
                                         if ((i < startHour) && (i + 1 > startHour))
                                         {
                                             var cellFill = (startHour - i) * 100;
-                                            cell.Background = CreatePartialFillBrush(entry.ActualStaffColor, cellFill, cellTotalHoursIsNotABean);
+                                            cell.Background = CreatePartialFillBrush(entry.ActualStaffColor, cellFill, startsMidHour);
                                         }
                                         // 開始から終了までの時間帯はフルカラー
                                         else if (i >= Math.Floor(startHour) && i < Math.Floor(endHour))
                                         {
-                                            cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor.ToString()));
+                                            cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualStaffColor));
                                         }
                                         // 終了時刻を含む時間帯は部分的に色付け
                                         else if (i == Math.Floor(endHour) && endHour > i)
@@ -1849,8 +1846,8 @@ namespace V_Shift
                         var entry = rowIndex < entries.Count ? entries[rowIndex] : null;
 
                         staffRow.Cells.Add(new TableCell(new Paragraph(new Run(entry != null ?
-                            (_isStaffNameVisible ? "〇" : GetUserNameWithTimeAndMemo2(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
-                        { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualUserColor.ToString())) : Brushes.Transparent, LineHeight = itemLineHeight }));
+                            (_showMarkOnly ? "〇" : GetUserNameWithTimeAndMemo(entry, settings, String.IsNullOrEmpty(entry.Notes) && hasMemo)) : ""))
+                        { TextAlignment = TextAlignment.Center, Background = entry != null ? new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualUserColor)) : Brushes.Transparent, LineHeight = itemLineHeight }));
                     }
 
                     if ((settings.RangeType == "日") && dates.Count == 1 && rowIndex < maxRows && _isTimeLineVisible)
@@ -1871,17 +1868,17 @@ namespace V_Shift
                                 {
                                     double startHour = entryStart.TotalHours;
                                     double endHour = entryEnd.TotalHours;
-                                    bool cellTotalHoursIsNotABean = entryStart.Minutes > 0;
+                                    bool startsMidHour = entryStart.Minutes > 0;
                                     // 開始時刻を含む時間帯は部分的に色付け
                                     if ((i < startHour) && (i + 1 > startHour))
                                     {
                                         var cellFill = (startHour - i) * 100;
-                                        cell.Background = CreatePartialFillBrush(entry.ActualUserColor, cellFill, cellTotalHoursIsNotABean);
+                                        cell.Background = CreatePartialFillBrush(entry.ActualUserColor, cellFill, startsMidHour);
                                     }
                                     // 開始から終了までの時間帯はフルカラー
                                     else if (i >= Math.Floor(startHour) && i < Math.Floor(endHour))
                                     {
-                                        cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualUserColor.ToString()));
+                                        cell.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(entry.ActualUserColor));
                                     }
                                     // 終了時刻を含む時間帯は部分的に色付け
                                     else if (i == Math.Floor(endHour) && endHour > i)
@@ -2417,11 +2414,11 @@ namespace V_Shift
         // Excel出力用のセル内容生成（利用者シフト表の職員表示）
         private string GetStaffCellContent(ShiftEntry entry, OutputSettings settings)
         {
-            if (_isStaffNameVisible)
+            if (_showMarkOnly)
             {
                 return "〇";
             }
-            else if (entry.Staff != null && entry.Staff.StaffID == OtherStaffGuid)
+            else if (entry.Staff != null && entry.Staff.StaffID == Employee.InternalOtherStaffId)
             {
                 // その他職員の場合
                 if (settings.ShowTimeNeverRadio)
@@ -2469,11 +2466,11 @@ namespace V_Shift
         // Excel出力用のセル内容生成（利用者表示）
         private string GetUserCellContent(ShiftEntry entry, OutputSettings settings)
         {
-            if (_isStaffNameVisible)
+            if (_showMarkOnly)
             {
                 return "〇";
             }
-            else if (entry.User != null && entry.User.UserID == OtherUserGuid)
+            else if (entry.User != null && entry.User.UserID == User.InternalOtherUserId)
             {
                 // その他利用者の場合
                 if (settings.ShowTimeNeverRadio)
@@ -2608,11 +2605,11 @@ namespace V_Shift
                             var cell = worksheet.Cell(rowIndex + timeSlotRow, i + 2);
                             var cellContent = "";
 
-                            if (_isStaffNameVisible)
+                            if (_showMarkOnly)
                             {
                                 cellContent = "〇";
                             }
-                            else if (entry.User != null && entry.User.UserID == OtherUserGuid)
+                            else if (entry.User != null && entry.User.UserID == User.InternalOtherUserId)
                             {
                                 cellContent = GetUserCellContent(entry, settings); // その他利用者はタイトルを表示
                             }
