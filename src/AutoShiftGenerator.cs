@@ -397,7 +397,7 @@ namespace V_Shift
             System.Diagnostics.Debug.WriteLine($"過去データ期間: {dataPeriodDays}日");
             System.Diagnostics.Debug.WriteLine($"使用パターン: {(usePatternWithOrdinal ? "序数＋曜日" : "序数なし曜日")}");
 
-            // 日付ヘッダー用の総日数計算（動的パターン対応版）
+            // パターン・時間帯別の総日数
             var totalDaysByPattern = new Dictionary<string, int>();
             var totalDaysByDayOfWeek = new Dictionary<string, int>(); // ログ出力用
             var countedDays = new HashSet<string>(); // パターンごとに同じ日は1日として数える
@@ -467,7 +467,7 @@ namespace V_Shift
             System.Diagnostics.Debug.WriteLine($"ユーザーパターン数: {analysis.UserPatterns.Count}");
             System.Diagnostics.Debug.WriteLine($"パターン別総日数: {string.Join(", ", totalDaysByDayOfWeek.Select(kvp => $"{kvp.Key}:{kvp.Value}"))}");
 
-            // パーセンテージを計算（動的パターン対応版）
+            // パーセンテージを計算
             CalculatePercentages(analysis, totalDaysByPattern);
 
             return analysis;
@@ -1128,7 +1128,7 @@ namespace V_Shift
 
             // 利用可能な職員を取得
             var availableStaff = EmployeeManager.LoadEmployees()
-                .Where(e => e.StaffID != Guid.Parse("00000000-0000-0000-0000-000000000001"))
+                .Where(e => e.StaffID != Employee.InternalOtherStaffId)
                 .Where(e => !_settings.VacationSchedules.Any(v => v.StaffId == e.StaffID.ToString() && v.StartDate.Date <= date.Date && date.Date <= v.EndDate.Date)) // 全休の職員を除く
                 .ToList();
 
