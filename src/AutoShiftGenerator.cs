@@ -1319,10 +1319,10 @@ namespace V_Shift
         /// <returns>選択された職員、見つからない場合はnull</returns>
         private Employee? SelectStaffBasedOnHistoricalData(User user, DateTime date, TimeSlot timeSlot, List<Employee> availableStaff, HistoricalDataAnalysis analysis)
         {
-            var dayOfWeek = GetDynamicPatternKey(date, GetReferenceData());
+            var patternKey = GetDynamicPatternKey(date, GetReferenceData());
             var timeSlotName = GetTimeSlotName(timeSlot.StartTime, timeSlot.EndTime);
             
-            System.Diagnostics.Debug.WriteLine($"    過去データに基づく職員選択開始: {user.FullName} - {dayOfWeek} - {timeSlotName}");
+            System.Diagnostics.Debug.WriteLine($"    過去データに基づく職員選択開始: {user.FullName} - {patternKey} - {timeSlotName}");
             
             // 過去データから該当する職員の出現回数を集計
             var staffCounts = new Dictionary<string, int>();
@@ -1339,7 +1339,7 @@ namespace V_Shift
                     var patternStaffId = patternParts[2];
                     
                     // 該当する曜日・時間帯かチェック
-                    if (patternDayOfWeek == dayOfWeek && patternTimeSlot == timeSlotName)
+                    if (patternDayOfWeek == patternKey && patternTimeSlot == timeSlotName)
                     {
                         if (!staffCounts.ContainsKey(patternStaffId))
                             staffCounts[patternStaffId] = 0;
@@ -1431,49 +1431,46 @@ namespace V_Shift
         {
             System.Diagnostics.Debug.WriteLine($"=== 労働時間制限適用開始: 対象シフト数={shifts.Count} ===");
             
-            // 日付と職員ごとにグループ化して労働時間を計算
-            var dailyWorkHours = new Dictionary<string, double>();
-            
             // 日・週・月ごとに上限を適用（1日上限・週上限・月上限）
             foreach (var (periodKey, limit) in new (Func<DateTime, string>, int)[] { (d => d.ToString("yyyy-MM-dd"), _settings.DailyWorkLimit), (GetWeekOfYear, _settings.WeeklyWorkLimit), (d => d.ToString("yyyy-MM"), _settings.MonthlyWorkLimit) })
             {
-            // 日付ごとにシフトをグループ化
-            var shiftsByDate = shifts.Where(s => s.Staff != null).GroupBy(s => periodKey(s.Day.Date)).OrderBy(g => g.Key); // 職員未割り当てのシフトは対象外
+            // 期間ごとにシフトをグループ化
+            var shiftsByPeriod = shifts.Where(s => s.Staff != null).GroupBy(s => periodKey(s.Day.Date)).OrderBy(g => g.Key); // 職員未割り当てのシフトは対象外
             
-            foreach (var dateGroup in shiftsByDate)
+            foreach (var periodGroup in shiftsByPeriod)
             {
-                var date = dateGroup.Key;
-                System.Diagnostics.Debug.WriteLine($"日付 {date:yyyy-MM-dd} の労働時間制限チェック開始");
+                var period = periodGroup.Key;
+                System.Diagnostics.Debug.WriteLine($"日付 {period:yyyy-MM-dd} の労働時間制限チェック開始");
                 
-                // その日の職員ごとの労働時間を計算
-                var dailyEmployeeHours = new Dictionary<string, double>();
+                // その期間の職員ごとの労働時間を計算
+                var employeeHours = new Dictionary<string, double>();
                 
-                foreach (var shift in dateGroup)
+                foreach (var shift in periodGroup)
                 {
                     var staffId = shift.StaffRowId.ToString();
                     var workHours = CalculateWorkHours(shift.StartTime, shift.EndTime);
                     
-                    if (!dailyEmployeeHours.ContainsKey(staffId))
-                        dailyEmployeeHours[staffId] = 0;
+                    if (!employeeHours.ContainsKey(staffId))
+                        employeeHours[staffId] = 0;
                     
-                    dailyEmployeeHours[staffId] += workHours;
+                    employeeHours[staffId] += workHours;
                     
-                    System.Diagnostics.Debug.WriteLine($"  職員 {staffId}: 累計時間 = {dailyEmployeeHours[staffId]:F1}時間 (追加: {workHours:F1}時間)");
+                    System.Diagnostics.Debug.WriteLine($"  職員 {staffId}: 累計時間 = {employeeHours[staffId]:F1}時間 (追加: {workHours:F1}時間)");
                 }
                 
                 // 上限を超える職員のシフトを削除
                 var shiftsToRemove = new List<ShiftEntry>();
                 
-                foreach (var shift in dateGroup.OrderByDescending(s => CalculateWorkHours(s.StartTime, s.EndTime)))
+                foreach (var shift in periodGroup.OrderByDescending(s => CalculateWorkHours(s.StartTime, s.EndTime)))
                 {
                     var staffId = shift.StaffRowId.ToString();
                     
-                    if (dailyEmployeeHours[staffId] > limit)
+                    if (employeeHours[staffId] > limit)
                     {
                         var workHours = CalculateWorkHours(shift.StartTime, shift.EndTime);
                         shiftsToRemove.Add(shift);
-                        dailyEmployeeHours[staffId] -= workHours;
-                        System.Diagnostics.Debug.WriteLine($"  労働時間制限によりシフト削除: {staffId} (累計時間: {dailyEmployeeHours[staffId]:F1}時間)");
+                        employeeHours[staffId] -= workHours;
+                        System.Diagnostics.Debug.WriteLine($"  労働時間制限によりシフト削除: {staffId} (累計時間: {employeeHours[staffId]:F1}時間)");
                     }
                 }
                 
@@ -1483,7 +1480,7 @@ namespace V_Shift
                     shifts.Remove(shift);
                 }
                 
-                System.Diagnostics.Debug.WriteLine($"日付 {date:yyyy-MM-dd} の労働時間制限チェック完了: 削除数={shiftsToRemove.Count}");
+                System.Diagnostics.Debug.WriteLine($"日付 {period:yyyy-MM-dd} の労働時間制限チェック完了: 削除数={shiftsToRemove.Count}");
             }
             }
             
@@ -1787,7 +1784,6 @@ namespace V_Shift
         {
             double totalScore = 0;
             var userFullName = user.FullName;
-            var dateStr = date.ToString("yyyy-MM-dd");
             
             // 連続出勤パターンをチェック
             var consecutiveKey = $"consecutive_{userFullName}";
