@@ -32,7 +32,7 @@ namespace V_Shift
                     return result;
                 }
                 
-                // ファイル形式の確認強化
+                // ファイル形式の確認
                 var extension = Path.GetExtension(filePath).ToLower();
                 if (extension != ".xlsx")
                 {
@@ -754,11 +754,11 @@ namespace V_Shift
                                         var finalMemo = currentUser.Memo;
                                         if (!string.IsNullOrEmpty(timeSlotPart))
                                         {
-                                            var tp = timeSlotPart.Split(new[] { '~' });
-                                            if (tp.Length == 2 && TimeSpan.TryParse(tp[0].Trim(), out var ps) && TimeSpan.TryParse(tp[1].Trim(), out var pe))
+                                            var timeParts = timeSlotPart.Split(new[] { '~' });
+                                            if (timeParts.Length == 2 && TimeSpan.TryParse(timeParts[0].Trim(), out var slotStart) && TimeSpan.TryParse(timeParts[1].Trim(), out var slotEnd))
                                             {
-                                                actualStart = ps;
-                                                actualEnd = pe;
+                                                actualStart = slotStart;
+                                                actualEnd = slotEnd;
                                             }
                                             else
                                             {
