@@ -23,8 +23,8 @@ namespace V_Shift
                 };
                 if (dlg.ShowDialog() == true)
                 {
-                    _selectedExcelFilePath = dlg.FileName;
-                    DropAreaText.Text = System.IO.Path.GetFileName(_selectedExcelFilePath);
+                    SelectedExcelFilePath = dlg.FileName;
+                    DropAreaText.Text = System.IO.Path.GetFileName(SelectedExcelFilePath);
                     ImportButton.IsEnabled = true;
                 }
             };
@@ -46,8 +46,8 @@ namespace V_Shift
                     string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
                     if (files.Length > 0 && System.IO.Path.GetExtension(files[0]).Equals(".xlsx", StringComparison.OrdinalIgnoreCase))
                     {
-                        _selectedExcelFilePath = files[0];
-                        DropAreaText.Text = System.IO.Path.GetFileName(_selectedExcelFilePath);
+                        SelectedExcelFilePath = files[0];
+                        DropAreaText.Text = System.IO.Path.GetFileName(SelectedExcelFilePath);
                         ImportButton.IsEnabled = true;
                     }
                 }
@@ -79,17 +79,17 @@ namespace V_Shift
             };
         }
 
-        public string _selectedExcelFilePath { get; private set; }
+        public string SelectedExcelFilePath { get; private set; }
         public bool? DialogResultValue { get; private set; } = false;
 
         private async System.Threading.Tasks.Task ImportExcelFileAsync()
         {
-            if (!string.IsNullOrEmpty(_selectedExcelFilePath))
+            if (!string.IsNullOrEmpty(SelectedExcelFilePath))
             {
                 try
                 {
                     // ファイルの存在確認
-                    if (!System.IO.File.Exists(_selectedExcelFilePath))
+                    if (!System.IO.File.Exists(SelectedExcelFilePath))
                     {
                         await Dispatcher.InvokeAsync(() => MessageBox.Show("指定されたファイルが見つかりません。"));
                         return;
@@ -109,7 +109,7 @@ namespace V_Shift
                     ExcelShiftParser.ExcelParseResult excelData = null;
                     await System.Threading.Tasks.Task.Run(() =>
                     {
-                        excelData = ExcelShiftParser.ParseExcel(_selectedExcelFilePath, parseOptions);
+                        excelData = ExcelShiftParser.ParseExcel(SelectedExcelFilePath, parseOptions);
 
                     });
 
@@ -171,7 +171,7 @@ namespace V_Shift
                     string savePath = System.IO.Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.Personal),
                         "V-Shift",
-                        System.IO.Path.GetFileNameWithoutExtension(_selectedExcelFilePath) + ".vshift");
+                        System.IO.Path.GetFileNameWithoutExtension(SelectedExcelFilePath) + ".vshift");
                     System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(savePath));
 
                     // シフトデータの保存もバックグラウンドで実行
@@ -200,7 +200,7 @@ namespace V_Shift
                         if (_shell != null)
                         {
                             // 保存したファイル名（拡張子を除去）をタイトルに設定
-                            string fileName = System.IO.Path.GetFileNameWithoutExtension(_selectedExcelFilePath);
+                            string fileName = System.IO.Path.GetFileNameWithoutExtension(SelectedExcelFilePath);
                             _shell.NavigateTo(new MainPage(
                                 _shell,
                                 null,

@@ -50,7 +50,7 @@ namespace V_Shift
                 if (dialog.ShowDialog() == true)
                 {
                     // 選択されたExcelファイルのパスを保持
-                    _selectedExcelFilePath = dialog._selectedExcelFilePath;
+                    _selectedExcelFilePath = dialog.SelectedExcelFilePath;
                 }
             }
             else
