@@ -795,8 +795,6 @@ namespace V_Shift
             {
                 var keyParts = pattern.Key.Split('_');
                 var weekKey = keyParts[0];
-                var timeSlot = keyParts[1];
-                var patternKey = weekKey + "_" + timeSlot;
                 
                 if (totalDaysByWeek.ContainsKey(weekKey) && totalDaysByWeek[weekKey] > 0)
                 {
@@ -824,8 +822,6 @@ namespace V_Shift
             {
                 var keyParts = pattern.Key.Split('_');
                 var monthKey = keyParts[0];
-                var timeSlot = keyParts[1];
-                var patternKey = monthKey + "_" + timeSlot;
                 
                 if (totalDaysByMonth.ContainsKey(monthKey) && totalDaysByMonth[monthKey] > 0)
                 {
