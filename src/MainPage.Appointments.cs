@@ -595,7 +595,7 @@ namespace V_Shift
                         var text = texts.First();
 
                         var (_, hourWidth) = GetZoomSettings(_currentZoomLevel);
-                        // 重なりレベルに応じた位置を計算
+                        // 時刻と重なりレベルから位置を計算
                         double rectLeft = appointment.CalculateLeftPosition(hourWidth);
                         double rectWidth = appointment.CalculateWidth(hourWidth);
                         double rectTop = appointment.OverlapLevel * 20; // 重なりレベルに応じて垂直方向にオフセット
