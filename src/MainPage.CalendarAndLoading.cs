@@ -1083,7 +1083,7 @@ namespace V_Shift
                 Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
 
                 // 進捗バーをリセット
-                LodingProgressBar.Value = 0;
+                LoadingProgressBar.Value = 0;
 
                 // UIスレッドをブロックしないよう非同期処理を実行
                 await this.Dispatcher.InvokeAsync(() =>

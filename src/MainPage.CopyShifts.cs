@@ -18,7 +18,7 @@ namespace V_Shift
         {
             LoadingOverlay.Visibility = Visibility.Visible;
             this.IsEnabled = false;
-            LodingProgressBar.Value = 0;
+            LoadingProgressBar.Value = 0;
             await Task.Delay(50);
             await Task.Yield();
 
@@ -36,7 +36,7 @@ namespace V_Shift
 
             LoadingOverlay.Visibility = Visibility.Visible;
             this.IsEnabled = false;
-            LodingProgressBar.Value = 0;
+            LoadingProgressBar.Value = 0;
             await Task.Delay(50);
             await Task.Yield();
 
@@ -49,7 +49,7 @@ namespace V_Shift
                 .Select(offset => sourceStart.AddDays(offset))
                 .Where(date => !excludeDates.Contains(date))
                 .ToList();
-            LodingProgressBar.Value = 20;
+            LoadingProgressBar.Value = 20;
             await Task.Delay(50);
             await Task.Yield();
 
@@ -59,7 +59,7 @@ namespace V_Shift
                 if (u.Data is User user) selectedIds.Add(user.UserID);
                 else if (u.Data is Employee staff) selectedIds.Add(staff.StaffID);
             }
-            LodingProgressBar.Value = 30;
+            LoadingProgressBar.Value = 30;
             await Task.Delay(50);
             await Task.Yield();
 
@@ -153,7 +153,7 @@ namespace V_Shift
                     }
                 }
             }
-            LodingProgressBar.Value = 40;
+            LoadingProgressBar.Value = 40;
             await Task.Delay(50);
             await Task.Yield();
             if (sourceEntries.Count == 0)
@@ -187,7 +187,7 @@ namespace V_Shift
                 sourceAppointments.Add(appt);
             }
 
-            LodingProgressBar.Value = 50;
+            LoadingProgressBar.Value = 50;
             await Task.Delay(50);
             await Task.Yield();
 
@@ -309,7 +309,7 @@ namespace V_Shift
             }
 
             System.Diagnostics.Debug.WriteLine($"[CopyShifts] コピー完了: UIリフレッシュ・保存実行");
-            LodingProgressBar.Value = 90;
+            LoadingProgressBar.Value = 90;
             await Task.Delay(50);
             await Task.Yield();
             bool showWeekdayNotice = sourceStart.DayOfWeek != targetStart.DayOfWeek;
@@ -319,7 +319,7 @@ namespace V_Shift
             {
                 MessageBox.Show($"コピー元の開始日（{sourceStart:yyyy-MM-dd}：{sourceStartDayOfWeek})とコピー先の開始日（{targetStart:yyyy-MM-dd}：{targetStartDayOfWeek})の曜日が異なります。\n\nコピー先の週で曜日を優先して貼り付けを行います。\n（例：コピー元が月曜始まり、コピー先が水曜始まりの場合、コピー先の週の月曜から貼り付けます）", "曜日合わせの注意", MessageBoxButton.OK, MessageBoxImage.Information);
             }
-            LodingProgressBar.Value = 100;
+            LoadingProgressBar.Value = 100;
             await Task.Delay(150);
             await Task.Yield();
             this.IsEnabled = true;

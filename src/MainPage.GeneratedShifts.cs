@@ -141,7 +141,7 @@ namespace V_Shift
                     }
                 }
 
-                LodingProgressBar.Value = 85;
+                LoadingProgressBar.Value = 85;
 
                 // 既存のシフトをクリア（生成対象の日付範囲のみ）
                 System.Diagnostics.Debug.WriteLine("=== 現在のタイムライン行 ===");
@@ -158,7 +158,7 @@ namespace V_Shift
                 }
 
                 ClearExistingShiftsInRange(generatedShifts);
-                LodingProgressBar.Value = 87;
+                LoadingProgressBar.Value = 87;
 
                 // 生成されたシフトを追加（利用者・職員の両方があるシフトのみ：SaveData と同じ規則）
                 var assignedShifts = generatedShifts.Where(s => s.User != null && s.Staff != null).ToList();
@@ -170,11 +170,11 @@ namespace V_Shift
                 }
 
                 System.Diagnostics.Debug.WriteLine($"実際に追加されたシフト数: {addedCount}");
-                LodingProgressBar.Value = 90;
+                LoadingProgressBar.Value = 90;
 
                 // データファイルを更新
                 UpdateDataFileWithGeneratedShifts(generatedShifts);
-                LodingProgressBar.Value = 92;
+                LoadingProgressBar.Value = 92;
 
                 // データを保存
                 try
@@ -238,12 +238,12 @@ namespace V_Shift
                     throw;
                 }
                 
-                LodingProgressBar.Value = 95;
+                LoadingProgressBar.Value = 95;
 
                 if (_isMonthMode)
                 {
                     System.Diagnostics.Debug.WriteLine("月表示モードでの自動シフト生成完了 - UI更新開始");
-                    LodingProgressBar.Value = 97;
+                    LoadingProgressBar.Value = 97;
 
                     // 月表示の場合は表示を更新
                     await Dispatcher.InvokeAsync(() =>
@@ -277,7 +277,7 @@ namespace V_Shift
                 else
                 {
                     // 日表示の場合は表示を更新
-                    LodingProgressBar.Value = 97;
+                    LoadingProgressBar.Value = 97;
 
                     await Dispatcher.InvokeAsync(() =>
                     {
@@ -294,7 +294,7 @@ namespace V_Shift
                 }
 
                 // 進捗を100%に
-                LodingProgressBar.Value = 100;
+                LoadingProgressBar.Value = 100;
 
                 // 結果メッセージを表示
                 MessageBox.Show(

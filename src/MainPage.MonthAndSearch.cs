@@ -249,7 +249,7 @@ namespace V_Shift
             try
             {
                 LoadingOverlay.Visibility = Visibility.Visible;
-                LodingProgressBar.Value = 0;
+                LoadingProgressBar.Value = 0;
 
                 this.IsEnabled = false;
                 System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
@@ -260,31 +260,31 @@ namespace V_Shift
                     
                     if (_hasUnsavedChanges)
                     {
-                        LodingProgressBar.Value = 10;
+                        LoadingProgressBar.Value = 10;
                         await Task.Run(() => SaveData());
                     }
                     _isMonthMode = true;
                     _selectedDate = new DateTime((int)YearComboBox.SelectedItem, (int)MonthComboBox.SelectedItem, 1);
 
-                    LodingProgressBar.Value = 20;
+                    LoadingProgressBar.Value = 20;
                     ClearAllTimelineRows();
                     
-                    LodingProgressBar.Value = 40;
+                    LoadingProgressBar.Value = 40;
                     InitializeMonthTimeGrid();
                     
-                    LodingProgressBar.Value = 60;
+                    LoadingProgressBar.Value = 60;
                     if (MiniCalendarGrid != null)
                     {
                         MiniCalendarGrid.Visibility = Visibility.Collapsed;
                     }
                     
-                    LodingProgressBar.Value = 80;
+                    LoadingProgressBar.Value = 80;
                     YearComboBox.SelectionChanged -= CalendarComboBox_SelectionChanged;
                     MonthComboBox.SelectionChanged -= CalendarComboBox_SelectionChanged;
                     YearComboBox.SelectionChanged += YearComboBox_SelectionChanged;
                     MonthComboBox.SelectionChanged += MonthComboBox_SelectionChanged;
                     LoadDataForSelectedDate();
-                    LodingProgressBar.Value = 100;
+                    LoadingProgressBar.Value = 100;
 
                     if(DayViewCanvas != null) DayViewCanvas.Visibility = Visibility.Collapsed;
                     if(MonthViewScroll != null) MonthViewScroll.Visibility = Visibility.Visible;
@@ -309,7 +309,7 @@ namespace V_Shift
             try
             {
                 LoadingOverlay.Visibility = Visibility.Visible;
-                LodingProgressBar.Value = 0;
+                LoadingProgressBar.Value = 0;
 
                 this.IsEnabled = false;
                 System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
@@ -320,25 +320,25 @@ namespace V_Shift
                     
                     if (_hasUnsavedChanges)
                     {
-                        LodingProgressBar.Value = 10;
+                        LoadingProgressBar.Value = 10;
                         await Task.Run(() => SaveData());
                     }
                     _isMonthMode = false;
 
-                    LodingProgressBar.Value = 20;
+                    LoadingProgressBar.Value = 20;
                     if (MiniCalendarGrid != null)
                     {
                         MiniCalendarGrid.Visibility = Visibility.Visible;
                     }
 
-                    LodingProgressBar.Value = 30;
+                    LoadingProgressBar.Value = 30;
                     ClearAllTimelineRows();
 
-                    LodingProgressBar.Value = 50;
+                    LoadingProgressBar.Value = 50;
                     InitializeTimeGrid();
                     InitializeTimeLines();
                     
-                    LodingProgressBar.Value = 70;
+                    LoadingProgressBar.Value = 70;
                     var dataFile = !string.IsNullOrEmpty(_currentFilePath)
                         ? ShiftDataManager.LoadShiftDataFile(_currentFilePath)
                         : null;
@@ -356,7 +356,7 @@ namespace V_Shift
                         LoadDayData(dataFile);
                     }
 
-                    LodingProgressBar.Value = 90;
+                    LoadingProgressBar.Value = 90;
                     TimeScrollViewer.ScrollToHorizontalOffset(0);
                     CalendarScrollViewer.ScrollToHorizontalOffset(0);
                     
@@ -371,7 +371,7 @@ namespace V_Shift
                     CalendarGrid.UpdateLayout();
                     CalendarScrollViewer.UpdateLayout();
                     RedrawTimeLines();
-                    LodingProgressBar.Value = 100;
+                    LoadingProgressBar.Value = 100;
                 });
             }
             finally
@@ -394,7 +394,7 @@ namespace V_Shift
                 this.IsEnabled = false;
                 Mouse.OverrideCursor = Cursors.Wait;
 
-                LodingProgressBar.Value = 0;
+                LoadingProgressBar.Value = 0;
                 await Task.Delay(100);
 
                 int year = (int)YearComboBox.SelectedItem;
@@ -402,13 +402,13 @@ namespace V_Shift
                 if (_hasUnsavedChanges && !string.IsNullOrEmpty(_currentFilePath)) SaveData();
                 _selectedDate = new DateTime(year, month, 1);
 
-                LodingProgressBar.Value = 20;
+                LoadingProgressBar.Value = 20;
                 await Task.Delay(50);
 
                 await this.Dispatcher.InvokeAsync(() =>
                 {
                     InitializeMonthTimeGrid();
-                    LodingProgressBar.Value = 60;
+                    LoadingProgressBar.Value = 60;
                 });
 
                 await Task.Delay(50);
@@ -416,7 +416,7 @@ namespace V_Shift
                 await this.Dispatcher.InvokeAsync(() =>
                 {
                     LoadDataForSelectedDate();
-                    LodingProgressBar.Value = 100;
+                    LoadingProgressBar.Value = 100;
                 });
 
                 await Task.Delay(50);
@@ -447,7 +447,7 @@ namespace V_Shift
                 this.IsEnabled = false;
                 Mouse.OverrideCursor = Cursors.Wait;
 
-                LodingProgressBar.Value = 0;
+                LoadingProgressBar.Value = 0;
                 await Task.Delay(100);
 
                 int year = (int)YearComboBox.SelectedItem;
@@ -455,13 +455,13 @@ namespace V_Shift
                 if (_hasUnsavedChanges && !string.IsNullOrEmpty(_currentFilePath)) SaveData();
                 _selectedDate = new DateTime(year, month, 1);
 
-                LodingProgressBar.Value = 20;
+                LoadingProgressBar.Value = 20;
                 await Task.Delay(50);
 
                 await this.Dispatcher.InvokeAsync(() =>
                 {
                     InitializeMonthTimeGrid();
-                    LodingProgressBar.Value = 60;
+                    LoadingProgressBar.Value = 60;
                 });
 
                 await Task.Delay(50);
@@ -469,7 +469,7 @@ namespace V_Shift
                 await this.Dispatcher.InvokeAsync(() =>
                 {
                     LoadDataForSelectedDate();
-                    LodingProgressBar.Value = 100;
+                    LoadingProgressBar.Value = 100;
                 });
 
                 await Task.Delay(50);
