@@ -665,7 +665,7 @@ namespace V_Shift
                 string endMinuteText = appointment.EndTime.Minute.ToString();
                 if (startMinute < 10) { startMinuteText = "0" + startMinuteText; }
                 if (endMinute < 10) { endMinuteText = "0" + endMinuteText; }
-                var textBlock2 = new TextBlock
+                var timeTextBlock = new TextBlock
                 {
                     Text = appointment.StartTime.Hour.ToString() + ":" + startMinuteText + "～" + appointment.EndTime.Hour.ToString() + ":" + endMinuteText,
                     Foreground = textColor,
@@ -676,11 +676,11 @@ namespace V_Shift
                     TextTrimming = TextTrimming.CharacterEllipsis,
                     MaxWidth = Math.Max(0, appointment.CalculateWidth(hourWidth) - 10)
                 };
-                textBlock2.ContextMenu = CreateAppointmentContextMenu(appointment);
-                Canvas.SetLeft(textBlock2, appointment.CalculateLeftPosition(hourWidth) + 2);
-                Canvas.SetTop(textBlock2, top + 14);
-                Panel.SetZIndex(textBlock2, overlapLevel);
-                canvas.Children.Add(textBlock2);
+                timeTextBlock.ContextMenu = CreateAppointmentContextMenu(appointment);
+                Canvas.SetLeft(timeTextBlock, appointment.CalculateLeftPosition(hourWidth) + 2);
+                Canvas.SetTop(timeTextBlock, top + 14);
+                Panel.SetZIndex(timeTextBlock, overlapLevel);
+                canvas.Children.Add(timeTextBlock);
             }
             // 行の高さ自動拡張のための計算
             double requiredHeight = top + 45 + 5; // 予定バーの高さ + 余白
